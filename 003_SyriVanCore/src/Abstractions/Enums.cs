@@ -1,0 +1,26 @@
+namespace SyriVan.Core.Abstractions;
+
+public enum AppTheme { Light, Dark }
+
+/// <summary>
+/// Only Succeeded means the attestation passed. Each other value names why it did not.
+/// </summary>
+public enum AttestOutcome
+{
+    Succeeded,
+    UserCancelled,
+    BiometricUnavailable,
+    HardwareKeyStoreFailed,
+    UnsupportedPlatform,
+}
+
+public enum AttestKeyStorage
+{
+    Tpm,
+
+    SecureEnclave,
+
+    DpapiFallback,
+
+    KeychainFallback,
+}
