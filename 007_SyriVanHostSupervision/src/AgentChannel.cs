@@ -151,7 +151,18 @@ public sealed class AgentChannel : IAsyncDisposable
                 if (frame is null) { FailPendingPings(); return AgentLinkResult.Drop("peer closed the channel"); }
                 // Dispatch is awaited inline, so a slow handler delays reading the next frame;
                 // ping replies go out on this same loop.
-                await DispatchAsync(frame.Value, ct).ConfigureAwait(false);
+                try { await DispatchAsync(frame.Value, ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    return AgentLinkResult.Stopped;
+                }
+                catch (Exception ex)
+                {
+                    // A malformed control frame or a reply to a closed peer also ends the link as
+                    // a result, never as an exception.
+                    FailPendingPings();
+                    return AgentLinkResult.Drop(ex.Message);
+                }
             }
             return AgentLinkResult.Stopped;
         }

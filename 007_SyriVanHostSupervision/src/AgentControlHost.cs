@@ -107,7 +107,8 @@ public static class AgentControlHost
             {
                 return AgentLinkResult.Drop("liveness ping faulted");
             }
-            if (!alive) return AgentLinkResult.Drop("agent did not answer ping");
+            // PingAsync also answers false when the caller cancelled mid-ping: that is a stop.
+            if (!alive) return ct.IsCancellationRequested ? AgentLinkResult.Stopped : AgentLinkResult.Drop("agent did not answer ping");
         }
         return AgentLinkResult.Stopped;
     }

@@ -35,14 +35,6 @@ public enum AgentDesktop
     SecureWinlogon
 }
 
-public enum AgentLinkOutcome
-{
-    Stopped,
-    ConnectFailed,
-    AcceptTimeout,
-    Dropped
-}
-
 /// <summary>
 /// Codes travel on the wire as one byte; adding a kind means appending a new value, since reusing
 /// or shifting a number breaks older peers.
