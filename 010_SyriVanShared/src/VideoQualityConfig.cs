@@ -1,5 +1,12 @@
 namespace SyriVan.Shared;
 
+public enum VideoQualityProfile
+{
+    Low,
+    Medium,
+    High
+}
+
 /// <summary>
 /// Video-Qualitätseinstellungen für Screen Sharing
 /// </summary>

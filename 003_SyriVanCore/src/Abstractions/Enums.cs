@@ -24,3 +24,15 @@ public enum AttestKeyStorage
 
     KeychainFallback,
 }
+
+/// <summary>
+/// How the user or machine vouched for the unattended key.
+/// </summary>
+public enum AttestMethod
+{
+    WindowsHello,
+    TouchId,
+    MacOsPin,
+    HardwareKey,
+    WindowsTpmMachine,
+}

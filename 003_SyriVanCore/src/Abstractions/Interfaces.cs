@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using SyriVan.Shared.Models;
+using SyriVan.Shared.Protocol;
 
 namespace SyriVan.Core.Abstractions;
 
@@ -102,4 +103,39 @@ public interface ITokenStore
 public interface IUnattendedAttestor
 {
     Task<AttestResult> AttestAsync(string reasonForUser, CancellationToken ct = default);
+}
+
+/// <summary>
+/// A screen source that hands out the tiles changed since its last call, as BGRX bytes (4 per pixel, rows of
+/// the tile's own width; edge tiles are clipped to the screen).
+/// </summary>
+public interface ITileFrameSource : System.IDisposable
+{
+    int ScreenWidth { get; }
+    int ScreenHeight { get; }
+
+    event System.Action<string>? OnLog;
+
+    bool Initialize(int monitorIndex = 0);
+
+    /// <summary>
+    /// Keys are tile column and row. forceFullFrame returns every tile.
+    /// </summary>
+    Dictionary<(int col, int row), byte[]> CaptureFrame(int tileSide, bool forceFullFrame, int timeoutMs);
+
+    IReadOnlyList<MonitorDescriptor> EnumerateMonitors();
+
+    bool SwitchMonitor(int monitorIndex);
+}
+
+/// <summary>
+/// Injects remote input into the local session.
+/// </summary>
+public interface IInputInjector
+{
+    event System.Action<string>? OnLog;
+    void InjectMouseEvent(MouseEventMessage message);
+    void InjectKeyboardEvent(KeyboardEventMessage message);
+    /// <summary>Releases every key and button this injector still holds down.</summary>
+    void ReleaseAll();
 }

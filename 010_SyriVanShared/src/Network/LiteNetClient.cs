@@ -158,7 +158,7 @@ public class LiteNetClient : INetEventListener, IDisposable
 
     // Properties
     public LiteNetConnectionState ConnectionState => _connectionState;
-    public bool IsConnected => _serverPeer?.ConnectionState == ConnectionState.Connected;
+    public bool IsConnected => _serverPeer?.ConnectionState == LiteNetLib.ConnectionState.Connected;
     public int Ping => _serverPeer?.Ping ?? 0;
     public IPAddress? PublicIp => _publicIp;
     public int PublicPort => _publicPort;
@@ -283,16 +283,16 @@ public class LiteNetClient : INetEventListener, IDisposable
                         // The telemetry call is not awaited, so initialization continues while the
                         // report is sent. _sessionId is still null this early.
                         ConnectionTelemetryReporter.Instance?.ReportFailureAsync(
-                            clientKind: "client",
-                            cause: "STUN_DISCOVERY_FAILED",
+                            localRole: "client",
+                            outcome: "STUN_DISCOVERY_FAILED",
                             sessionId: _sessionId,
                             natType: null,
-                            connectMs: 0,
-                            transport: null,
-                            errorText: stunError,
+                            timeToConnectMs: 0,
+                            publicIp: null,
+                            failureDetail: stunError,
                             platform: ConnectionTelemetryReporter.CurrentPlatform(),
-                            clientVersion: ClientVersion(),
-                            stunAttempts: _stunServersTried);
+                            hostVersion: ClientVersion(),
+                            stunServersTried: _stunServersTried);
                     }
 
                     // Phase 16D: profile cache. For repeat connects at the same
@@ -1095,16 +1095,16 @@ public class LiteNetClient : INetEventListener, IDisposable
             // MinValue, never produces a negative or overflowing duration.
             int connectMs = (int)Math.Max(0.0, (DateTime.UtcNow - _connectStartedAt).TotalMilliseconds);
             ConnectionTelemetryReporter.Instance?.ReportSuccessAsync(
-                clientKind: "client",
+                localRole: "client",
                 sessionId: _sessionId,
                 natType: _natType.ToString().ToLowerInvariant(),
-                connectMs: connectMs,
+                timeToConnectMs: connectMs,
                 publicIp: _publicIp?.ToString(),
                 publicPort: _publicPort != 0 ? (int?)_publicPort : null,
                 stunServer: _stunServerUsed,
-                stunAttempts: _stunServersTried,
+                stunServersTried: _stunServersTried,
                 platform: ConnectionTelemetryReporter.CurrentPlatform(),
-                clientVersion: ClientVersion());
+                hostVersion: ClientVersion());
         }
 
         // Send handshake request with encryption
@@ -1171,7 +1171,7 @@ public class LiteNetClient : INetEventListener, IDisposable
 
             // The handshake request goes through peer.Send directly, not SendWire. It has to stay
             // plaintext because it carries the public key the encryption depends on.
-            peer.Send(writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            peer.Send(writer, channelNumber: 0, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke("🤝 Handshake request sent");
         }
         catch (Exception ex)
@@ -1251,16 +1251,16 @@ public class LiteNetClient : INetEventListener, IDisposable
                     _ => "UNKNOWN"
                 };
                 ConnectionTelemetryReporter.Instance?.ReportFailureAsync(
-                    clientKind: "client",
-                    cause: cause,
+                    localRole: "client",
+                    outcome: cause,
                     sessionId: _sessionId,
                     natType: _natType.ToString().ToLowerInvariant(),
-                    connectMs: connectMs,
-                    transport: _publicIp?.ToString(),
-                    errorText: disconnectInfo.Reason.ToString(),
+                    timeToConnectMs: connectMs,
+                    publicIp: _publicIp?.ToString(),
+                    failureDetail: disconnectInfo.Reason.ToString(),
                     platform: ConnectionTelemetryReporter.CurrentPlatform(),
-                    clientVersion: ClientVersion(),
-                    stunAttempts: _stunServersTried);
+                    hostVersion: ClientVersion(),
+                    stunServersTried: _stunServersTried);
 
                 // After a reachability or timeout failure the cached NAT profile for this network
                 // is dropped, so the next initialization probes again instead of reusing it.

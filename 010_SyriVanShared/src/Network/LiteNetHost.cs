@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using Mono.Nat;
 using System.Net.NetworkInformation;
 using SyriVan.Shared.Messages;
-using SyriVan.Shared.Core;
 using SyriVan.Shared.Serialization;
 using SyriVan.Shared.Diagnostics;
 using SyriVan.Shared.Telemetry;
@@ -439,7 +438,7 @@ namespace SyriVan.Shared.Network
                         {
                             try
                             {
-                                _natType = await StunClient.DetectNatTypeAsync(0, "stun.l.google.com");
+                                _natType = await StunClient.DetectNatTypeAsync(0, StunClient.Servers[0]);
                                 OnLog?.Invoke($"🔍 NAT type detected: {_natType}");
                                 // Persist only when determinate (skip Unknown).
                                 if (_cachedNetworkKey != null && _natType != NatType.Unknown)

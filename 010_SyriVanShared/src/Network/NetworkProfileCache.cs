@@ -90,7 +90,7 @@ public static class NetworkProfileCache
                 NatType: ParseNat(entry.NatType),
                 PortAllocationDelta: entry.PortAllocationDelta,
                 PreferredStunServer: entry.PreferredStunServer,
-                MeasuredAt: savedAt);
+                SavedAt: savedAt);
         }
         catch
         {

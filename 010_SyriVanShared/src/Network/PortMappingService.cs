@@ -67,7 +67,7 @@ public static class PortMappingService
                 var device = args.Device;
                 // Public and private ports are the same. A lifetime of 0 is passed through to
                 // Mono.Nat as the mapping lifetime.
-                var mapping = new Mapping(Protocol.Udp, port, port, 0, description);
+                var mapping = new Mapping(Mono.Nat.Protocol.Udp, port, port, 0, description);
                 await device.CreatePortMapAsync(mapping);
                 IPAddress? publicIp = null;
                 // A mapping with an unknown public IP still counts as success; PublicIp is then

@@ -2,6 +2,14 @@ using System;
 
 namespace SyriVan.Shared.Protocol
 {
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Reconnecting
+    }
+
     /// <summary>
     /// Connection status information
     /// </summary>
