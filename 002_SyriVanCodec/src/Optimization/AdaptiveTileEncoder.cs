@@ -37,7 +37,7 @@ namespace SyriVan.Codec.Optimization
         public AdaptiveTileEncoder(bool useSimd = true, bool useParallel = true)
         {
             _codec = new WscCodec(useSimd);
-            _gridOptimizer = new TileGridOptimizer(historySize: 10);
+            _gridOptimizer = new TileGridOptimizer(historyFrames: 10);
             
             // Initialize previous tile cache only on Windows
             if (OperatingSystem.IsWindowsVersionAtLeast(6, 1))
@@ -224,8 +224,8 @@ namespace SyriVan.Codec.Optimization
             // The parallel choice depends on the number of buffers supplied, not on the
             // changed-coordinate list.
             var encodedTiles = (_useParallel && tilePixels.Count >= 5)
-                ? EncodeTilesFromDictionaryParallel(tilePixels, tileWidth, tileHeight)
-                : EncodeTilesFromDictionarySequential(tilePixels, tileWidth, tileHeight);
+                ? EncodeTilesFromDictionaryParallel(tilePixels, screenWidth, screenHeight, tileWidth, tileHeight)
+                : EncodeTilesFromDictionarySequential(tilePixels, screenWidth, screenHeight, tileWidth, tileHeight);
             encodingTimer.Stop();
 
             totalTimer.Stop();
@@ -513,6 +513,8 @@ namespace SyriVan.Codec.Optimization
         /// </summary>
         private List<WscEncodedTile> EncodeTilesFromDictionarySequential(
             Dictionary<(int tileX, int tileY), byte[]> tilePixels,
+            int screenWidth,
+            int screenHeight,
             int tileWidth,
             int tileHeight)
         {
@@ -523,38 +525,11 @@ namespace SyriVan.Codec.Optimization
                 var (tileX, tileY) = kvp.Key;
                 var tileBytes = kvp.Value;
                 
-                // Determine actual tile dimensions from the buffer size.
-                // The buffer is BGRA8888 (4 bytes/pixel), so pixels = bytes/4.
-                int totalPixels = tileBytes.Length / 4;
-                int actualTileWidth = tileWidth;
-                int actualTileHeight = tileHeight;
-                
-                // A buffer smaller than a full tile is a clipped edge tile whose shape must be
-                // inferred from the pixel count.
-                if (totalPixels != tileWidth * tileHeight)
-                {
-                    // Non-standard tile size: infer from pixel count.
-                    if (totalPixels % tileWidth == 0 && totalPixels / tileWidth <= tileHeight)
-                    {
-                        // Full row slice: width = tileWidth, height = remaining
-                        actualTileWidth = tileWidth;
-                        // For example, 64x40 bytes times 4 gives 2560 pixels, which becomes 64
-                        // wide by 40 tall.
-                        actualTileHeight = totalPixels / tileWidth;
-                    }
-                    else if (totalPixels % tileHeight == 0 && totalPixels / tileHeight <= tileWidth)
-                    {
-                        // Full column slice: height = tileHeight, width = remaining
-                        actualTileHeight = tileHeight;
-                        actualTileWidth = totalPixels / tileHeight;
-                    }
-                    else
-                    {
-                        // General case: use standard tileWidth as width estimate
-                        actualTileWidth = Math.Max(1, Math.Min(tileWidth, totalPixels));
-                        actualTileHeight = Math.Max(1, (int)Math.Ceiling((double)totalPixels / actualTileWidth));
-                    }
-                }
+                // The buffer is BGRA8888 (4 bytes/pixel). A clipped edge tile takes its shape
+                // from its grid position and the screen size: on 1366x768 with 64-pixel tiles,
+                // column 21 is 22 wide and 64 tall.
+                int actualTileWidth = Math.Min(tileWidth, screenWidth - tileX * tileWidth);
+                int actualTileHeight = Math.Min(tileHeight, screenHeight - tileY * tileHeight);
                 
                 // Convert BGRA8888 tile buffer to RGB24
                 byte[] rgb24 = ConvertBGRA8888ToRGB24(tileBytes, actualTileWidth, actualTileHeight);
@@ -577,6 +552,8 @@ namespace SyriVan.Codec.Optimization
         /// </summary>
         private List<WscEncodedTile> EncodeTilesFromDictionaryParallel(
             Dictionary<(int tileX, int tileY), byte[]> tilePixels,
+            int screenWidth,
+            int screenHeight,
             int tileWidth,
             int tileHeight)
         {
@@ -590,28 +567,8 @@ namespace SyriVan.Codec.Optimization
                 var tileBytes = kvp.Value;
                 
                 // Determine actual tile dimensions (same logic as sequential version)
-                int totalPixels = tileBytes.Length / 4;
-                int actualTileWidth = tileWidth;
-                int actualTileHeight = tileHeight;
-                
-                if (totalPixels != tileWidth * tileHeight)
-                {
-                    if (totalPixels % tileWidth == 0 && totalPixels / tileWidth <= tileHeight)
-                    {
-                        actualTileWidth = tileWidth;
-                        actualTileHeight = totalPixels / tileWidth;
-                    }
-                    else if (totalPixels % tileHeight == 0 && totalPixels / tileHeight <= tileWidth)
-                    {
-                        actualTileHeight = tileHeight;
-                        actualTileWidth = totalPixels / tileHeight;
-                    }
-                    else
-                    {
-                        actualTileWidth = Math.Max(1, Math.Min(tileWidth, totalPixels));
-                        actualTileHeight = Math.Max(1, (int)Math.Ceiling((double)totalPixels / actualTileWidth));
-                    }
-                }
+                int actualTileWidth = Math.Min(tileWidth, screenWidth - tileX * tileWidth);
+                int actualTileHeight = Math.Min(tileHeight, screenHeight - tileY * tileHeight);
                 
                 // Convert BGRA8888 to RGB24
                 byte[] rgb24 = ConvertBGRA8888ToRGB24(tileBytes, actualTileWidth, actualTileHeight);

@@ -50,6 +50,21 @@ public sealed class LockFreeEncodedTilesBag<T> where T : class
     public int Count => Volatile.Read(ref _count);
 
     /// <summary>
+    /// Снимок сохранённых элементов в виде списка (вызывать после завершения добавлений)
+    /// </summary>
+    public List<T> ToList()
+    {
+        // Slots past capacity were never stored, so the snapshot stops at the array length.
+        int count = Math.Min(Volatile.Read(ref _count), _items.Length);
+        var list = new List<T>(count);
+        for (int i = 0; i < count; i++)
+        {
+            list.Add(Volatile.Read(ref _items[i]));
+        }
+        return list;
+    }
+
+    /// <summary>
     /// Очищает коллекцию (не thread-safe, вызывать только когда нет добавлений)
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -96,6 +96,8 @@ public static class SkiaSharpHelper
             int width = skBitmap.Width;
             int height = skBitmap.Height;
             var rgb = new byte[width * height * 3];
+            // Bgra8888 (what the decoders return) holds red in byte 2; Rgb888x holds it in byte 0.
+            int red = skBitmap.ColorType == SKColorType.Bgra8888 ? 2 : 0;
 
             fixed (byte* pRgb = rgb)
             {
@@ -113,9 +115,9 @@ public static class SkiaSharpHelper
                     {
                         // Each source pixel takes 4 bytes and the fourth is dropped. A 1920x1080
                         // bitmap yields 6,220,800 output bytes.
-                        pRgbRow[x * 3] = pBmpRow[x * 4];         // R
-                        pRgbRow[x * 3 + 1] = pBmpRow[x * 4 + 1]; // G
-                        pRgbRow[x * 3 + 2] = pBmpRow[x * 4 + 2]; // B
+                        pRgbRow[x * 3] = pBmpRow[x * 4 + red];       // R
+                        pRgbRow[x * 3 + 1] = pBmpRow[x * 4 + 1];     // G
+                        pRgbRow[x * 3 + 2] = pBmpRow[x * 4 + 2 - red]; // B
                     }
                 }
             }
