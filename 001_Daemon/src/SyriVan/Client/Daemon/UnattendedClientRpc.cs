@@ -141,7 +141,7 @@ public sealed class UnattendedClientRpc
         if (string.IsNullOrWhiteSpace(newName))
             return Fail("bad-params", "deviceName required.");
 
-        SyriVan.Shared.Services.ApiResponse resp;
+        SyriVan.Shared.Models.ApiResponse resp;
         try
         {
             resp = await _api.RenameUnattendedPairingAsync(pairingId, newName.Trim()).ConfigureAwait(false);
@@ -168,7 +168,7 @@ public sealed class UnattendedClientRpc
         if (!TryReadPairingId(@params, out var pairingId))
             return Fail("bad-params", "pairingId required.");
 
-        SyriVan.Shared.Services.ApiResponse resp;
+        SyriVan.Shared.Models.ApiResponse resp;
         try
         {
             resp = await _api.RevokeUnattendedPairingAsync(pairingId).ConfigureAwait(false);
@@ -221,7 +221,7 @@ public sealed class UnattendedClientRpc
                 folderId = parsed;
         }
 
-        SyriVan.Shared.Services.ApiResponse resp;
+        SyriVan.Shared.Models.ApiResponse resp;
         try
         {
             // A single-element array is passed; the shared call takes a batch of pairings.
@@ -303,7 +303,7 @@ public sealed class UnattendedClientRpc
         if (string.IsNullOrWhiteSpace(newName))
             return Fail("bad-params", "name required.");
 
-        SyriVan.Shared.Services.ApiResponse resp;
+        SyriVan.Shared.Models.ApiResponse resp;
         try
         {
             resp = await _api.UpdateHostFolderAsync(folderId, newName.Trim(), null).ConfigureAwait(false);
@@ -325,7 +325,7 @@ public sealed class UnattendedClientRpc
         if (!TryReadFolderId(@params, out var folderId))
             return Fail("bad-params", "folderId required.");
 
-        SyriVan.Shared.Services.ApiResponse resp;
+        SyriVan.Shared.Models.ApiResponse resp;
         try
         {
             resp = await _api.DeleteHostFolderAsync(folderId).ConfigureAwait(false);
