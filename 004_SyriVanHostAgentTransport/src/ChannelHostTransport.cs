@@ -69,7 +69,7 @@ public sealed class ChannelHostTransport : IHostTransport, IAsyncDisposable
     // ---- исходящее ----
 
     public bool SendWscTileBatch(WscTileBatchMessage batch) =>
-        Enqueue(HostMessageKind.TileBatch, HostMessageCodec.EncodeTileBatch(batch));
+        Enqueue(HostMessageKind.WscTileBatch, HostMessageCodec.EncodeTileBatch(batch));
 
     /// <summary>
     /// All sends except SendWscTileBatch discard the accepted flag, so a full queue drops these
@@ -129,7 +129,7 @@ public sealed class ChannelHostTransport : IHostTransport, IAsyncDisposable
         // freeze-investigation diagnostics: only count the high-rate
         // tile-batch stream; other kinds (manifests, frame-complete,
         // status) are low-rate and not counted.
-        if (kind == HostMessageKind.TileBatch)
+        if (kind == HostMessageKind.WscTileBatch)
         {
             // Counting and logging happen on both outcomes, so a run of drops still produces log
             // lines.
@@ -226,7 +226,7 @@ public sealed class ChannelHostTransport : IHostTransport, IAsyncDisposable
                 break;
             }
 
-            case FeedbackMessageKind.NetworkProfile:
+            case FeedbackMessageKind.ClientNetworkProfile:
             {
                 var (natType, initialRtt, localIpv4) = FeedbackCodec.DecodeNetworkProfile(payload);
                 OnClientNetworkProfile?.Invoke(natType, initialRtt, localIpv4);
@@ -307,8 +307,8 @@ public sealed class ChannelHostTransport : IHostTransport, IAsyncDisposable
     /// and must rely on the events.
     /// </summary>
     public bool HasConnectedClient => false;
-    public (int FPS, int TileSize, bool UseAdaptive)? LastQualitySettings => null;
-    public (string NatType, int InitialRttMs, string LocalIpv4)? LastNetworkProfile => null;
+    public (int FrameRate, int TileThreshold, bool AdaptiveQuality)? LastQualitySettings => null;
+    public (string NatType, int RttMs, string LocalIp)? LastNetworkProfile => null;
     public int? LastMonitorIndex => null;
     /// <summary>
     /// Both arguments are ignored; every caller sees the single outbound queue depth.

@@ -1,9 +1,11 @@
 using SyriVan.Core.Abstractions;
 
+namespace SyriVan.Core.Auth;
+
 /// <summary>
 /// Stores token bytes unchanged, without encryption.
 /// </summary>
-internal sealed class NullTokenStore : ITokenStore
+public sealed class NullTokenStore : ITokenStore
 {
     public byte[] Protect(byte[] plaintext, string scope) => plaintext;
 

@@ -93,7 +93,7 @@ namespace SyriVan.Core.Crypto
         private void Persist()
         {
             var privatePem = ExportECPrivateKeyPem(_ecdsa);
-            _persistence.Save(KeyScope, privatePem, enableDpapi: true);
+            _persistence.Save(KeyScope, privatePem, rememberMe: true);
         }
 
         private static string ExportECPrivateKeyPem(ECDsa key)

@@ -41,7 +41,7 @@ namespace SyriVan.Core.Hardware
             {
                 // Persisting is best-effort. On failure the value is still memoized for this
                 // instance.
-                try { _persistence.Save(CacheScope, fresh, enableDpapi: true); } catch { }
+                try { _persistence.Save(CacheScope, fresh, rememberMe: true); } catch { }
                 _memo = fresh;
             }
             return fresh;
