@@ -329,13 +329,13 @@ public sealed class WlrootsScreenCopyCapture : ITileFrameSource, IDisposable
     /// Quick check whether a binary is in $PATH by spawning it with a harmless
     /// no-op flag and checking exit code. Not using `which` to avoid shell spawn.
     /// </summary>
-    private static bool ProbeBinary(string name)
+    internal static bool ProbeBinary(string name, string args = "--version")
     {
         try
         {
             // Only a zero exit code from --version counts, so a tool that rejects that flag is
             // treated as missing.
-            var psi = new ProcessStartInfo(name, "--version")
+            var psi = new ProcessStartInfo(name, args)
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
