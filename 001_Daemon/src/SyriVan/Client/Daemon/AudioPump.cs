@@ -59,9 +59,9 @@ public sealed class AudioPump : IDisposable
             {
                 try
                 {
-                    // An empty payload with fec set asks the decoder to synthesize a frame for the
+                    // An empty payload with packetLost set asks the decoder to synthesize a frame for the
                     // missing packet.
-                    _decoder.Decode(ReadOnlySpan<byte>.Empty, _pcmBuffer, fec: true);
+                    _decoder.Decode(ReadOnlySpan<byte>.Empty, _pcmBuffer, packetLost: true);
                     Interlocked.Increment(ref _framesPlc);
                     EmitFrame(_pcmBuffer, frame.SampleRate, frame.Channels, frame.SamplesPerChannel,
                         _lastSequence + 1 + i,
@@ -80,7 +80,7 @@ public sealed class AudioPump : IDisposable
 
         try
         {
-            _decoder.Decode(frame.OpusPayload, _pcmBuffer, fec: false);
+            _decoder.Decode(frame.OpusPayload, _pcmBuffer, packetLost: false);
         }
         catch (Exception ex)
         {

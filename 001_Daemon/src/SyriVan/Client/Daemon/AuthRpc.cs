@@ -103,6 +103,9 @@ public sealed class AuthRpc
 
     public string? LastKnownEmail { get; private set; }
 
+    /// <summary>The signed-in user's token, null when signed out.</summary>
+    public string? AuthToken => _persistence.Load(ScopeAuth);
+
     private Task<JsonElement> GetStoredAsync(JsonElement? _, CancellationToken __)
     {
         var hasStored = _persistence.Has(ScopeAuth);
@@ -131,6 +134,7 @@ public sealed class AuthRpc
             if (login.Success && !string.IsNullOrEmpty(login.Token))
             {
                 _persistence.Save(ScopeAuth, login.Token!, rememberMe);
+                _api.SetAuthToken(login.Token!);
                 LastKnownEmail = login.User?.Email;
                 return JsonSerializer.SerializeToElement(new
                 {
@@ -183,6 +187,7 @@ public sealed class AuthRpc
                 // A verified 2FA login is always remembered, unlike the password path which
                 // follows rememberMe.
                 _persistence.Save(ScopeAuth, res.Token!, rememberMe: true);
+                _api.SetAuthToken(res.Token!);
                 LastKnownEmail = res.User?.Email;
                 return JsonSerializer.SerializeToElement(new
                 {

@@ -53,7 +53,7 @@ public sealed class FrameStreamRpc
             HostCaptureTimestamp = DateTime.UtcNow.Ticks,
             HostEncodeTimestamp = DateTime.UtcNow.Ticks,
             HostSendTimestamp = DateTime.UtcNow.Ticks,
-            FrameNumber = 1L,
+            FrameNumber = 1,
         };
         // Each tile is one flat RGB colour, 3 bytes per pixel. For gx = 1 that is r = 80, g = 100
         // and b = 75 (330 % 255).

@@ -69,7 +69,7 @@ public sealed class NetworkRpc : IDisposable
                     // different egress IP.
                     if (!string.IsNullOrEmpty(result.ServerUsed))
                     {
-                        var detected = await StunClient.DetectNatTypeAsync(0, serverHint: result.ServerUsed)
+                        var detected = await StunClient.DetectNatTypeAsync(0, server: result.ServerUsed)
                             .WaitAsync(ct);
                         natType = detected.ToString();
                     }

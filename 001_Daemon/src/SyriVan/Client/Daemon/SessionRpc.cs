@@ -740,7 +740,7 @@ public sealed class SessionRpc : IDisposable
                         }
                     });
                 };
-                await lc.InitializeAsync(generateKey: true, bindDualStack: true).WaitAsync(ct);
+                await lc.InitializeAsync(enableEncryption: true, enableNatTraversal: true).WaitAsync(ct);
                 LiteNet = lc;
                 try { _onClientReady(lc); } catch { }
                 StartPollTimer(lc);
@@ -901,13 +901,13 @@ public sealed class SessionRpc : IDisposable
                     _server.Notify("session.disconnected", new { sessionId = SessionId });
                     ScheduleReconnectIfTransient();
                 };
-                flowClient.OnDisconnectedDetailed += (reason, source, isClean) =>
+                flowClient.OnDisconnectedDetailed += (reason, source, willRetry) =>
                     _server.Notify("session.disconnect_reason", new
                     {
                         sessionId = SessionId,
                         reason = reason.ToString(),
                         source,
-                        isClean,
+                        willRetry,
                     });
                 _frameStats = new SessionRpc.FrameStatsAggregator(_server, SessionId,
                     () => LiteNet,
@@ -963,7 +963,7 @@ public sealed class SessionRpc : IDisposable
                 };
 
                 Console.WriteLine($"[session:{SessionId}] connect step=litenet-init");
-                await flowClient.InitializeAsync(generateKey: true, bindDualStack: true).WaitAsync(ct);
+                await flowClient.InitializeAsync(enableEncryption: true, enableNatTraversal: true).WaitAsync(ct);
                 Console.WriteLine($"[session:{SessionId}] litenet ready public={flowClient.PublicIp}:{flowClient.PublicPort}");
                 if (myEpoch != Volatile.Read(ref _connectEpoch)) { try { flowClient.Dispose(); } catch { } Disconnect(!isAutoReconnect); return Fail("Verbindungsversuch durch Trennung überholt."); }
                 LiteNet = flowClient;
@@ -989,7 +989,7 @@ public sealed class SessionRpc : IDisposable
                         return;
                     }
                     Console.WriteLine($"[session:{SessionId}] relay notified session ended (deliberate) — entering recovery");
-                    _server.Notify("session.ended_by_relay", new { sessionId = SessionId, endReason = sid });
+                    _server.Notify("session.ended_by_relay", new { sessionId = SessionId, endReason = "deliberate" });
                     _ = Task.Run(() => Disconnect(false));
                 };
                 var peerCandidatesTcs = new TaskCompletionSource<CandidateInfo[]>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -186,10 +186,10 @@ public sealed class UnattendedClientRpc
         // Token lokal zerstören.
         try
         {
-            // Overwrites the per-pair scope with an empty string rather than deleting it.
-            // ConnectAsync treats empty as missing and then falls back to the unscoped token. A
-            // persistence failure is swallowed because the backend revoke has already succeeded.
-            _persistence.Save($"{TokenScopePrefix}:{pairingId}", "", clearOnly: false);
+            // Deletes the per-pair scope from memory and disk; ConnectAsync then falls back to the
+            // unscoped token. A persistence failure is swallowed because the backend revoke has
+            // already succeeded.
+            _persistence.Delete($"{TokenScopePrefix}:{pairingId}");
         }
         catch { }
 
@@ -722,7 +722,7 @@ public sealed class UnattendedClientRpc
         // With no pairing id from the backend, the token goes into the unscoped slot that
         // ConnectAsync uses as its fallback.
         var scope = pairingId > 0 ? $"{TokenScopePrefix}:{pairingId}" : TokenScopePrefix;
-        _persistence.Save(scope, enrol.DeviceToken, clearOnly: true);
+        _persistence.Save(scope, enrol.DeviceToken, rememberMe: true);
 
         // Tell the host the pair has committed. Best-effort.
         try
