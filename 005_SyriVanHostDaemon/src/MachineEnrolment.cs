@@ -61,7 +61,7 @@ internal static class MachineEnrolment
         }
         // A success outcome without a public key is treated as failure, since the request cannot
         // be built without it.
-        if (attestation.Outcome != AttestOutcome.Success ||
+        if (attestation.Outcome != AttestOutcome.Succeeded ||
             string.IsNullOrEmpty(attestation.PublicKeyPem))
         {
             return new Result(false, "attestation-failed",
@@ -136,10 +136,10 @@ internal static class MachineEnrolment
     /// </summary>
     private static string MapKeyStorage(AttestKeyStorage s) => s switch
     {
-        AttestKeyStorage.Tpm20 => "tpm",
+        AttestKeyStorage.Tpm => "tpm",
         AttestKeyStorage.SecureEnclave => "secure-enclave",
-        AttestKeyStorage.Dpapi => "dpapi-fallback",
-        AttestKeyStorage.Keychain => "keychain-fallback",
+        AttestKeyStorage.DpapiFallback => "dpapi-fallback",
+        AttestKeyStorage.KeychainFallback => "keychain-fallback",
         _ => "dpapi-fallback",
     };
 
@@ -150,7 +150,7 @@ internal static class MachineEnrolment
     {
         AttestMethod.WindowsHello => "windows-hello",
         AttestMethod.TouchId => "touch-id",
-        AttestMethod.MacosPin => "macos-pin",
+        AttestMethod.MacOsPin => "macos-pin",
         AttestMethod.HardwareKey => "hardware-key",
         AttestMethod.WindowsTpmMachine => "windows-tpm-machine",
         _ => "hardware-key",

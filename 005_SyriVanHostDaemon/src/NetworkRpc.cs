@@ -117,7 +117,7 @@ public sealed class NetworkRpc : IDisposable
                 // is still connecting.
                 _signaling = client;
                 bool ok = await client.ConnectAsync(
-                    BackendConfig.SignalingUrl, token, cancellationToken: ct);
+                    BackendConfig.SignalingUrl, token, ct: ct);
 
                 lock (_stateLock)
                 {

@@ -1,0 +1,13 @@
+namespace SyriVan.Core.Session;
+
+/// <summary>
+/// The host's presence on the signaling relay: a session id + PIN a viewer joins with, the candidate
+/// exchange and the punch that opens the direct path.
+/// </summary>
+public interface IRelaySession : IDisposable
+{
+    /// <summary>Null until a start succeeded.</summary>
+    RelaySnapshot? Snapshot { get; }
+
+    Task<RelayStartResult> StartAsync(RelayStartOptions? options, CancellationToken ct);
+}

@@ -1,0 +1,204 @@
+using System.Diagnostics;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using SyriVan.Core.Ipc;
+using SyriVan.Host.AgentTransport;
+using SyriVan.HostSupervision;
+using SyriVan.Tests.Daemons.Harness;
+using SyriVan.Tests.Shared;
+using Xlib = SyriVan.Tests.PlatformLinux.X11Tests.Xlib;
+
+namespace SyriVan.Tests.HostDaemon;
+
+/// <summary>
+/// The host daemon on the test X display, signed in through the client daemon it shares its stored
+/// sign-in with (the same user); the client daemon on an X display of its own, so each side has its
+/// own clipboard. Both as their programs start them, with the backend stand-in and coturn.
+/// </summary>
+public sealed class HostDaemonFixture : ClientDaemonFixture
+{
+    private Process? _clientX;
+
+    /// <summary>The client daemon's X display.</summary>
+    public string ClientDisplay { get; private set; } = "";
+
+    public DaemonProcess Host { get; private set; } = null!;
+    public string SessionId { get; private set; } = "";
+    public string Pin { get; private set; } = "";
+
+    public static string HostDll => DaemonProcess.ProgramDll("005_SyriVanHostDaemon", "SyriVan.Host.Daemon");
+
+    protected override Dictionary<string, string?> ClientEnv()
+    {
+        var env = BackendEnv();
+        env["DISPLAY"] = ClientDisplay;
+        return env;
+    }
+
+    public override async Task InitializeAsync()
+    {
+        // Xvfb picks a free display and names it on stdout once it accepts clients.
+        _clientX = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 640x480x24 -nolisten tcp") { RedirectStandardOutput = true })!;
+        ClientDisplay = ":" + await _clientX.StandardOutput.ReadLineAsync();
+
+        await base.InitializeAsync();
+        await using (var rpc = await Daemon.ConnectAsync())
+            await rpc.CallAsync("auth.login", new { email = "ada@test", password = "pw-ada", rememberMe = true });
+        var env = BackendEnv();
+        env["XDG_DATA_HOME"] = Daemon.DataDir;
+        env["SYRIVAN_HOST_PORT"] = LiteNetLinkFixture.FreeUdpPort(out _).ToString();
+        Host = await DaemonProcess.StartAsync(HostDll, DaemonRole.Host, env);
+        var printed = new Regex(@"Session ID: (\d+)  PIN: (\d+)");
+        for (var i = 0; i < 100 && !printed.IsMatch(Host.Output); i++) await Task.Delay(100);
+        var m = printed.Match(Host.Output);
+        Assert.True(m.Success, Host.Output);
+        (SessionId, Pin) = (m.Groups[1].Value, m.Groups[2].Value);
+    }
+
+    public override async Task DisposeAsync()
+    {
+        if (Host is not null) await Host.DisposeAsync();
+        await base.DisposeAsync();
+        // SIGTERM, so Xvfb removes its lock and socket.
+        if (_clientX is null) return;
+        DaemonProcess.SendSignal(_clientX.Id, 15);
+        await _clientX.WaitForExitAsync();
+    }
+}
+
+[Collection("X11 display"), SupportedOSPlatform("linux")]
+public class HostDaemonTests(HostDaemonFixture f) : IClassFixture<HostDaemonFixture>
+{
+    [Fact]
+    public async Task ViewerJoinsWithThePinSeesTheScreenAndControlsIt()
+    {
+        await using var client = await f.Daemon.ConnectAsync();
+        await using var host = await f.Host.ConnectAsync();
+
+        // A red square the viewer must see: tile (3,2) holds pixel (200,130).
+        Xlib.Fill(192, 128, 64, 64, 0xFF0000);
+        var connect = await client.CallAsync("session.connect", new { sessionId = f.SessionId, pin = f.Pin });
+        Assert.True(connect.GetProperty("ok").GetBoolean(), connect.ToString());
+        await client.WaitForAsync("session.connected");
+        var tile = (await client.WaitForAsync("frame.tile", t => t.GetProperty("gridX").GetInt32() == 3 && t.GetProperty("gridY").GetInt32() == 2))[0];
+        var bgra = Convert.FromBase64String(tile.GetProperty("base64").GetString()!);
+        Assert.Equal(Enumerable.Repeat(new byte[] { 0, 0, 255, 255 }, 64 * 64).SelectMany(p => p), bgra);
+
+        // Positions are pixels of the shared screen.
+        await client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.move", x = 300, y = 200 });
+        await Until(() => Xlib.QueryPointer() is (300, 200, _));
+        await client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.down", x = 40, y = 50, button = "left" });
+        await Until(() => Xlib.QueryPointer() is (40, 50, var mask) && (mask & 1 << 8) != 0);
+        await client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.up", x = 40, y = 50, button = "left" });
+        await Until(() => (Xlib.QueryPointer().mask & 1 << 8) == 0);
+
+        var monitors = await client.CallAsync("session.listMonitors", new { sessionId = f.SessionId });
+        var screen = Assert.Single(monitors.GetProperty("monitors").EnumerateArray());
+        Assert.Equal((Xlib.Width, Xlib.Height), (screen.GetProperty("width").GetInt32(), screen.GetProperty("height").GetInt32()));
+
+        await host.CallAsync("audio.setEnabled", new { enabled = true });
+        await client.WaitForAsync("audio.frame", a => a.GetProperty("sessionId").GetString() == f.SessionId, count: 5);
+
+        var toClient = $"from host {Guid.NewGuid()}";
+        await Xclip(null, toClient);
+        await Until(async () => await Xclip(f.ClientDisplay) == toClient);
+        var toHost = $"from client {Guid.NewGuid()}";
+        await Xclip(f.ClientDisplay, toHost);
+        await Until(async () => await Xclip(null) == toHost);
+
+        // Last: a new connect ends this session first.
+        var wrong = await client.CallAsync("session.connect", new { sessionId = f.SessionId, pin = "00000000" });
+        Assert.False(wrong.GetProperty("ok").GetBoolean());
+        Assert.Contains("invalid_session_or_pin", wrong.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task HostRpcListsTheScreenProbesNatAndInjects()
+    {
+        await using var host = await f.Host.ConnectAsync();
+        var screen = Assert.Single((await host.CallAsync("monitor.list")).GetProperty("monitors").EnumerateArray());
+        Assert.Equal((Xlib.Width, Xlib.Height, true), (screen.GetProperty("width").GetInt32(), screen.GetProperty("height").GetInt32(), screen.GetProperty("isPrimary").GetBoolean()));
+
+        // coturn answers from 127.0.0.1, so the host looks directly reachable.
+        var nat = await host.CallAsync("network.probeNat");
+        Assert.Equal("OpenInternet", nat.GetProperty("StunNatType").GetString());
+        Assert.StartsWith("127.0.0.1:", nat.GetProperty("PublicEndpoint").GetString());
+
+        Assert.True((await host.CallAsync("input.testInject", new { kind = "mouse.move", x = 0.5, y = 0.25 })).GetProperty("ok").GetBoolean());
+        Assert.Equal(((int)Math.Round(0.5 * (Xlib.Width - 1)), (int)Math.Round(0.25 * (Xlib.Height - 1))), (Xlib.QueryPointer().x, Xlib.QueryPointer().y));
+        Assert.False((await host.CallAsync("input.testInject", new { kind = "mouse.fly" })).GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public async Task MachineEnrolNeedsAPairingThenAnAttestor()
+    {
+        Assert.Equal(2, await RunHostAsync(new() { ["SYRIVAN_USER_DEVICE_TOKEN"] = null }, "--machine-enrol"));
+        Assert.Equal(3, await RunHostAsync(new() { ["SYRIVAN_USER_DEVICE_TOKEN"] = "device-token" }, "--machine-enrol"));
+    }
+
+    [Fact]
+    public async Task AgentStreamsTheScreenToTheServiceUntilTheLinkEnds()
+    {
+        var nonce = AgentControlChannel.NewNonce();
+        var batch = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        var service = AgentControlHost.AcceptAndMonitorAsync(nonce, new SupervisionOptions { AcceptTimeout = TimeSpan.FromSeconds(30) }, ch =>
+        {
+            ch.HostMessageReceived += (kind, payload) => { if (kind == HostMessageKind.WscTileBatch) batch.TrySetResult(payload.ToArray()); };
+            // The service tells its agent a viewer is there.
+            _ = ch.SendFeedbackAsync(FeedbackMessageKind.ClientConnected);
+        }, ct: stop.Token);
+        var agent = RunHostAsync(new(), "--syrivan-mode", "agent", "--syrivan-nonce", nonce);
+
+        var tiles = HostMessageCodec.DecodeTileBatch(await batch.Task.WaitAsync(stop.Token)).Tiles;
+        Assert.Equal(((Xlib.Width + 63) / 64) * ((Xlib.Height + 63) / 64), tiles.Count);
+        stop.Cancel();
+        await service;
+        await agent.WaitAsync(TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>Runs the host program to its end (no endpoint file: a command or the agent) and gives its exit code.</summary>
+    private Task<int> RunHostAsync(Dictionary<string, string?> env, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        var home = Directory.CreateTempSubdirectory("syrivan-host-").FullName;
+        psi.Environment["HOME"] = psi.Environment["XDG_DATA_HOME"] = home;
+        psi.ArgumentList.Add(HostDaemonFixture.HostDll);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (k, v) in f.BackendEnv().Concat(env))
+        {
+            if (v is null) psi.Environment.Remove(k);
+            else psi.Environment[k] = v;
+        }
+        var process = Process.Start(psi)!;
+        _ = process.StandardOutput.ReadToEndAsync();
+        return process.WaitForExitAsync().ContinueWith(_ => process.ExitCode);
+    }
+
+    /// <summary>Reads the clipboard of an X display (null = the host's), or sets it to <paramref name="text"/>.</summary>
+    private static async Task<string> Xclip(string? display, string? text = null)
+    {
+        var psi = new ProcessStartInfo("xclip", text is null ? "-selection clipboard -o" : "-selection clipboard -i")
+        { RedirectStandardOutput = text is null, RedirectStandardInput = true };
+        if (display is not null) psi.Environment["DISPLAY"] = display;
+        using var p = Process.Start(psi)!;
+        if (text is not null) await p.StandardInput.WriteAsync(text);
+        p.StandardInput.Close();
+        var output = text is null ? await p.StandardOutput.ReadToEndAsync() : "";
+        await p.WaitForExitAsync();
+        return output;
+    }
+
+    private static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
+
+    private static async Task Until(Func<Task<bool>> condition)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (await condition()) return;
+            await Task.Delay(100);
+        }
+        Assert.Fail("condition not met within 10 s");
+    }
+}
