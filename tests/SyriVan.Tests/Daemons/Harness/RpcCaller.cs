@@ -85,7 +85,7 @@ public sealed class RpcCaller : IAsyncDisposable
                 Dispatch(JsonDocument.Parse(message.ToArray()).RootElement.Clone());
             }
         }
-        catch (Exception e) when (e is WebSocketException or ObjectDisposedException) { }
+        catch (Exception e) when (e is WebSocketException or ObjectDisposedException or OperationCanceledException) { }
         finally
         {
             foreach (var reply in _pending.Values) reply.TrySetException(new WebSocketException("connection closed"));
