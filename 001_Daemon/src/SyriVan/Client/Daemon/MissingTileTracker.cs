@@ -13,6 +13,7 @@ public sealed class MissingTileTracker : IDisposable
 {
     private readonly string _sessionId;
     private readonly Func<LiteNetClient?> _getClient;
+    private static readonly TimeSpan TrailingTileGrace = TimeSpan.FromMilliseconds(250);
     private readonly object _lock = new();
     // Per frame number: the cells its manifest parts promised and the cells batches brought.
     private readonly Dictionary<int, (HashSet<(int X, int Y)> Promised, HashSet<(int X, int Y)> Received)> _frames = new();
@@ -39,23 +40,32 @@ public sealed class MissingTileTracker : IDisposable
     }
 
     /// <summary>
-    /// Asks for the frame's missing cells and forgets this and every older frame, so tiles that
-    /// come late (or as a resend) leave nothing behind past the next completion.
+    /// Tiles travel unreliably and can trail the reliable completion marker (the reassembler keeps
+    /// partial tiles for up to 500 ms), so the frame's cells are checked a moment after it completes.
     /// </summary>
     public void OnFrameComplete(FrameCompleteMessage frameComplete)
+    {
+        _ = Task.Delay(TrailingTileGrace).ContinueWith(_ => RequestMissing(frameComplete.FrameNumber), TaskScheduler.Default);
+    }
+
+    /// <summary>
+    /// Asks for the frame's missing cells and forgets this and every older frame, so tiles that
+    /// come late (or as a resend) leave nothing behind past the next check.
+    /// </summary>
+    private void RequestMissing(int frameNumber)
     {
         List<(int X, int Y)> missing;
         lock (_lock)
         {
-            missing = _frames.TryGetValue(frameComplete.FrameNumber, out var frame)
+            missing = _frames.TryGetValue(frameNumber, out var frame)
                 ? frame.Promised.Except(frame.Received).ToList()
                 : new();
-            foreach (var number in _frames.Keys.Where(n => n <= frameComplete.FrameNumber).ToList())
+            foreach (var number in _frames.Keys.Where(n => n <= frameNumber).ToList())
                 _frames.Remove(number);
         }
         if (missing.Count == 0) return;
-        _getClient()?.SendTileRequest(new TileRequestMessage { FrameNumber = frameComplete.FrameNumber, Tiles = missing });
-        Console.WriteLine($"[session:{_sessionId}] frame #{frameComplete.FrameNumber}: asked the host again for {missing.Count} tile(s)");
+        _getClient()?.SendTileRequest(new TileRequestMessage { FrameNumber = frameNumber, Tiles = missing });
+        Console.WriteLine($"[session:{_sessionId}] frame #{frameNumber}: asked the host again for {missing.Count} tile(s)");
     }
 
     /// <summary>
