@@ -6,6 +6,7 @@ using SyriVan.Core.Hardware;
 using SyriVan.Core.Ipc;
 using SyriVan.Core.Session;
 using SyriVan.Host.AgentTransport;
+using SyriVan.Host.Service;
 using SyriVan.HostSupervision;
 using SyriVan.Shared.Network;
 using SyriVan.Shared.Services;
@@ -97,8 +98,23 @@ internal static class Program
         var deviceTokens = PlatformFactories.ResolveDeviceTokenStore();
         using var signer = deviceTokens is null ? null : new SoftwareEcdsaHeartbeatSigner(persistence);
         using var heartbeat = deviceTokens is null ? null : new SyriVan.Core.Unattended.UnattendedHeartbeatService(
-            server, api, deviceTokens, () => (Environment.UserDomainName, Environment.UserName), signer!, Log);
+            server, api, deviceTokens, () => ($@"{Environment.UserDomainName}\{Environment.UserName}", Environment.UserName), signer!, Log);
         heartbeat?.Start();
+
+        // Answers the viewers' unattended attest requests: consent box, then the user-scope attestor's key; a
+        // "pair completed" delivery stores the device token the heartbeat and --machine-enrol read. Windows only.
+        var attestor = PlatformFactories.ResolveAttestor(onMachineWideUnderSystem: false);
+        if (OperatingSystem.IsWindows() && attestor != null && deviceTokens != null)
+        {
+            new ServiceUnattendedAttest(attestor, fingerprint, deviceTokens, Log,
+                onTokenStored: () => heartbeat?.TriggerImmediateBeat(),
+                publishPending: pending => Log(pending is null
+                    ? "[unattended-attest] consent dialog closed"
+                    : $"[unattended-attest] consent pending: req#{pending.RequestId} by {pending.Requester} ({pending.DeviceName}) until {pending.ExpiresAtUtc:O}"))
+            {
+                HeartbeatSigner = signer
+            }.BindToHost(net);
+        }
 
         using var relay = string.IsNullOrEmpty(authToken) ? null : new RelaySession(api, net, port, authToken, Log);
         try

@@ -15,6 +15,7 @@ namespace SyriVan.Host.Service;
 /// attest request with a consent-gated, hardware-backed public key, and obtains the device
 /// token once the pairing has been completed.
 /// </summary>
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class ServiceUnattendedAttest
 {
     /// <summary>Host-side device-token key.</summary>
@@ -161,7 +162,7 @@ internal sealed class ServiceUnattendedAttest
                 return;
             }
 
-            if (attest.Outcome != AttestOutcome.Success || string.IsNullOrEmpty(attest.PublicKeyPem))
+            if (attest.Outcome != AttestOutcome.Succeeded || string.IsNullOrEmpty(attest.PublicKeyPem))
             {
                 Reject(host, request, MapAttestOutcome(attest.Outcome),
                     attest.ErrorMessage ?? "Lokale Bestätigung wurde abgebrochen.");
@@ -338,8 +339,8 @@ internal sealed class ServiceUnattendedAttest
     {
         AttestKeyStorage.Tpm => "tpm",
         AttestKeyStorage.SecureEnclave => "secure-enclave",
-        AttestKeyStorage.Dpapi => "dpapi-fallback",
-        AttestKeyStorage.Keychain => "keychain-fallback",
+        AttestKeyStorage.DpapiFallback => "dpapi-fallback",
+        AttestKeyStorage.KeychainFallback => "keychain-fallback",
         _ => "dpapi-fallback"
     };
 

@@ -144,12 +144,3 @@ internal sealed class WtsSessionAgentLauncher : IAgentLauncher
         public void Dispose() => proc.Dispose();
     }
 }
-
-internal enum ConsentResult
-{
-    Yes,
-    No,
-    TimedOut,
-    NoSession,
-    Failed,
-}

@@ -1,0 +1,10 @@
+namespace SyriVan.Host.Service;
+
+internal enum ConsentResult
+{
+    Yes,
+    No,
+    TimedOut,
+    NoSession,
+    Failed,
+}
