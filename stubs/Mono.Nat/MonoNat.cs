@@ -6,26 +6,17 @@ using System.Net;
 
 namespace Mono.Nat;
 
-public enum Protocol { Tcp, Udp }
+public enum Protocol { Udp }
 
 public enum NatProtocol { Upnp, Pmp }
 
 public sealed class Mapping
 {
+    // Takes the arguments PortMappingService passes; only the public port is read back.
     public Mapping(Protocol protocol, int privatePort, int publicPort, int lifetime, string description)
-    {
-        Protocol = protocol;
-        PrivatePort = privatePort;
-        PublicPort = publicPort;
-        Lifetime = lifetime;
-        Description = description;
-    }
+        => PublicPort = publicPort;
 
-    public Protocol Protocol { get; }
-    public int PrivatePort { get; }
     public int PublicPort { get; }
-    public int Lifetime { get; }
-    public string Description { get; }
 }
 
 public interface INatDevice

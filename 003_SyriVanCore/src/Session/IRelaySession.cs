@@ -6,8 +6,5 @@ namespace SyriVan.Core.Session;
 /// </summary>
 public interface IRelaySession : IDisposable
 {
-    /// <summary>Null until a start succeeded.</summary>
-    RelaySnapshot? Snapshot { get; }
-
     Task<RelayStartResult> StartAsync(RelayStartOptions? options, CancellationToken ct);
 }

@@ -21,8 +21,6 @@ public sealed class RelaySession : IRelaySession
     private readonly Action<string> _log;
     private SignalingClient? _signaling;
 
-    public RelaySnapshot? Snapshot { get; private set; }
-
     public RelaySession(SyriVanApiClient api, LiteNetHost host, int listenPort, string authToken, Action<string> log)
     {
         _api = api;
@@ -41,10 +39,9 @@ public sealed class RelaySession : IRelaySession
         {
             // A resumed JWT is reused while it has more than 30 s left.
             string jwt;
-            DateTimeOffset expiresAt;
             if (options.ResumeJwt is { } resume && options.ResumeJwtExpiresAt > DateTimeOffset.UtcNow.AddSeconds(30))
             {
-                (jwt, expiresAt) = (resume, options.ResumeJwtExpiresAt.Value);
+                jwt = resume;
             }
             else
             {
@@ -52,7 +49,6 @@ public sealed class RelaySession : IRelaySession
                 if (!token.Success || string.IsNullOrEmpty(token.JwtToken))
                     return Fail(sessionId, pin, "no session token: " + (token.Error ?? token.Message ?? "unknown"));
                 jwt = token.JwtToken;
-                expiresAt = DateTimeOffset.TryParse(token.Session?.ExpiresAt, out var e) ? e : DateTimeOffset.UtcNow.AddHours(1);
             }
 
             var signaling = new SignalingClient();
@@ -74,7 +70,6 @@ public sealed class RelaySession : IRelaySession
             if (!signaling.IsRegistered)
                 return Fail(sessionId, pin, error ?? "relay did not confirm the registration");
 
-            Snapshot = new RelaySnapshot(sessionId, pin, jwt, expiresAt);
             var publicEndpoint = _host.PublicIp is { } ip ? $"{ip}:{_host.PublicPort}" : null;
             return new RelayStartResult(true, sessionId, pin, publicEndpoint, null);
         }

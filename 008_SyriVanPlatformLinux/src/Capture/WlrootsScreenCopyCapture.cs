@@ -326,14 +326,16 @@ public sealed class WlrootsScreenCopyCapture : ITileFrameSource, IDisposable
     // -------- helpers --------
 
     /// <summary>
-    /// Quick check whether a binary is in $PATH by spawning it with a harmless
-    /// no-op flag and checking exit code. Not using `which` to avoid shell spawn.
+    /// Quick check whether a binary is in $PATH by spawning it with harmless
+    /// probe arguments (<paramref name="args"/>, `--version` unless the caller
+    /// passes others, e.g. `pactl info`, which also needs a reachable server)
+    /// and checking exit code. Not using `which` to avoid shell spawn.
     /// </summary>
     internal static bool ProbeBinary(string name, string args = "--version")
     {
         try
         {
-            // Only a zero exit code from --version counts, so a tool that rejects that flag is
+            // Only a zero exit code from the probe arguments counts, so a tool that rejects them is
             // treated as missing.
             var psi = new ProcessStartInfo(name, args)
             {
@@ -350,7 +352,7 @@ public sealed class WlrootsScreenCopyCapture : ITileFrameSource, IDisposable
                 try { p.Kill(entireProcessTree: true); } catch { }
                 return false;
             }
-            // Only a zero exit code on --version counts as available.
+            // Only a zero exit code on the probe arguments counts as available.
             return p.ExitCode == 0;
         }
         catch

@@ -27,8 +27,6 @@ public static class StunClient
     private static readonly string[] DefaultServers =
     {
         "stun.l.google.com:19302",
-        "stun1.l.google.com:19302",
-        "stun.cloudflare.com:3478",
     };
 
     private const int DefaultPort = 3478;

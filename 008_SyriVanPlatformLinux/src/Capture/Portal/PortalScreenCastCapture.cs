@@ -310,7 +310,7 @@ public sealed class PortalScreenCastCapture : ITileFrameSource
         _prevTiles.Clear();
     }
 
-    public Dictionary<(int col, int row), byte[]> CaptureFrame(
+    public Dictionary<(int TileX, int TileY), byte[]> CaptureFrame(
         int tileSide, bool forceFullFrame, int timeoutMs)
     {
         if (!_initialized || _stream is null)
@@ -364,7 +364,7 @@ public sealed class PortalScreenCastCapture : ITileFrameSource
         return ChopFrameIntoTiles(frame, stride, tileSide, forceFullFrame);
     }
 
-    private Dictionary<(int col, int row), byte[]> ChopFrameIntoTiles(
+    private Dictionary<(int TileX, int TileY), byte[]> ChopFrameIntoTiles(
         byte[] frame, int stride, int tileSide, bool forceFullFrame)
     {
         var result = new Dictionary<(int, int), byte[]>();
