@@ -2,7 +2,6 @@
 // The REST paths SyriVanApiClient calls, plus the browser steps a person (or a test) takes:
 //   POST /stub/client-login/{loginToken}  {email, password}  approves a QR login
 //   POST /stub/stepup/{confirmToken}                        confirms a passkey step-up
-//   POST /stub/accounts/{email}/tier      {tier}            changes an account's tier (tests only)
 // A refusal answers 404 (unknown), 409 (conflict) or 422 with {success:false, error|reason, message};
 // a missing or unknown user token answers 401.
 using System.Security.Cryptography;
@@ -32,7 +31,6 @@ public static class Api
     private record EventBody(string? Event);
     private record AckBody(string? Action);
     private record FeedbackBody(string? Category, string? Message, string? Platform, string? ClientVersion);
-    private record TierBody(string? Tier);
 
     public static void Map(WebApplication app, StubState s)
     {
@@ -89,12 +87,6 @@ public static class Api
             if (q.Status != "pending" || now() > q.ExpiresAt) return Refuse(409, new { success = false, error = "Login is " + q.Status });
             if (Check(s, b.Email, b.Password) is not { } a) return Refuse(422, new { success = false, error = "Invalid email or password." });
             (q.Account, q.Token, q.Status) = (a, s.IssueToken(a), "approved");
-            return Results.Json(new { success = true });
-        }));
-        app.MapPost("/stub/accounts/{email}/tier", (string email, TierBody b) => Locked(s, () =>
-        {
-            if (!s.Accounts.TryGetValue(email, out var a) || string.IsNullOrEmpty(b.Tier)) return Refuse(404, new { success = false });
-            a.Tier = b.Tier;
             return Results.Json(new { success = true });
         }));
 
@@ -177,10 +169,14 @@ public static class Api
         api.MapPost("/sessions/authorize", (HttpContext ctx, AuthorizeBody b) => Anyone(s, ctx, a =>
         {
             if (string.IsNullOrEmpty(b.SessionId)) return Refuse(422, new { success = false, error = "session_id required" });
-            s.ClientSessions[b.SessionId] = new ClientSession(b.Fingerprint ?? "", a);
+            s.EndClientSession(b.SessionId);
+            var cs = new ClientSession(b.Fingerprint ?? "", a, now());
+            var left = s.TimeLimit(cs);
+            // A spent quota authorizes nothing.
+            if (left > 0) s.ClientSessions[b.SessionId] = cs;
             return Results.Json(new
             {
-                success = true, tier = a?.Tier ?? "free", time_limit_seconds = s.TimeLimit(a),
+                success = true, tier = a?.Tier ?? "free", time_limit_seconds = left,
                 heartbeat_interval_seconds = s.Settings.HeartbeatIntervalSeconds,
             });
         }));
@@ -213,12 +209,12 @@ public static class Api
         }));
         api.MapPost("/sessions/heartbeat", (HttpContext ctx, ClientSessionBody b) => Anyone(s, ctx, a =>
             s.ClientSessions.TryGetValue(b.SessionId ?? "", out var cs) && cs.Fingerprint == b.Fingerprint
-                ? Results.Json(new { success = true, time_limit_seconds = s.TimeLimit(cs.Account) })
+                ? Results.Json(new { success = true, time_limit_seconds = s.TimeLimit(cs) })
                 : Refuse(404, new { success = false, error = "unknown_session" })));
         api.MapPost("/sessions/end", (HttpContext ctx, ClientSessionBody b) => Anyone(s, ctx, a =>
         {
             if (s.ClientSessions.TryGetValue(b.SessionId ?? "", out var cs) && cs.Fingerprint == b.Fingerprint)
-                s.ClientSessions.Remove(b.SessionId!);
+                s.EndClientSession(b.SessionId!);
             return Results.Json(new { success = true });
         }));
 
@@ -231,7 +227,9 @@ public static class Api
                     return Refuse(422, new { success = false, reason = "stepup-invalid", message = "Passkey confirmation missing or used." });
                 su.Used = true;
             }
-            else if (a.Seed.TotpSecret is not null && !StubState.VerifyTotp(a, b.MfaCode))
+            else if (a.Seed.TotpSecret is null)
+                return Refuse(422, new { success = false, reason = "stepup-required", message = "A passkey confirmation is needed to pair." });
+            else if (!StubState.VerifyTotp(a, b.MfaCode))
                 return Refuse(422, new { success = false, reason = "mfa-required", message = "A valid 2FA code is needed to pair." });
             return Enrol(s, a, b);
         }));
@@ -325,11 +323,7 @@ public static class Api
             s.Feedback.Add(new FeedbackEntry(a?.Seed.Email, b.Category, b.Message, b.Platform ?? "", b.ClientVersion));
             return Results.Json(new { success = true, id = s.Feedback.Count });
         }));
-        api.MapPost("/telemetry/connection", (JsonElement body) => Locked(s, () =>
-        {
-            s.Telemetry.Add(body.Clone());
-            return Results.Json(new { success = true });
-        }));
+        api.MapPost("/telemetry/connection", (JsonElement body) => Results.Json(new { success = true }));
     }
 
     private static IResult Enrol(StubState s, Account owner, EnrolBody b)

@@ -128,6 +128,9 @@ public sealed class Relay(StubState state)
                 await SendAsync(mate, MessageType.PunchNow, peer.Room.SessionId, new PunchNowMessage { Endpoints = Endpoints(peer) });
                 break;
             case MessageType.Ping:
+                // A host is online while its relay connection lives.
+                if (peer.Claims is { Role: "host" } pc)
+                    lock (state.Gate) foreach (var h in state.Hosts.Where(h => h.SessionId == pc.Sid)) h.LastSeen = DateTimeOffset.UtcNow;
                 await SendAsync(peer, MessageType.Pong, null, null);
                 break;
         }

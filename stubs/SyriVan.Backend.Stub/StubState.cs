@@ -9,7 +9,7 @@ namespace SyriVan.Backend.Stub;
 
 /// <summary>
 /// The seed: a JSON file in snake_case (see seed.json beside this file). Every account is on the
-/// free tier until a test changes it through <c>POST /stub/accounts/{email}/tier</c>.
+/// free tier.
 /// </summary>
 public sealed class StubSettings
 {
@@ -19,7 +19,7 @@ public sealed class StubSettings
         ReadCommentHandling = JsonCommentHandling.Skip,
     };
 
-    /// <summary>Session-time limit a free-tier client gets from authorize and heartbeat.</summary>
+    /// <summary>Session time a free-tier account (an anonymous caller: its fingerprint) has in all.</summary>
     public int FreeSessionSeconds { get; set; } = 3600;
     public int HeartbeatIntervalSeconds { get; set; } = 30;
     /// <summary>A host or pairing counts as online this long after its last session or heartbeat.</summary>
@@ -58,7 +58,7 @@ public sealed class Account(int id, StubAccount seed)
 {
     public int Id { get; } = id;
     public StubAccount Seed { get; } = seed;
-    public string Tier { get; set; } = "free";
+    public string Tier => "free";
     public object User => new { id = Id, name = Seed.Name, email = Seed.Email, license_tier = Tier };
 }
 
@@ -111,7 +111,7 @@ public sealed class Pairing
     public int? FolderId;
 }
 
-public sealed record ClientSession(string Fingerprint, Account? Account);
+public sealed record ClientSession(string Fingerprint, Account? Account, DateTimeOffset Started);
 public sealed record MessageEvent(int MessageId, string Kind, string? Value, string? Email);
 public sealed record FeedbackEntry(string? Email, string Category, string Message, string Platform, string? ClientVersion);
 
@@ -134,7 +134,8 @@ public sealed class StubState
     public readonly Dictionary<string, ClientSession> ClientSessions = new();
     public readonly List<MessageEvent> MessageEvents = new();
     public readonly List<FeedbackEntry> Feedback = new();
-    public readonly List<JsonElement> Telemetry = new();
+    /// <summary>Seconds of ended client sessions, by account or anonymous fingerprint.</summary>
+    public readonly Dictionary<string, double> UsedSeconds = new();
     private int _nextId;
 
     public StubState(StubSettings settings)
@@ -166,6 +167,15 @@ public sealed class StubState
     public bool IsOnline(DateTimeOffset? lastSeen) =>
         lastSeen is { } t && DateTimeOffset.UtcNow - t < TimeSpan.FromSeconds(Settings.HostOnlineSeconds);
 
-    /// <summary>Free tier gets the limit from the settings; any other tier has none.</summary>
-    public int? TimeLimit(Account? a) => a is null || a.Tier == "free" ? Settings.FreeSessionSeconds : null;
+    private static string QuotaKey(ClientSession cs) => cs.Account is { } a ? "account:" + a.Id : "fingerprint:" + cs.Fingerprint;
+
+    /// <summary>What is left of the free time before this session: ≤ 0 once it is spent.</summary>
+    public int TimeLimit(ClientSession cs) => Settings.FreeSessionSeconds - (int)UsedSeconds.GetValueOrDefault(QuotaKey(cs));
+
+    /// <summary>Ends the client session under this id, if any, counting its time.</summary>
+    public void EndClientSession(string sessionId)
+    {
+        if (!ClientSessions.Remove(sessionId, out var cs)) return;
+        UsedSeconds[QuotaKey(cs)] = UsedSeconds.GetValueOrDefault(QuotaKey(cs)) + (DateTimeOffset.UtcNow - cs.Started).TotalSeconds;
+    }
 }

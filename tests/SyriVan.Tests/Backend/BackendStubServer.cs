@@ -11,13 +11,15 @@ public sealed class BackendStubServer : IAsyncLifetime
     public WebApplication App { get; private set; } = null!;
     public string BaseUrl => App.Urls.First();
     public string RelayUrl => "ws" + BaseUrl["http".Length..] + "/ws";
+    /// <summary>The free quota the stand-in starts with.</summary>
+    public int FreeSessionSeconds { get; set; } = 600;
 
     public async Task InitializeAsync() => App = await BackendStub.StartAsync("http://127.0.0.1:0", new StubSettings
     {
-        FreeSessionSeconds = 600,
+        FreeSessionSeconds = FreeSessionSeconds,
         Accounts =
         {
-            new StubAccount { Email = "ada@test", Password = "pw-ada", Name = "Ada" },
+            new StubAccount { Email = "ada@test", Password = "pw-ada", Name = "Ada", Passkey = true },
             new StubAccount { Email = "bob@test", Password = "pw-bob", TotpSecret = TotpSecret },
         },
     });
@@ -25,11 +27,4 @@ public sealed class BackendStubServer : IAsyncLifetime
     public async Task DisposeAsync() => await App.DisposeAsync();
 
     public SyriVanApiClient NewClient(string fingerprint = "fp-client-0123456789abcdef0123456789") => new(BaseUrl, fingerprint);
-
-    public async Task<SyriVanApiClient> SignedInAsync(string fingerprint = "fp-client-0123456789abcdef0123456789")
-    {
-        var api = NewClient(fingerprint);
-        api.SetAuthToken((await api.LoginAsync("ada@test", "pw-ada")).Token!);
-        return api;
-    }
 }

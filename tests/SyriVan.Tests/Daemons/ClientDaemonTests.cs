@@ -1,8 +1,10 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using OtpNet;
 using SyriVan.Backend.Stub;
 using SyriVan.Shared.Models;
+using SyriVan.Tests.Backend;
 using SyriVan.Tests.Daemons.Harness;
 
 namespace SyriVan.Tests.Daemons;
@@ -42,6 +44,16 @@ public class ClientDaemonTests(ClientDaemonFixture f) : IClassFixture<ClientDaem
     }
 
     [Fact]
+    public async Task TwoFactorSignInNeedsTheTotpCode()
+    {
+        await using var rpc = await f.Daemon.ConnectAsync();
+        Assert.True((await rpc.CallAsync("auth.login", new { email = "bob@test", password = "pw-bob" })).GetProperty("requires2fa").GetBoolean());
+        var code = new Totp(Base32Encoding.ToBytes(BackendStubServer.TotpSecret)).ComputeTotp();
+        Assert.True((await rpc.CallAsync("auth.verify2fa", new { code })).GetProperty("success").GetBoolean());
+        Assert.Equal("bob@test", (await rpc.CallAsync("auth.profile")).GetProperty("user").GetProperty("email").GetString());
+    }
+
+    [Fact]
     public async Task QrLoginApprovedInTheBrowserSignsIn()
     {
         await using var rpc = await f.Daemon.ConnectAsync();
@@ -64,9 +76,12 @@ public class ClientDaemonTests(ClientDaemonFixture f) : IClassFixture<ClientDaem
         var token = (await host.LoginAsync("ada@test", "pw-ada")).Token!;
         Assert.True((await host.GetSessionTokenAsync("123456789", "4321", "host", token)).Success);
         host.SetAuthToken(token);
+        var stepUp = await host.InitPairingStepUpAsync();
+        using (var browser = new HttpClient()) (await browser.PostAsync(stepUp.ConfirmUrl, null)).EnsureSuccessStatusCode();
         Assert.True((await host.EnrolUnattendedAsync(new UnattendedEnrolRequest
         {
             HardwareFingerprint = "fp-paired", DeviceName = "Paired PC", PublicKeyPem = "pem", KeyStorage = "software",
+            PasskeyStepupToken = stepUp.ConfirmToken,
         })).Success);
 
         await using var rpc = await SignedInAsync();
