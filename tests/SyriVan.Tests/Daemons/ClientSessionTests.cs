@@ -1,7 +1,6 @@
 using System.Text.Json;
 using SyriVan.Codec;
 using SyriVan.Shared.Messages;
-using SyriVan.Platform.Linux.Clipboard;
 using SyriVan.Shared.Network;
 using SyriVan.Tests.Daemons.Harness;
 using SyriVan.Tests.Shared;
@@ -120,26 +119,25 @@ public class ClientSessionTests(ClientSessionFixture f) : IClassFixture<ClientSe
     }
 
     [Fact]
-    public async Task MouseMoveReachesTheHost()
+    public async Task DirectSessionReportsConnectingConnectedAndTheHostsLeaving()
     {
-        await f.ConnectAsync();
-        var moved = new TaskCompletionSource<(SyriVanMessageType, int, int)>(TaskCreationOptions.RunContinuationsAsynchronously);
-        f.Host.OnMouseEvent += (type, x, y, _, _) => moved.TrySetResult((type, x, y));
+        // Nothing listens on the dead port.
+        LiteNetLinkFixture.FreeUdpPort(out var dead);
+        await f.Rpc.CallAsync("session.connectDirect", new { address = "127.0.0.1", port = dead, sessionId = "direct-dead" });
+        Assert.Equal("connecting", (await StatusAsync("direct-dead")).GetProperty("State").GetString());
 
-        var sent = await f.Rpc.CallAsync("input.send", new { sessionId = ClientSessionFixture.SessionId, kind = "mouse.move", x = 120, y = 45 });
-        Assert.True(sent.GetProperty("ok").GetBoolean());
-        Assert.Equal((SyriVanMessageType.MouseMove, 120, 45), await moved.Task.WaitAsync(RpcCaller.Wait));
+        using var host = new LiteNetHost();
+        Assert.True(await host.StartAsync(LiteNetLinkFixture.FreeUdpPort(out var port), enableEncryption: true, enableNatTraversal: false));
+        var since = f.Rpc.Received;
+        await f.Rpc.CallAsync("session.connectDirect", new { address = "127.0.0.1", port, sessionId = "direct-live" });
+        await f.Rpc.WaitForAsync("session.connected", n => n.GetProperty("sessionId").GetString() == "direct-live", since: since);
+        var live = await StatusAsync("direct-live");
+        Assert.Equal(("connected", $"127.0.0.1:{port}"), (live.GetProperty("State").GetString(), live.GetProperty("HostEndpoint").GetString()));
+
+        host.Dispose();
+        await f.Rpc.WaitForAsync("session.disconnected", n => n.GetProperty("sessionId").GetString() == "direct-live", since: since);
+        Assert.NotEqual("connected", (await StatusAsync("direct-live")).GetProperty("State").GetString());
     }
 
-    [Fact]
-    public async Task HostClipboardLandsOnTheLocalClipboard()
-    {
-        await f.ConnectAsync();
-        var text = $"from the host {Guid.NewGuid()}";
-        f.Host.SendClipboardEvent(new ClipboardEventMessage { OriginId = "host", Timestamp = DateTime.UtcNow.Ticks, Text = text, ContentHash = "h" });
-        var clipboard = new XdgClipboardProvider();
-        var deadline = DateTime.UtcNow + RpcCaller.Wait;
-        while (clipboard.Read() != text && DateTime.UtcNow < deadline) await Task.Delay(200);
-        Assert.Equal(text, clipboard.Read());
-    }
+    private Task<JsonElement> StatusAsync(string sessionId) => f.Rpc.CallAsync("session.status", new { sessionId });
 }

@@ -16,9 +16,10 @@ namespace SyriVan.Tests.HostDaemon;
 /// sign-in with (the same user); the client daemon on an X display of its own, so each side has its
 /// own clipboard. Both as their programs start them, with the backend stand-in and coturn.
 /// </summary>
-public sealed class HostDaemonFixture : ClientDaemonFixture
+public class HostDaemonFixture : ClientDaemonFixture
 {
     private Process? _clientX;
+    private Task<JsonElement>? _connected;
 
     /// <summary>The client daemon's X display.</summary>
     public string ClientDisplay { get; private set; } = "";
@@ -26,6 +27,8 @@ public sealed class HostDaemonFixture : ClientDaemonFixture
     public DaemonProcess Host { get; private set; } = null!;
     public string SessionId { get; private set; } = "";
     public string Pin { get; private set; } = "";
+    /// <summary>A caller on the client daemon that keeps every notification since the fixture started.</summary>
+    public RpcCaller Client { get; private set; } = null!;
 
     public static string HostDll => DaemonProcess.ProgramDll("005_SyriVanHostDaemon", "SyriVan.Host.Daemon");
 
@@ -54,10 +57,24 @@ public sealed class HostDaemonFixture : ClientDaemonFixture
         var m = printed.Match(Host.Output);
         Assert.True(m.Success, Host.Output);
         (SessionId, Pin) = (m.Groups[1].Value, m.Groups[2].Value);
+        Client = await Daemon.ConnectAsync();
     }
+
+    /// <summary>session.connect to the host; when it answers ok, done once session.connected is pushed after it.</summary>
+    public async Task<JsonElement> ConnectAsync(string? pin = null)
+    {
+        var since = Client.Received;
+        var connect = await Client.CallAsync("session.connect", new { sessionId = SessionId, pin = pin ?? Pin });
+        if (connect.GetProperty("ok").GetBoolean()) await Client.WaitForAsync("session.connected", since: since);
+        return connect;
+    }
+
+    /// <summary>The viewer's session, connected once for the class; a test that ends it connects it again.</summary>
+    public Task<JsonElement> ConnectedAsync() => _connected ??= ConnectAsync();
 
     public override async Task DisposeAsync()
     {
+        if (Client is not null) await Client.DisposeAsync();
         if (Host is not null) await Host.DisposeAsync();
         await base.DisposeAsync();
         // SIGTERM, so Xvfb removes its lock and socket.
@@ -71,46 +88,84 @@ public sealed class HostDaemonFixture : ClientDaemonFixture
 public class HostDaemonTests(HostDaemonFixture f) : IClassFixture<HostDaemonFixture>
 {
     [Fact]
-    public async Task ViewerJoinsWithThePinSeesTheScreenAndControlsIt()
+    public async Task ViewerSeesTheHostsScreen()
     {
-        await using var client = await f.Daemon.ConnectAsync();
-        await using var host = await f.Host.ConnectAsync();
-
+        Assert.True((await f.ConnectedAsync()).GetProperty("ok").GetBoolean());
         // A red square the viewer must see: tile (3,2) holds pixel (200,130).
         Xlib.Fill(192, 128, 64, 64, 0xFF0000);
-        var connect = await client.CallAsync("session.connect", new { sessionId = f.SessionId, pin = f.Pin });
-        Assert.True(connect.GetProperty("ok").GetBoolean(), connect.ToString());
-        await client.WaitForAsync("session.connected");
-        var tile = (await client.WaitForAsync("frame.tile", t => t.GetProperty("gridX").GetInt32() == 3 && t.GetProperty("gridY").GetInt32() == 2))[0];
-        var bgra = Convert.FromBase64String(tile.GetProperty("base64").GetString()!);
-        Assert.Equal(Enumerable.Repeat(new byte[] { 0, 0, 255, 255 }, 64 * 64).SelectMany(p => p), bgra);
+        var red = Convert.ToBase64String(Enumerable.Repeat(new byte[] { 0, 0, 255, 255 }, 64 * 64).SelectMany(p => p).ToArray());
+        await f.Client.WaitForAsync("frame.tile", t => t.GetProperty("gridX").GetInt32() == 3 && t.GetProperty("gridY").GetInt32() == 2
+            && t.GetProperty("base64").GetString() == red);
+    }
 
-        // Positions are pixels of the shared screen.
-        await client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.move", x = 300, y = 200 });
+    [Fact]
+    public async Task ViewerPointerMovesAndClicksInScreenPixels()
+    {
+        await f.ConnectedAsync();
+        await f.Client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.move", x = 300, y = 200 });
         await Until(() => Xlib.QueryPointer() is (300, 200, _));
-        await client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.down", x = 40, y = 50, button = "left" });
+        await f.Client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.down", x = 40, y = 50, button = "left" });
         await Until(() => Xlib.QueryPointer() is (40, 50, var mask) && (mask & 1 << 8) != 0);
-        await client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.up", x = 40, y = 50, button = "left" });
+        await f.Client.CallAsync("input.send", new { sessionId = f.SessionId, kind = "mouse.up", x = 40, y = 50, button = "left" });
         await Until(() => (Xlib.QueryPointer().mask & 1 << 8) == 0);
+    }
 
-        var monitors = await client.CallAsync("session.listMonitors", new { sessionId = f.SessionId });
+    [Fact]
+    public async Task ViewerListsTheHostsMonitors()
+    {
+        await f.ConnectedAsync();
+        var monitors = await f.Client.CallAsync("session.listMonitors", new { sessionId = f.SessionId });
         var screen = Assert.Single(monitors.GetProperty("monitors").EnumerateArray());
         Assert.Equal((Xlib.Width, Xlib.Height), (screen.GetProperty("width").GetInt32(), screen.GetProperty("height").GetInt32()));
+    }
 
+    [Fact]
+    public async Task HostAudioReachesTheViewer()
+    {
+        await f.ConnectedAsync();
+        await using var host = await f.Host.ConnectAsync();
+        var since = f.Client.Received;
         await host.CallAsync("audio.setEnabled", new { enabled = true });
-        await client.WaitForAsync("audio.frame", a => a.GetProperty("sessionId").GetString() == f.SessionId, count: 5);
+        await f.Client.WaitForAsync("audio.frame", a => a.GetProperty("sessionId").GetString() == f.SessionId, count: 5, since: since);
+    }
 
+    [Fact]
+    public async Task ClipboardSyncsBothWays()
+    {
+        await f.ConnectedAsync();
         var toClient = $"from host {Guid.NewGuid()}";
         await Xclip(null, toClient);
         await Until(async () => await Xclip(f.ClientDisplay) == toClient);
         var toHost = $"from client {Guid.NewGuid()}";
         await Xclip(f.ClientDisplay, toHost);
         await Until(async () => await Xclip(null) == toHost);
+    }
 
-        // Last: a new connect ends this session first.
-        var wrong = await client.CallAsync("session.connect", new { sessionId = f.SessionId, pin = "00000000" });
-        Assert.False(wrong.GetProperty("ok").GetBoolean());
-        Assert.Contains("invalid_session_or_pin", wrong.GetProperty("error").GetString());
+    [Fact]
+    public async Task RightPinRightAfterAWrongOneConnects()
+    {
+        await f.ConnectedAsync();
+        // A new connect ends the session first; the wrong PIN's ending must not undo the next one.
+        for (var i = 0; i < 3; i++)
+        {
+            var wrong = await f.ConnectAsync("00000000");
+            Assert.False(wrong.GetProperty("ok").GetBoolean());
+            Assert.Contains("invalid_session_or_pin", wrong.GetProperty("error").GetString());
+            var right = await f.ConnectAsync();
+            Assert.True(right.GetProperty("ok").GetBoolean(), right.ToString());
+        }
+    }
+
+    [Fact]
+    public async Task ExtendedReconnectWindowReconnectsOnceAndStaysConnected()
+    {
+        await f.ConnectedAsync();
+        var since = f.Client.Received;
+        Assert.True((await f.Client.CallAsync("session.extendReconnect", new { sessionId = f.SessionId })).GetProperty("ok").GetBoolean());
+        await f.Client.WaitForAsync("session.connected", since: since);
+        await Task.Delay(6000);
+        Assert.Equal(1, f.Client.Count("session.connected", since));
+        Assert.Equal("connected", (await f.Client.CallAsync("session.status", new { sessionId = f.SessionId })).GetProperty("State").GetString());
     }
 
     [Fact]
@@ -200,5 +255,27 @@ public class HostDaemonTests(HostDaemonFixture f) : IClassFixture<HostDaemonFixt
             await Task.Delay(100);
         }
         Assert.Fail("condition not met within 10 s");
+    }
+}
+
+/// <summary>The same daemons, with a free quota that one session spends.</summary>
+public sealed class SmallQuotaFixture : HostDaemonFixture
+{
+    public SmallQuotaFixture() => Stub.FreeSessionSeconds = 5;
+}
+
+[Collection("X11 display")]
+public class FreeQuotaTests(SmallQuotaFixture f) : IClassFixture<SmallQuotaFixture>
+{
+    [Fact]
+    public async Task SpentFreeQuotaRefusesTheNextSession()
+    {
+        Assert.True((await f.ConnectAsync()).GetProperty("ok").GetBoolean());
+        await f.Client.WaitForAsync("session.limit_reached");
+        // The daemon ends the backend session in the background.
+        await Task.Delay(500);
+        var refused = await f.ConnectAsync();
+        Assert.False(refused.GetProperty("ok").GetBoolean());
+        Assert.Equal("Monatliches Kontingent aufgebraucht. Upgrade auf Pro.", refused.GetProperty("error").GetString());
     }
 }

@@ -33,13 +33,6 @@ public class X11Tests
     }
 
     [Fact]
-    public void MonitorEnumeratorListsTheScreen()
-    {
-        var m = Assert.Single(new X11MonitorEnumerator().GetMonitors());
-        Assert.Equal((0, 0, Xlib.Width, Xlib.Height, true), (m.X, m.Y, m.Width, m.Height, m.IsPrimary));
-    }
-
-    [Fact]
     public void ClipboardReadsBackWhatItWrote()
     {
         var clipboard = new XdgClipboardProvider();

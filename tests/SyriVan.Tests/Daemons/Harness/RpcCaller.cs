@@ -44,6 +44,12 @@ public sealed class RpcCaller : IAsyncDisposable
     /// <summary>How many notifications arrived so far; pass it as <c>since</c> to wait only for later ones.</summary>
     public int Received { get { lock (_notifications) return _notifications.Count; } }
 
+    /// <summary>How many notifications of <paramref name="method"/> arrived after the first <paramref name="since"/>.</summary>
+    public int Count(string method, int since)
+    {
+        lock (_notifications) return _notifications.Skip(since).Count(n => n.Method == method);
+    }
+
     /// <summary>
     /// The first <paramref name="count"/> notifications of <paramref name="method"/> that match,
     /// among those after the first <paramref name="since"/>, waiting for them.

@@ -394,6 +394,8 @@ public sealed class SessionRpc : IDisposable
         // Incremented on every connect and disconnect; an in-flight connect
         // attempt that sees a newer value has been superseded.
         private int _connectEpoch;
+        // The backend "end" of the previous authorization; the next authorize waits for it.
+        private Task _endSessionTask = Task.CompletedTask;
         private SessionRpc.FrameStatsAggregator? _frameStats;
         // Off-main-thread decode pump (one per session).
         private TileDecodePump? _decodePump;
@@ -683,8 +685,14 @@ public sealed class SessionRpc : IDisposable
                 lc.OnConnected += () =>
                 {
                     Console.WriteLine($"[session:{SessionId}] connectDirect: OnConnected");
+                    SetState("connected", $"{address}:{port}", null);
                     _server.Notify("session.connected", new { sessionId = SessionId, address, port, mode = "direct" });
                     InitFpsCeilingOnConnect(lc);
+                };
+                lc.OnDisconnected += () =>
+                {
+                    SetState("disconnected", null, null);
+                    _server.Notify("session.disconnected", new { sessionId = SessionId });
                 };
                 _frameStats = new SessionRpc.FrameStatsAggregator(_server, SessionId,
                     () => LiteNet,
@@ -744,6 +752,7 @@ public sealed class SessionRpc : IDisposable
                 LiteNet = lc;
                 try { _onClientReady(lc); } catch { }
                 StartPollTimer(lc);
+                SetState("connecting", $"{address}:{port}", null);
                 lc.Connect(address, port);
 
                 return JsonSerializer.SerializeToElement(new
@@ -805,6 +814,7 @@ public sealed class SessionRpc : IDisposable
                 }
                 else
                 {
+                    await _endSessionTask.WaitAsync(ct);
                     Console.WriteLine($"[session:{SessionId}] connect step=authorize fingerprint={(fingerprint.Length >= 16 ? fingerprint.Substring(0, 16) + "…" : fingerprint)} platform={_platform}");
                     var authorize = await _api.AuthorizeClientSessionAsync(fingerprint, SessionId, pin, sanctum, _platform, false)
                         .WaitAsync(ct);
@@ -885,6 +895,7 @@ public sealed class SessionRpc : IDisposable
                 flowClient.OnConnected += () =>
                 {
                     _reconnectAttempts = 0;
+                    CancelReconnect();
                     _extendedReconnectUntil = default;
                     SetState("connected", null, null);
                     _server.Notify("session.connected", new { sessionId = SessionId });
@@ -1307,7 +1318,7 @@ public sealed class SessionRpc : IDisposable
                 var sid = _activeAuthorizedSessionId;
                 if (!string.IsNullOrEmpty(fp) && !string.IsNullOrEmpty(sid))
                 {
-                    _ = Task.Run(async () =>
+                    _endSessionTask = Task.Run(async () =>
                     {
                         try { await _api.EndClientSessionAsync(fp, sid).ConfigureAwait(false); }
                         catch { }
