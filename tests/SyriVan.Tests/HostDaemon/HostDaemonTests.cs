@@ -272,8 +272,6 @@ public class FreeQuotaTests(SmallQuotaFixture f) : IClassFixture<SmallQuotaFixtu
     {
         Assert.True((await f.ConnectAsync()).GetProperty("ok").GetBoolean());
         await f.Client.WaitForAsync("session.limit_reached");
-        // The daemon ends the backend session in the background.
-        await Task.Delay(500);
         var refused = await f.ConnectAsync();
         Assert.False(refused.GetProperty("ok").GetBoolean());
         Assert.Equal("Monatliches Kontingent aufgebraucht. Upgrade auf Pro.", refused.GetProperty("error").GetString());

@@ -394,8 +394,9 @@ public sealed class SessionRpc : IDisposable
         // Incremented on every connect and disconnect; an in-flight connect
         // attempt that sees a newer value has been superseded.
         private int _connectEpoch;
-        // The backend "end" of the previous authorization; the next authorize waits for it.
-        private Task _endSessionTask = Task.CompletedTask;
+        // The backend "end" of each session id's last authorization, by session id; the next authorize
+        // of that id waits for it, also when a new Session object took over the id.
+        private static readonly ConcurrentDictionary<string, Task> EndingSessions = new();
         private SessionRpc.FrameStatsAggregator? _frameStats;
         // Off-main-thread decode pump (one per session).
         private TileDecodePump? _decodePump;
@@ -814,7 +815,7 @@ public sealed class SessionRpc : IDisposable
                 }
                 else
                 {
-                    await _endSessionTask.WaitAsync(ct);
+                    if (EndingSessions.TryGetValue(SessionId, out var ending)) await ending.WaitAsync(ct);
                     Console.WriteLine($"[session:{SessionId}] connect step=authorize fingerprint={(fingerprint.Length >= 16 ? fingerprint.Substring(0, 16) + "…" : fingerprint)} platform={_platform}");
                     var authorize = await _api.AuthorizeClientSessionAsync(fingerprint, SessionId, pin, sanctum, _platform, false)
                         .WaitAsync(ct);
@@ -1318,7 +1319,7 @@ public sealed class SessionRpc : IDisposable
                 var sid = _activeAuthorizedSessionId;
                 if (!string.IsNullOrEmpty(fp) && !string.IsNullOrEmpty(sid))
                 {
-                    _endSessionTask = Task.Run(async () =>
+                    EndingSessions[sid] = Task.Run(async () =>
                     {
                         try { await _api.EndClientSessionAsync(fp, sid).ConfigureAwait(false); }
                         catch { }
