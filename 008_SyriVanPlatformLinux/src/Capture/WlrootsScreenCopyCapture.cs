@@ -177,6 +177,8 @@ public sealed class WlrootsScreenCopyCapture : ITileFrameSource, IDisposable
                 if (n == 0)
                 {
                     OnLog?.Invoke("wf-recorder stdout EOF — capture ended");
+                    // The next CaptureFrame starts the recorder again.
+                    lock (_lock) _running = false;
                     break;
                 }
                 bytesRead += n;
@@ -385,10 +387,10 @@ public sealed class WlrootsScreenCopyCapture : ITileFrameSource, IDisposable
             foreach (var raw in lines)
             {
                 var line = raw.Trim();
-                // The first "(current)" mode wins. With several outputs that is the first listed,
-                // and monitorIndex does not affect the choice.
-                if (!line.Contains("(current)")) continue;
-                // The first token of the "(current)" mode line is <width>x<height>.
+                // The first current mode wins, marked "(current)" or "(preferred, current)". With
+                // several outputs that is the first listed, and monitorIndex does not affect the choice.
+                if (!line.Contains("current)")) continue;
+                // The first token of the current mode line is <width>x<height>.
                 var tok = line.Split(' ', 2);
                 if (tok.Length < 1) continue;
                 var res = tok[0].Split('x', 2);

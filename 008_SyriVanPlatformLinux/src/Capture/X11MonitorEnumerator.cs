@@ -17,6 +17,9 @@ public sealed class X11MonitorEnumerator : IMonitorEnumerator
     [DllImport(LibX11)] private static extern nint XOpenDisplay(nint displayName);
     [DllImport(LibX11)] private static extern int XCloseDisplay(nint display);
     [DllImport(LibX11)] private static extern int XFree(nint data);
+    [DllImport(LibX11)] private static extern int XDefaultScreen(nint display);
+    [DllImport(LibX11)] private static extern int XDisplayWidth(nint display, int screen);
+    [DllImport(LibX11)] private static extern int XDisplayHeight(nint display, int screen);
 
     [DllImport(LibXinerama)] private static extern int XineramaIsActive(nint display);
     /// <summary>
@@ -55,9 +58,20 @@ public sealed class X11MonitorEnumerator : IMonitorEnumerator
         {
             int active;
             try { active = XineramaIsActive(display); }
-            catch (DllNotFoundException) { return result; }
-            // Without Xinerama an empty list is returned, even though a single screen exists.
-            if (active == 0) return result;
+            catch (DllNotFoundException) { active = 0; }
+            // Without Xinerama the default screen is the one monitor.
+            if (active == 0)
+            {
+                int screen = XDefaultScreen(display);
+                result.Add(new MonitorInfo
+                {
+                    DeviceName = "Screen 1",
+                    Width = XDisplayWidth(display, screen),
+                    Height = XDisplayHeight(display, screen),
+                    IsPrimary = true,
+                });
+                return result;
+            }
 
             int n;
             var ptr = XineramaQueryScreens(display, out n);

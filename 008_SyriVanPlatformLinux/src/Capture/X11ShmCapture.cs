@@ -215,6 +215,7 @@ public sealed class X11ShmCapture : ITileFrameSource, IDisposable
             if (XShmAttach(_display, _shminfoPtr) == 0)
             {
                 OnLog?.Invoke("XShmAttach failed.");
+                shmctl(shmid, 0 /* IPC_RMID */, nint.Zero);
                 return false;
             }
             // XSync makes sure the server has attached the segment before it is marked for

@@ -186,6 +186,23 @@ public class HostDaemonTests(HostDaemonFixture f) : IClassFixture<HostDaemonFixt
     }
 
     [Fact]
+    public async Task HostOnADisplayWithoutXineramaListsItsScreen()
+    {
+        using var x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 640x480x24 -nolisten tcp -extension XINERAMA -extension RANDR") { RedirectStandardOutput = true })!;
+        var env = f.BackendEnv();
+        env["DISPLAY"] = ":" + await x.StandardOutput.ReadLineAsync();
+        env["SYRIVAN_HOST_PORT"] = LiteNetLinkFixture.FreeUdpPort(out _).ToString();
+        try
+        {
+            await using var daemon = await DaemonProcess.StartAsync(HostDaemonFixture.HostDll, DaemonRole.Host, env);
+            await using var host = await daemon.ConnectAsync();
+            var screen = Assert.Single((await host.CallAsync("monitor.list")).GetProperty("monitors").EnumerateArray());
+            Assert.Equal((640, 480), (screen.GetProperty("width").GetInt32(), screen.GetProperty("height").GetInt32()));
+        }
+        finally { DaemonProcess.SendSignal(x.Id, 15); }
+    }
+
+    [Fact]
     public async Task MachineEnrolNeedsAPairingThenAnAttestor()
     {
         Assert.Equal(2, await RunHostAsync(new() { ["SYRIVAN_USER_DEVICE_TOKEN"] = null }, "--machine-enrol"));

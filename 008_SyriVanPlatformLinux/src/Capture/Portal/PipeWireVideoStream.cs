@@ -257,9 +257,15 @@ internal sealed class PipeWireVideoStream : IDisposable
         try
         {
             // rcOff and rcOn are both collected before logging, so one failed call still lets the
-            // other run.
-            int rcOff = LibPipeWireNative.pw_stream_set_active(_stream, false);
-            int rcOn = LibPipeWireNative.pw_stream_set_active(_stream, true);
+            // other run. The stream belongs to the loop thread, so it changes under the loop's lock.
+            int rcOff, rcOn;
+            LibPipeWireNative.pw_thread_loop_lock(_threadLoop);
+            try
+            {
+                rcOff = LibPipeWireNative.pw_stream_set_active(_stream, false);
+                rcOn = LibPipeWireNative.pw_stream_set_active(_stream, true);
+            }
+            finally { LibPipeWireNative.pw_thread_loop_unlock(_threadLoop); }
             OnLog?.Invoke($"PipeWire: toggle set_active(false→true) rc={rcOff}/{rcOn}");
             return rcOff == 0 && rcOn == 0;
         }
