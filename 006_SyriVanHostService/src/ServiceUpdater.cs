@@ -82,9 +82,12 @@ internal sealed class ServiceUpdater
             }
             _log($"check: update AVAILABLE {current} -> {feedVersion} — downloading");
 
-            var stagingDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SyriVan", "update");
+            // Staged in the service account's own temp folder (LocalSystem: SystemTemp), under a new
+            // name, so no other user can have made the folder or reach the installer before it runs.
+            var stagingDir = Path.Combine(Path.GetTempPath(), "SyriVan-update-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(stagingDir);
-            var installer = Path.Combine(stagingDir, $"SyriVanHost_{feedVersion}_setup.exe");
+            // The file name takes the parsed version, so the manifest's text cannot lead out of the folder.
+            var installer = Path.Combine(stagingDir, $"SyriVanHost_{Trim(feedVersion)}_setup.exe");
 
             await DownloadAsync(url, installer, ct).ConfigureAwait(false);
             _log($"download: {new FileInfo(installer).Length} bytes -> {installer}");
@@ -115,7 +118,7 @@ internal sealed class ServiceUpdater
                 Arguments = "/S",
                 UseShellExecute = false,
                 CreateNoWindow = true
-            });
+            })?.Dispose();
         }
         catch (OperationCanceledException)
         {
@@ -172,7 +175,8 @@ internal sealed class ServiceUpdater
         try
         {
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-            if (cert.Subject.IndexOf(ExpectedPublisher, StringComparison.OrdinalIgnoreCase) < 0)
+            // The signer's common name must be the publisher itself, not merely contain it somewhere.
+            if (!string.Equals(cert.GetNameInfo(X509NameType.SimpleName, false), ExpectedPublisher, StringComparison.OrdinalIgnoreCase))
             {
                 reason = "unexpected publisher: " + cert.Subject;
                 return false;

@@ -19,13 +19,17 @@ namespace SyriVan.Host.Service
         /// </summary>
         public void Raise(SessionChangeKind kind, uint sessionId)
         {
-            try
+            foreach (var handler in Changed?.GetInvocationList() ?? Array.Empty<Delegate>())
             {
-                Changed?.Invoke(kind, sessionId);
-            }
-            catch
-            {
-                // Swallowed by design: a faulting subscriber must not break the notification path.
+                try
+                {
+                    ((Action<SessionChangeKind, uint>)handler)(kind, sessionId);
+                }
+                catch
+                {
+                    // Swallowed by design: a faulting subscriber must not break the notification path
+                    // nor keep the change from the subscribers after it.
+                }
             }
         }
     }

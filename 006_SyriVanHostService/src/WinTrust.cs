@@ -50,6 +50,8 @@ internal static class WinTrust
         }
         finally
         {
+            // Frees the path string that StructureToPtr marshaled, then the structure.
+            Marshal.DestroyStructure<WINTRUST_FILE_INFO>(infoPtr);
             Marshal.FreeHGlobal(infoPtr);
         }
     }
