@@ -46,6 +46,9 @@ namespace SyriVan.Platform.Windows.Capture
         private DXTexture2D? _screenTexture;
         private int _screenWidth;
         private int _screenHeight;
+        // The captured output's top-left corner on the virtual desktop.
+        private int _screenLeft;
+        private int _screenTop;
         private bool _isInitialized;
 
         // PHASE 9: GPU Compute Pipeline (neu!)
@@ -186,19 +189,28 @@ namespace SyriVan.Platform.Windows.Capture
                         OnLog?.Invoke("[input-desktop] capture init on desktop='" + (InputDesktop.CurrentInputDesktopName() ?? "?") + "'");
                     }
 
-                    _device = new DXDevice(DXDriverType.Hardware);
-                    using var dxgiDevice = _device.QueryInterface<SharpDX.DXGI.Device>();
-                    using var adapter = dxgiDevice.Adapter;
-
-                    // The index counts outputs of the hardware device's adapter only.
-                    if (monitorIndex >= adapter.GetOutputCount())
+                    // The index runs across all adapters, as EnumerateMonitors numbers them; the
+                    // device is made on the adapter that holds the output.
+                    using var factory = new Factory1();
+                    Adapter1? adapter = null;
+                    int outputIndex = monitorIndex;
+                    for (int a = 0; a < factory.GetAdapterCount1() && adapter == null; a++)
+                    {
+                        var candidate = factory.GetAdapter1(a);
+                        int outputCount = candidate.GetOutputCount();
+                        if (outputIndex < outputCount) adapter = candidate;
+                        else { outputIndex -= outputCount; candidate.Dispose(); }
+                    }
+                    if (adapter == null)
                     {
                         _logger.Error($"Monitor index {monitorIndex} not found");
                         OnLog?.Invoke($"❌ Monitor index {monitorIndex} not found");
                         return false;
                     }
 
-                    using var output = adapter.GetOutput(monitorIndex);
+                    using var adapterOfOutput = adapter;
+                    _device = new DXDevice(adapter);
+                    using var output = adapter.GetOutput(outputIndex);
                     using var output1 = output.QueryInterface<Output1>();
 
                     var outputDesc = output.Description;
@@ -206,8 +218,8 @@ namespace SyriVan.Platform.Windows.Capture
                     // gives right 3840 minus left 1920, so width 1920.
                     _screenWidth = outputDesc.DesktopBounds.Right - outputDesc.DesktopBounds.Left;
                     _screenHeight = outputDesc.DesktopBounds.Bottom - outputDesc.DesktopBounds.Top;
-                    int left = outputDesc.DesktopBounds.Left;
-                    int top = outputDesc.DesktopBounds.Top;
+                    int left = _screenLeft = outputDesc.DesktopBounds.Left;
+                    int top = _screenTop = outputDesc.DesktopBounds.Top;
 
                     _logger.Info($"Desktop Duplication initialized: {_screenWidth}x{_screenHeight} at ({left},{top})");
                     OnLog?.Invoke($"🚀 Desktop Duplication initialized: {_screenWidth}x{_screenHeight}");
@@ -476,6 +488,12 @@ namespace SyriVan.Platform.Windows.Capture
 
                         if (result.Failure)
                         {
+                            // The non-throwing acquire reports a lost duplication as a result;
+                            // raised, it reaches the access-lost reinitialization below.
+                            if (result.Code == SharpDX.DXGI.ResultCode.AccessLost.Result.Code)
+                            {
+                                result.CheckError();
+                            }
                             if (forceFullFrame)
                             {
                                 return ForcedKeyframeSelfHeal(tileWidth, tileHeight);
@@ -531,11 +549,13 @@ namespace SyriVan.Platform.Windows.Capture
                                     var move = moveRects[i];
                                     int moveWidth = move.DestinationRect.Right - move.DestinationRect.Left;
                                     int moveHeight = move.DestinationRect.Bottom - move.DestinationRect.Top;
-                                    // The move source area is added as dirty so the region the
-                                    // content left is rechecked, while the client also receives
-                                    // the move itself.
+                                    // The move source and destination areas are added as dirty, so
+                                    // the region the content left is rechecked and the one it moved
+                                    // to reaches the staging texture and cached frame, while the
+                                    // client also receives the move itself.
                                     var sourceRect = new Rectangle(move.SourcePoint.X, move.SourcePoint.Y, moveWidth, moveHeight);
                                     allRects.Add(sourceRect);
+                                    allRects.Add(new Rectangle(move.DestinationRect.Left, move.DestinationRect.Top, moveWidth, moveHeight));
                                     moveInstructions.Add(new MoveInstruction
                                     {
                                         SourceX = move.SourcePoint.X,
@@ -612,6 +632,7 @@ namespace SyriVan.Platform.Windows.Capture
                                 gpuStopwatch.Stop();
 
                                 _logger.Info($"PHASE9-GPU: {gpuPositions.Count} tiles in {gpuStopwatch.Elapsed.TotalMilliseconds:F2}ms (forceFullFrame={gpuForceFull})");
+                                _consecutiveCaptureErrors = 0;
                                 return (gpuTiles, gpuPositions, dirtyRects, moveInstructions);
                             }
                             catch (Exception ex)
@@ -832,6 +853,8 @@ namespace SyriVan.Platform.Windows.Capture
                             }
                         }
                         deltaStopwatch.Stop();
+                        // The screen-sized gray frame is made anew for each frame that needs one.
+                        grayFrame?.Dispose();
                         _logger.Debug($"GRAY8-DELTA: Delta detection took {deltaStopwatch.Elapsed.TotalMilliseconds:F2}ms");
 
                         // Tile extraction
@@ -874,8 +897,8 @@ namespace SyriVan.Platform.Windows.Capture
                     }
                     catch (Exception ex)
                     {
-                        // The count is reset only by a successful CPU-path frame or by Initialize
-                        // and ResetForNewSession.
+                        // The count is reset only by a successful frame or by Initialize and
+                        // ResetForNewSession.
                         _consecutiveCaptureErrors++;
                         _logger.Error($"Capture error (consecutive={_consecutiveCaptureErrors})", ex);
                         try
@@ -1657,8 +1680,8 @@ namespace SyriVan.Platform.Windows.Capture
 
                 oldObject = SelectObject(memoryDc, bitmap);
                 // The screen DC is copied into a memory bitmap the size of the captured output,
-                // starting at (0,0) of the screen DC.
-                if (!BitBlt(memoryDc, 0, 0, _screenWidth, _screenHeight, screenDc, 0, 0, SRCCOPY))
+                // starting at that output's place on the desktop.
+                if (!BitBlt(memoryDc, 0, 0, _screenWidth, _screenHeight, screenDc, _screenLeft, _screenTop, SRCCOPY))
                 {
                     return false;
                 }

@@ -173,10 +173,9 @@ public static class PrivilegedInstaller
 
     private static string? NormalizeDomain(string? domain)
     {
-        if (string.IsNullOrWhiteSpace(domain)) return null;
-        // "." stands for the local machine and is passed as null, which the Win32 calls accept as
-        // the local account database.
-        if (domain == ".") return null;
+        // "." stands for the local machine, and a blank domain means it too: the Win32 calls take
+        // "." as the local account database, while null would ask for a UPN user name.
+        if (string.IsNullOrWhiteSpace(domain)) return ".";
         return domain;
     }
 
