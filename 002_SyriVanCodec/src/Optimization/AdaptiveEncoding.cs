@@ -56,17 +56,17 @@ public class AdaptiveEncodingStatistics
     public int TotalTiles { get; set; }
 
     /// <summary>
-    /// Количество маленьких тайлов (8x8)
+    /// Количество маленьких тайлов (32x32)
     /// </summary>
     public int SmallTiles { get; set; }
 
     /// <summary>
-    /// Количество средних тайлов (32x32)
+    /// Количество средних тайлов (64x64)
     /// </summary>
     public int MediumTiles { get; set; }
 
     /// <summary>
-    /// Количество больших тайлов (64x64)
+    /// Количество больших тайлов (128x128)
     /// </summary>
     public int LargeTiles { get; set; }
 
@@ -110,16 +110,17 @@ public class AdaptiveEncodingStatistics
     /// <summary>
     /// Коэффициент уменьшения количества тайлов
     /// </summary>
-    public float TileReduction => TotalTiles > 0 
-        ? 1.0f - (float)TotalTiles / (float)GetFixedTileCount() 
+    public float TileReduction => GetFixedTileCount() > 0 
+        ? 1.0f - (float)TotalTiles / GetFixedTileCount() 
         : 0.0f;
 
     /// <summary>
-    /// Returns ceil(sqrt(4 * TotalTiles)); for 100 tiles that is sqrt(400) = 20.
+    /// The tiles a fixed 64x64 grid needs for the same area: a small tile is a quarter of one, a
+    /// large tile four; 25 large tiles give 100.
     /// </summary>
-    private int GetFixedTileCount()
+    private float GetFixedTileCount()
     {
-        return (int)Math.Ceiling(Math.Sqrt(TotalTiles * 4));
+        return SmallTiles / 4.0f + MediumTiles + LargeTiles * 4.0f;
     }
 
     /// <summary>

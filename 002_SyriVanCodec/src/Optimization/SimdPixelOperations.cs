@@ -17,7 +17,7 @@ public static class SimdPixelOperations
 
     /// <summary>
     /// High-performance pixel difference calculation using AVX2.
-    /// Processes 32 bytes (10.67 RGB pixels) per instruction.
+    /// Loads 32 bytes per instruction and counts the 10 whole RGB pixels (30 bytes) at their start.
     /// </summary>
     public static unsafe float CalculatePixelDifferenceAvx2(
         byte[] current,
@@ -40,15 +40,17 @@ public static class SimdPixelOperations
 
         // AVX2 can process 32 bytes at once
         int vectorSize = Vector256<byte>.Count; // 32
-        // Only whole 32-byte chunks go through the vector loop. For example, 100 bytes give 3
-        // chunks covering 96 bytes and leave 4 bytes for the tail loop.
-        int vectorCount = current.Length / vectorSize;
+        // Chunks start every 30 bytes, on a pixel boundary, and each counts its 10 pixels; a
+        // chunk is taken only while its 32-byte load fits. For example, 100 bytes give 3 chunks
+        // covering 90 bytes and leave 10 bytes for the tail loop.
+        int pixelBytes = vectorSize - vectorSize % 3; // 30
+        int vectorCount = current.Length < vectorSize ? 0 : (current.Length - vectorSize) / pixelBytes + 1;
 
         fixed (byte* pCurrent = current)
         fixed (byte* pPrevious = previous)
         {
             // Process 32-byte chunks
-            for (int i = 0; i < vectorCount * vectorSize; i += vectorSize)
+            for (int i = 0; i < vectorCount * pixelBytes; i += pixelBytes)
             {
                 // Load 32 bytes from each frame
                 var vCurrent = Avx.LoadVector256(pCurrent + i);
@@ -72,11 +74,11 @@ public static class SimdPixelOperations
                 var mask = ~(uint)Avx2.MoveMask(Avx2.CompareEqual(vExcess, Vector256<byte>.Zero));
 
                 // Count set bits
-                changedPixels += CountChangedPixels(mask, vectorSize);
+                changedPixels += CountChangedPixels(mask, pixelBytes);
             }
 
             // Handle remaining bytes
-            for (int i = vectorCount * vectorSize; i < current.Length; i += 3)
+            for (int i = vectorCount * pixelBytes; i < current.Length; i += 3)
             {
                 // A trailing group of fewer than three bytes is not counted.
                 if (i + 2 >= current.Length) break;
@@ -262,7 +264,7 @@ public static class SimdPixelOperations
         int count = 0;
         for (int i = 0; i < byteCount; i += 3) // RGB triplets
         {
-            if (i >= 32) break; // Prevent index out of bounds
+            if (i + 2 >= 32) break; // A group must lie within the 32 mask bits
             bool changedR = (mask & (1 << i)) != 0;
             bool changedG = (mask & (1 << (i + 1))) != 0;
             bool changedB = (mask & (1 << (i + 2))) != 0;

@@ -203,11 +203,15 @@ public class TileGridOptimizer
                 x += width;
             }
 
-            // The row advances by its shortest tile, so the next row starts below every tile in
-            // it. If frameWidth is 0 the row is empty and Min throws.
+            // The row advances by its shortest tile, and its taller tiles are cut to that height,
+            // so the next row starts below every tile in it. If frameWidth is 0 the row is empty
+            // and Min throws.
             actualHeight = tiles
                 .Where(t => t.Item2 == y)
                 .Min(t => t.Item4);
+            for (int i = 0; i < tiles.Count; i++)
+                if (tiles[i].Item2 == y && tiles[i].Item4 > actualHeight)
+                    tiles[i] = (tiles[i].Item1, y, tiles[i].Item3, actualHeight, tiles[i].Item5);
 
             y += actualHeight;
         }
@@ -246,7 +250,7 @@ public class TileGridOptimizer
             int stridePrevious = previous.RowBytes;
 
             // For 32, 64 and 128 tiles, samples is 64. Only pixels on the top row of the region
-            // are read, at most width of them.
+            // are read, at most width of them, and the rate is over the pixels read.
             int samples = Math.Min(256, width * height * 4) / 4; // Aggressive sampling for speed
             int changed = 0;
 
@@ -278,7 +282,7 @@ public class TileGridOptimizer
             }
 
             // A zero-sized region reports no change.
-            return samples > 0 ? (float)changed / samples : 0;
+            return endX > x ? (float)changed / (endX - x) : 0;
         }
     }
 
