@@ -58,7 +58,7 @@ namespace SyriVan.Codec.Encoders
                 short dy = reader.ReadInt16();
                 
                 // Shift previous bitmap
-                Bitmap shifted = ShiftBitmap(previous, dx, dy);
+                using Bitmap shifted = ShiftBitmap(previous, dx, dy);
                 byte[] shiftedRGB = BitmapToRGB24(shifted);
                 
                 // Read residual blocks
@@ -83,7 +83,6 @@ namespace SyriVan.Codec.Encoders
                 }
                 
                 Bitmap result = RGB24ToBitmap(shiftedRGB, shifted.Width, shifted.Height);
-                shifted.Dispose();
                 return result;
             }
         }
@@ -187,20 +186,22 @@ namespace SyriVan.Codec.Encoders
             Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
             BitmapData data = bitmap.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             
+            // Negative for bottom-up bitmaps: rows are copied one by one from Scan0, the top row.
             int stride = Math.Abs(data.Stride);
             int size = stride * bitmap.Height;
             byte[] rgb = new byte[size];
             
-            Marshal.Copy(data.Scan0, rgb, 0, size);
+            for (int y = 0; y < bitmap.Height; y++)
+                Marshal.Copy(data.Scan0 + y * data.Stride, rgb, y * stride, stride);
             bitmap.UnlockBits(data);
             
             // Padding is stripped so ShiftRgb can index rows as width*3.
-            if (data.Stride != bitmap.Width * 3)
+            if (stride != bitmap.Width * 3)
             {
                 byte[] packed = new byte[bitmap.Width * bitmap.Height * 3];
                 for (int y = 0; y < bitmap.Height; y++)
                 {
-                    Array.Copy(rgb, y * data.Stride, packed, y * bitmap.Width * 3, bitmap.Width * 3);
+                    Array.Copy(rgb, y * stride, packed, y * bitmap.Width * 3, bitmap.Width * 3);
                 }
                 return packed;
             }

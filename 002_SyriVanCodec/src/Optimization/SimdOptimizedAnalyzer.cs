@@ -149,8 +149,8 @@ public class SimdOptimizedAnalyzer
                 varG /= pixelCount;
                 varB /= pixelCount;
 
-                // Normalize to 0-1
-                return (float)(Math.Sqrt((varR + varG + varB) / 3) / 255.0);
+                // Normalize to 0-1: the standard deviation of values in 0..255 is at most 127.5
+                return (float)(Math.Sqrt((varR + varG + varB) / 3) / 127.5);
             }
         }
     }
@@ -286,23 +286,24 @@ public class SimdOptimizedAnalyzer
             PixelFormat.Format24bppRgb);
 
         // Stride is rounded up to a multiple of 4 bytes and is negative for bottom-up bitmaps,
-        // hence the absolute value.
+        // hence the absolute value; rows are copied one by one from Scan0, the top row.
         int stride = Math.Abs(bitmapData.Stride);
         int imageSize = stride * bitmap.Height;
         byte[] rgb = new byte[imageSize];
 
-        Marshal.Copy(bitmapData.Scan0, rgb, 0, imageSize);
+        for (int i = 0; i < bitmap.Height; i++)
+            Marshal.Copy(bitmapData.Scan0 + i * bitmapData.Stride, rgb, i * stride, stride);
         // The pixels are already copied, so the bits can be unlocked before the padding is
         // removed.
         bitmap.UnlockBits(bitmapData);
 
         // Remove padding
-        if (bitmapData.Stride != bitmap.Width * 3)
+        if (stride != bitmap.Width * 3)
         {
             byte[] nopadding = new byte[bitmap.Width * bitmap.Height * 3];
             for (int i = 0; i < bitmap.Height; i++)
             {
-                Array.Copy(rgb, i * bitmapData.Stride, nopadding, i * bitmap.Width * 3, bitmap.Width * 3);
+                Array.Copy(rgb, i * stride, nopadding, i * bitmap.Width * 3, bitmap.Width * 3);
             }
             return nopadding;
         }

@@ -32,11 +32,20 @@ public static class SkiaSharpHelper
             // Copy pixel data
             var srcPtr = (byte*)bitmapData.Scan0;
             var dstPtr = (byte*)skBitmap.GetPixels();
-            // Stride is negative for bottom-up bitmaps, hence Abs. Rows are padded to a multiple
-            // of 4 bytes: a width of 10 at 3 bytes per pixel gives a stride of 32, not 30.
-            var byteCount = Math.Abs(bitmapData.Stride) * bitmap.Height;
-
-            Buffer.MemoryCopy(srcPtr, dstPtr, byteCount, byteCount);
+            // Source rows are B, G, R pixels padded to a multiple of 4 bytes (a width of 10 gives
+            // a stride of 32, not 30), negative for bottom-up bitmaps; each pixel becomes R, G, B, X.
+            for (int y = 0; y < bitmap.Height; y++)
+            {
+                var srcRow = srcPtr + y * bitmapData.Stride;
+                var dstRow = dstPtr + y * skBitmap.RowBytes;
+                for (int x = 0; x < bitmap.Width; x++)
+                {
+                    dstRow[x * 4] = srcRow[x * 3 + 2];
+                    dstRow[x * 4 + 1] = srcRow[x * 3 + 1];
+                    dstRow[x * 4 + 2] = srcRow[x * 3];
+                    dstRow[x * 4 + 3] = 255;
+                }
+            }
 
             return skBitmap;
         }
@@ -63,12 +72,22 @@ public static class SkiaSharpHelper
 
         try
         {
-            // Copy pixel data
+            // Copy pixel data: each 4-byte source pixel (red in byte 2 for Bgra8888, byte 0 for
+            // Rgb888x) becomes B, G, R in the padded destination row.
             var srcPtr = (byte*)skBitmap.GetPixels();
             var dstPtr = (byte*)bitmapData.Scan0;
-            var byteCount = Math.Abs(bitmapData.Stride) * bitmap.Height;
-
-            Buffer.MemoryCopy(srcPtr, dstPtr, byteCount, byteCount);
+            int red = skBitmap.ColorType == SKColorType.Bgra8888 ? 2 : 0;
+            for (int y = 0; y < bitmap.Height; y++)
+            {
+                var srcRow = srcPtr + y * skBitmap.RowBytes;
+                var dstRow = dstPtr + y * bitmapData.Stride;
+                for (int x = 0; x < bitmap.Width; x++)
+                {
+                    dstRow[x * 3] = srcRow[x * 4 + 2 - red];
+                    dstRow[x * 3 + 1] = srcRow[x * 4 + 1];
+                    dstRow[x * 3 + 2] = srcRow[x * 4 + red];
+                }
+            }
 
             return bitmap;
         }
