@@ -106,9 +106,10 @@ public sealed class SyriVanOpusEncoder : IDisposable
 
     public void Dispose()
     {
-        // Dispose only sets the flag; later Encode calls throw instead of reaching the encoder.
+        // Releases the inner encoder; later Encode calls throw instead of reaching it.
         if (_disposed) return;
         _disposed = true;
+        _encoder.Dispose();
     }
 }
 
@@ -157,8 +158,9 @@ public sealed class SyriVanOpusDecoder : IDisposable
 
     public void Dispose()
     {
-        // Dispose only sets the flag; later Decode calls throw.
+        // Releases the inner decoder; later Decode calls throw.
         if (_disposed) return;
         _disposed = true;
+        _decoder.Dispose();
     }
 }

@@ -68,11 +68,16 @@ public class CodecProfiler
             },
             updateValueFactory: (_, entry) =>
             {
-                entry.TotalTicks += elapsedTicks;
-                entry.CallCount++;
-                entry.MinTicks = Math.Min(entry.MinTicks, elapsedTicks);
-                entry.MaxTicks = Math.Max(entry.MaxTicks, elapsedTicks);
-                entry.LastTicks = elapsedTicks;
+                // The entry is updated in place, so scopes of one name ending on several threads
+                // take turns.
+                lock (entry)
+                {
+                    entry.TotalTicks += elapsedTicks;
+                    entry.CallCount++;
+                    entry.MinTicks = Math.Min(entry.MinTicks, elapsedTicks);
+                    entry.MaxTicks = Math.Max(entry.MaxTicks, elapsedTicks);
+                    entry.LastTicks = elapsedTicks;
+                }
                 return entry;
             });
     }

@@ -115,7 +115,8 @@ public class ParallelTileEncoder
             results.Add(encodedTile);
         });
 
-        // ElapsedMilliseconds is whole milliseconds, so very short runs round down, even to 0.
+        // ElapsedMilliseconds is whole milliseconds, so very short runs round down, even to 0;
+        // the rates use the fractional time instead.
         stopwatch.Stop();
 
         // Example: 200 tiles in 50 ms gives 0.25 ms per tile and 4000 tiles per second.
@@ -123,8 +124,8 @@ public class ParallelTileEncoder
         {
             TotalTiles = tiles.Count,
             TotalTimeMs = stopwatch.ElapsedMilliseconds,
-            AverageTimePerTileMs = (double)stopwatch.ElapsedMilliseconds / tiles.Count,
-            TilesPerSecond = (tiles.Count * 1000.0) / stopwatch.ElapsedMilliseconds,
+            AverageTimePerTileMs = tiles.Count > 0 ? stopwatch.Elapsed.TotalMilliseconds / tiles.Count : 0,
+            TilesPerSecond = (tiles.Count * 1000.0) / stopwatch.Elapsed.TotalMilliseconds,
             ThreadsUsed = threadIds.Distinct().Count(),
             MaxDegreeOfParallelism = _maxDegreeOfParallelism
         };
@@ -219,7 +220,7 @@ public class ParallelTileEncoder
         parallelTimer.Stop();
 
         // Calculate speedup
-        var speedup = (double)sequentialTimer.ElapsedMilliseconds / parallelTimer.ElapsedMilliseconds;
+        var speedup = sequentialTimer.Elapsed.TotalMilliseconds / parallelTimer.Elapsed.TotalMilliseconds;
 
         // Clean up
         foreach (var (tile, _, _) in tiles)
@@ -234,8 +235,8 @@ public class ParallelTileEncoder
             SequentialTimeMs = sequentialTimer.ElapsedMilliseconds,
             ParallelTimeMs = parallelTimer.ElapsedMilliseconds,
             Speedup = speedup,
-            SequentialTilesPerSecond = (tileCount * 1000.0) / sequentialTimer.ElapsedMilliseconds,
-            ParallelTilesPerSecond = (tileCount * 1000.0) / parallelTimer.ElapsedMilliseconds,
+            SequentialTilesPerSecond = (tileCount * 1000.0) / sequentialTimer.Elapsed.TotalMilliseconds,
+            ParallelTilesPerSecond = (tileCount * 1000.0) / parallelTimer.Elapsed.TotalMilliseconds,
             MaxDegreeOfParallelism = _maxDegreeOfParallelism,
             IsSimdEnabled = IsSimdEnabled
         };
@@ -248,9 +249,10 @@ public class ParallelTileEncoder
     {
         var tile = new Bitmap(width, height);
         using (var g = Graphics.FromImage(tile))
+        using (var font = new Font("Arial", 8))
         {
             g.Clear(System.Drawing.Color.White);
-            g.DrawString(text, new Font("Arial", 8), Brushes.Black, new PointF(5, 5));
+            g.DrawString(text, font, Brushes.Black, new PointF(5, 5));
         }
         return tile;
     }
