@@ -93,6 +93,29 @@ public class ClientDaemonTests(ClientDaemonFixture f) : IClassFixture<ClientDaem
     }
 
     [Fact]
+    public async Task FailedConnectEndsTheBackendSession()
+    {
+        // The host's session is registered at the backend, but the host never joins on the relay.
+        var host = f.Stub.NewClient("fp-host-absent-0123456789abcdef01234");
+        var token = (await host.LoginAsync("ada@test", "pw-ada")).Token!;
+        Assert.True((await host.GetSessionTokenAsync("987654321", "5678", "host", token)).Success);
+
+        await using var rpc = await f.Daemon.ConnectAsync();
+        foreach (var (pin, error) in new[] { ("0000", "invalid_session_or_pin"), ("5678", "Timeout") })
+        {
+            var connect = await rpc.CallAsync("session.connect", new { sessionId = "987654321", pin });
+            Assert.Contains(error, connect.GetProperty("error").GetString());
+            for (var i = 0; i < 50 && IsAuthorized("987654321"); i++) await Task.Delay(100);
+            Assert.False(IsAuthorized("987654321"));
+        }
+    }
+
+    private bool IsAuthorized(string sessionId)
+    {
+        lock (State.Gate) return State.ClientSessions.ContainsKey(sessionId);
+    }
+
+    [Fact]
     public async Task FolderIsCreatedRenamedAndDeleted()
     {
         await using var rpc = await SignedInAsync();

@@ -679,9 +679,10 @@ public sealed class SessionRpc : IDisposable
         {
             Disconnect(false);
             Console.WriteLine($"[session:{SessionId}] connectDirect → {address}:{port}");
+            LiteNetClient? lc = null;
             try
             {
-                var lc = new LiteNetClient();
+                lc = new LiteNetClient();
                 lc.OnLog += msg => Console.WriteLine($"[litenet:{SessionId}] {msg}");
                 lc.OnConnected += () =>
                 {
@@ -764,7 +765,11 @@ public sealed class SessionRpc : IDisposable
                     address, port,
                 });
             }
-            catch (Exception ex) { return Fail(ex.Message); }
+            catch (Exception ex)
+            {
+                if (!ReferenceEquals(lc, LiteNet)) try { lc?.Dispose(); } catch { }
+                return Fail(ex.Message);
+            }
         }
 
         // ---- manual punch connect ----------------------------------------
@@ -792,6 +797,7 @@ public sealed class SessionRpc : IDisposable
             SetState("connecting", null, null);
             _server.Notify("session.connecting", new { sessionId = SessionId });
 
+            LiteNetClient? flowClient = null;
             try
             {
                 // Phase order: authorize → backend-token → wire setup. The
@@ -869,6 +875,7 @@ public sealed class SessionRpc : IDisposable
                     Console.WriteLine($"[session:{SessionId}] backend-token success={tokenResp.Success} hasJwt={!string.IsNullOrEmpty(tokenResp.JwtToken)} error={tokenResp.Error}");
                     if (!tokenResp.Success || string.IsNullOrEmpty(tokenResp.JwtToken))
                     {
+                        if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
                         return Fail("Backend lieferte keinen Session-Token: " + (tokenResp.Error ?? "unbekannt"));
                     }
                     sessionJwt = tokenResp.JwtToken;
@@ -891,7 +898,7 @@ public sealed class SessionRpc : IDisposable
                 StartSessionLimitTimer(remainingSessionSeconds);
                 StartHeartbeatTimer(_heartbeatIntervalSeconds);
 
-                var flowClient = new LiteNetClient();
+                flowClient = new LiteNetClient();
                 flowClient.OnLog += msg => Console.WriteLine($"[litenet:{SessionId}] {msg}");
                 flowClient.OnConnected += () =>
                 {
@@ -1034,7 +1041,12 @@ public sealed class SessionRpc : IDisposable
                 Console.WriteLine("[session:" + SessionId + "] connect step=signaling url=" + SyriVan.Core.Configuration.BackendConfig.SignalingUrl);
                 var sigConnected = await sig.ConnectAsync(SyriVan.Core.Configuration.BackendConfig.SignalingUrl, sessionJwt, ct);
                 Console.WriteLine($"[session:{SessionId}] signaling.ConnectAsync returned {sigConnected}");
-                if (!sigConnected) return Fail("SignalingClient.ConnectAsync gab false zurück.");
+                if (!sigConnected)
+                {
+                    try { sig.Dispose(); } catch { }
+                    if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                    return Fail("SignalingClient.ConnectAsync gab false zurück.");
+                }
 
                 // A concurrent reconnect superseded this attempt while we awaited:
                 // publish nothing and latch nothing.
@@ -1082,7 +1094,10 @@ public sealed class SessionRpc : IDisposable
 
                 // Wait for the relay's PeerCandidates (fires when the host joins).
                 if (await Task.WhenAny(peerCandidatesTcs.Task, Task.Delay(TimeSpan.FromSeconds(6), ct)) != peerCandidatesTcs.Task)
+                {
+                    if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
                     return Fail("Timeout: keine Host-Candidates innerhalb 6 s. Host-PC online + eingeloggt?");
+                }
                 var peerCandidates = await peerCandidatesTcs.Task;
                 Console.WriteLine($"[session:{SessionId}] received {peerCandidates.Length} host candidate(s)");
 
@@ -1109,12 +1124,16 @@ public sealed class SessionRpc : IDisposable
             }
             catch (OperationCanceledException)
             {
-                Disconnect(!isAutoReconnect);
+                // A newer connect or a disconnect that cancelled this attempt owns what the session
+                // holds now; only this attempt's own client is released then.
+                if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                try { flowClient?.Dispose(); } catch { }
                 return Fail("Verbindungsversuch abgebrochen.");
             }
             catch (Exception ex)
             {
-                Disconnect(!isAutoReconnect);
+                if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                try { flowClient?.Dispose(); } catch { }
                 return Fail(ex.Message);
             }
         }
