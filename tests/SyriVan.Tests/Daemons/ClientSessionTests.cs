@@ -139,5 +139,36 @@ public class ClientSessionTests(ClientSessionFixture f) : IClassFixture<ClientSe
         Assert.NotEqual("connected", (await StatusAsync("direct-live")).GetProperty("State").GetString());
     }
 
+    [Fact]
+    public async Task PairingAfterConnectingToAnotherHostAttestsThatHost()
+    {
+        Assert.True((await f.Rpc.CallAsync("auth.login", new { email = "ada@test", password = "pw-ada" })).GetProperty("success").GetBoolean());
+        using var hostA = await AttestingHostAsync("pair-a", "Host A");
+        Assert.True((await f.Rpc.CallAsync("unattended.attestCurrentHost")).GetProperty("success").GetBoolean());
+
+        using var hostB = await AttestingHostAsync("pair-b", "Host B");
+        var stepUp = await f.Rpc.CallAsync("unattended.startPasskeyStepup");
+        using (var browser = new HttpClient()) (await browser.PostAsync(stepUp.GetProperty("confirmUrl").GetString(), null)).EnsureSuccessStatusCode();
+        var pair = await f.Rpc.CallAsync("unattended.pairCurrentHost", new { passkeyStepupToken = stepUp.GetProperty("confirmToken").GetString() });
+        Assert.Equal("Host B", pair.GetProperty("deviceName").GetString());
+        foreach (var sessionId in new[] { "pair-a", "pair-b" }) await f.Rpc.CallAsync("session.disconnect", new { sessionId });
+    }
+
+    /// <summary>A host that answers attest requests as <paramref name="name"/>, connected to as <paramref name="sessionId"/>.</summary>
+    private async Task<LiteNetHost> AttestingHostAsync(string sessionId, string name)
+    {
+        var host = new LiteNetHost();
+        host.OnUnattendedAttestRequest += r => host.SendUnattendedAttestResponse(new UnattendedAttestResponseMessage
+        {
+            RequestId = r.RequestId, Success = true, HardwareFingerprint = "fp-" + name, PublicKeyPem = "pem-" + name,
+            KeyStorage = "software", AttestationMethod = "test", DeviceName = name,
+        });
+        Assert.True(await host.StartAsync(LiteNetLinkFixture.FreeUdpPort(out var port), enableEncryption: true, enableNatTraversal: false));
+        var since = f.Rpc.Received;
+        await f.Rpc.CallAsync("session.connectDirect", new { address = "127.0.0.1", port, sessionId });
+        await f.Rpc.WaitForAsync("session.connected", n => n.GetProperty("sessionId").GetString() == sessionId, since: since);
+        return host;
+    }
+
     private Task<JsonElement> StatusAsync(string sessionId) => f.Rpc.CallAsync("session.status", new { sessionId });
 }

@@ -41,9 +41,10 @@ public sealed class UnattendedClientRpc
     /// <summary>
     /// At most one attest is held at a time; a newer attest overwrites it. Cleared on every
     /// pairCurrentHost that gets past the attest stage, so each attest feeds at most one enrol
-    /// call.
+    /// call. Client is the connection the attest came over; only a pair on that connection
+    /// reuses it.
     /// </summary>
-    private (UnattendedAttestResponseMessage Attest, string DeviceName, int RequestId, DateTime CachedAt)? _pendingAttest;
+    private (UnattendedAttestResponseMessage Attest, string DeviceName, int RequestId, DateTime CachedAt, LiteNetClient Client)? _pendingAttest;
 
     public UnattendedClientRpc(
         LoopbackWsServer server,
@@ -505,7 +506,7 @@ public sealed class UnattendedClientRpc
 
         // Only successful attests are cached. PairCurrentHostAsync reads this tuple right after
         // calling this method to get the attest it just produced.
-        _pendingAttest = (attest, deviceName, requestId, DateTime.UtcNow);
+        _pendingAttest = (attest, deviceName, requestId, DateTime.UtcNow, client);
 
         return JsonSerializer.SerializeToElement(new
         {
@@ -654,10 +655,12 @@ public sealed class UnattendedClientRpc
         UnattendedAttestResponseMessage attest;
         int requestId;
         string cachedDeviceName;
-        // The cached attest is reused regardless of which host is now connected. It only has to be
-        // younger than PendingAttestTtl, for example cached 4 minutes ago means it is reused, 6
-        // minutes ago means a new attest is sent.
+        // The cached attest is reused only when it came over the connection that is active now,
+        // so a host connected since then is attested itself. It also has to be younger than
+        // PendingAttestTtl, for example cached 4 minutes ago means it is reused, 6 minutes ago
+        // means a new attest is sent.
         if (_pendingAttest is { } cached
+            && ReferenceEquals(cached.Client, client)
             && DateTime.UtcNow - cached.CachedAt <= PendingAttestTtl)
         {
             attest = cached.Attest;
@@ -675,7 +678,7 @@ public sealed class UnattendedClientRpc
                 // Attest gave back a clean error — bubble it up unchanged.
                 return attestResult;
             }
-            (attest, cachedDeviceName, requestId, _) = _pendingAttest!.Value;
+            (attest, cachedDeviceName, requestId, _, _) = _pendingAttest!.Value;
         }
         // A deviceName supplied on this call wins over the one cached at attest time. An empty one
         // falls back to the cached name.
