@@ -140,6 +140,25 @@ public class ClientSessionTests(ClientSessionFixture f) : IClassFixture<ClientSe
     }
 
     [Fact]
+    public async Task ShortAudioFrameCarriesOnlyItsOwnSamples()
+    {
+        await f.ConnectAsync();
+        // A 10 ms stereo frame: 480 samples a channel.
+        var opus = new byte[1275];
+        var length = Concentus.OpusCodecFactory.CreateEncoder(48000, 2, Concentus.Enums.OpusApplication.OPUS_APPLICATION_AUDIO)
+            .Encode(new short[960], 480, opus, opus.Length);
+        var since = f.Rpc.Received;
+        var heard = f.Rpc.WaitForAsync("audio.frame", a => a.GetProperty("sessionId").GetString() == ClientSessionFixture.SessionId
+            && !a.GetProperty("plc").GetBoolean(), since: since);
+        for (var seq = 1_000; !heard.IsCompleted; seq++)
+        {
+            f.Host.SendAudioFrame(new AudioFrameMessage { SequenceNumber = seq, SampleRate = 48000, Channels = 2, SamplesPerChannel = 480, OpusPayload = opus[..length] });
+            await Task.WhenAny(heard, Task.Delay(300));
+        }
+        Assert.Equal(480 * 2 * 2, Convert.FromBase64String((await heard)[0].GetProperty("base64").GetString()!).Length);
+    }
+
+    [Fact]
     public async Task PairingAfterConnectingToAnotherHostAttestsThatHost()
     {
         Assert.True((await f.Rpc.CallAsync("auth.login", new { email = "ada@test", password = "pw-ada" })).GetProperty("success").GetBoolean());

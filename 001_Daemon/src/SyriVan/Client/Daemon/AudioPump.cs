@@ -103,8 +103,9 @@ public sealed class AudioPump : IDisposable
     {
         // When disabled, frames are still decoded and counted but not sent.
         if (!_enabled) return;
-        // Two bytes per 16-bit sample; the whole buffer is sent regardless of samplesPerChannel.
-        var bytes = new byte[pcm.Length * 2];
+        // Two bytes per 16-bit sample; only the frame's samples are sent, not what an earlier,
+        // longer frame left in the rest of the buffer.
+        var bytes = new byte[Math.Min(pcm.Length, samplesPerChannel * channels) * 2];
         Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
 
         _server.Notify("audio.frame", new
