@@ -159,6 +159,21 @@ public class ClientSessionTests(ClientSessionFixture f) : IClassFixture<ClientSe
     }
 
     [Fact]
+    public async Task ShownWindowStartsAFreshStallWindow()
+    {
+        await f.ConnectAsync();
+        var session = new { sessionId = ClientSessionFixture.SessionId };
+        await f.Rpc.CallAsync("session.setVisibility", new { session.sessionId, visible = false });
+        await Task.Delay(3500);
+        await f.Rpc.CallAsync("session.setVisibility", new { session.sessionId, visible = true });
+        var since = f.Rpc.Received;
+        // Quick typing right after the window shows, before any frame: no frame is overdue yet.
+        for (var i = 0; i < 6; i++) await f.Rpc.CallAsync("input.send", new { session.sessionId, kind = "mouse.down", x = 1, y = 1, button = "left" });
+        await Task.Delay(1500);
+        Assert.Equal(0, f.Rpc.Count("host.unresponsive_hint", since));
+    }
+
+    [Fact]
     public async Task PairingAfterConnectingToAnotherHostAttestsThatHost()
     {
         Assert.True((await f.Rpc.CallAsync("auth.login", new { email = "ada@test", password = "pw-ada" })).GetProperty("success").GetBoolean());

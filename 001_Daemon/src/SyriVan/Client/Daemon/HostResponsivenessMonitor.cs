@@ -53,11 +53,14 @@ public sealed class HostResponsivenessMonitor : IDisposable
 
     public void SetVisible(bool visible)
     {
+        var wasVisible = _visible;
         _visible = visible;
         // Hiding clears any active hint and restarts the frame clock. Becoming visible again
-        // starts from a fresh 3 s window instead of an old frame age.
+        // restarts it once more, so it starts from a fresh 3 s window instead of an old frame age.
         if (!visible)
             Reset();
+        else if (!wasVisible)
+            lock (_lock) _lastFrameTickMs = NowMs();
     }
 
     public void Reset()
