@@ -208,9 +208,9 @@ public sealed class FrameStreamRpc
 
         // Pro Tile ein leicht variierender Farbton + Rand-Gitter zum
         // Erkennen der Tile-Grenzen.
-        var baseHue = (gx / (double)Math.Max(1, gridW) * 360.0
-                       + gy / (double)Math.Max(1, gridH) * 120.0
-                       + seed * 30) % 360.0;
+        var baseHue = ((gx / (double)Math.Max(1, gridW) * 360.0
+                        + gy / (double)Math.Max(1, gridH) * 120.0
+                        + seed * 30) % 360.0 + 360.0) % 360.0;
         for (var y = 0; y < side; y++)
         {
             // Brightness rises from 0.4 in the top row toward 1.0 in the bottom row, so the tile

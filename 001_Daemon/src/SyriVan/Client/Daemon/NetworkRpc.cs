@@ -21,7 +21,8 @@ public sealed class NetworkRpc : IDisposable
     private readonly Func<string?> _getAuthToken;
     /// <summary>
     /// Replaced and cleared by relay.connect and DisconnectInternalAsync without holding
-    /// _stateLock; only _status is guarded.
+    /// _stateLock; only _status is guarded. Swapped atomically, so a client that is replaced or
+    /// cleared is disposed once, and only the client held here changes the status.
     /// </summary>
     private SignalingClient? _signaling;
     private readonly object _stateLock = new();
@@ -113,18 +114,21 @@ public sealed class NetworkRpc : IDisposable
                 signaling.OnError += err =>
                 {
                     _server.Notify("relay.error", new { message = err });
+                    if (!ReferenceEquals(_signaling, signaling)) return;
                     lock (_stateLock)
                         _status = _status with { SignalingConnected = false };
                     _server.Notify("relay.disconnected", _status);
                 };
 
                 // Stored before ConnectAsync so a concurrent relay.disconnect can dispose an
-                // in-progress connection.
-                _signaling = signaling;
+                // in-progress connection; one that a concurrent relay.connect stored meanwhile is
+                // disposed here.
+                try { Interlocked.Exchange(ref _signaling, signaling)?.Dispose(); } catch { }
 
                 var connected = await signaling.ConnectAsync(BackendConfig.SignalingUrl, token!, ct);
                 lock (_stateLock)
-                    _status = _status with { SignalingConnected = connected };
+                    if (ReferenceEquals(_signaling, signaling))
+                        _status = _status with { SignalingConnected = connected };
 
                 _server.Notify(connected ? "relay.connected" : "relay.error", connected ? (object)_status : new { message = "ConnectAsync returned false" });
 
@@ -147,8 +151,7 @@ public sealed class NetworkRpc : IDisposable
 
     private Task DisconnectInternalAsync()
     {
-        var sig = _signaling;
-        _signaling = null;
+        var sig = Interlocked.Exchange(ref _signaling, null);
         if (sig != null)
         {
             // Dispose errors are swallowed so status is always reset and the disconnect

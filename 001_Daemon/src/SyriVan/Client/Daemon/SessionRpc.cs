@@ -80,7 +80,7 @@ public sealed class SessionRpc : IDisposable
                 bool thisConnected = s.State.State == "connected";
                 bool prevConnected = preferred.State.State == "connected";
                 if (thisConnected && !prevConnected) preferred = s;
-                else if (s.CreatedAtUtc > preferred.CreatedAtUtc) preferred = s;
+                else if (thisConnected == prevConnected && s.CreatedAtUtc > preferred.CreatedAtUtc) preferred = s;
             }
             return preferred?.LiteNet;
         }
