@@ -139,5 +139,70 @@ public class ClientSessionTests(ClientSessionFixture f) : IClassFixture<ClientSe
         Assert.NotEqual("connected", (await StatusAsync("direct-live")).GetProperty("State").GetString());
     }
 
+    [Fact]
+    public async Task ShortAudioFrameCarriesOnlyItsOwnSamples()
+    {
+        await f.ConnectAsync();
+        // A 10 ms stereo frame: 480 samples a channel.
+        var opus = new byte[1275];
+        var length = Concentus.OpusCodecFactory.CreateEncoder(48000, 2, Concentus.Enums.OpusApplication.OPUS_APPLICATION_AUDIO)
+            .Encode(new short[960], 480, opus, opus.Length);
+        var since = f.Rpc.Received;
+        var heard = f.Rpc.WaitForAsync("audio.frame", a => a.GetProperty("sessionId").GetString() == ClientSessionFixture.SessionId
+            && !a.GetProperty("plc").GetBoolean(), since: since);
+        for (var seq = 1_000; !heard.IsCompleted; seq++)
+        {
+            f.Host.SendAudioFrame(new AudioFrameMessage { SequenceNumber = seq, SampleRate = 48000, Channels = 2, SamplesPerChannel = 480, OpusPayload = opus[..length] });
+            await Task.WhenAny(heard, Task.Delay(300));
+        }
+        Assert.Equal(480 * 2 * 2, Convert.FromBase64String((await heard)[0].GetProperty("base64").GetString()!).Length);
+    }
+
+    [Fact]
+    public async Task ShownWindowStartsAFreshStallWindow()
+    {
+        await f.ConnectAsync();
+        var session = new { sessionId = ClientSessionFixture.SessionId };
+        await f.Rpc.CallAsync("session.setVisibility", new { session.sessionId, visible = false });
+        await Task.Delay(3500);
+        await f.Rpc.CallAsync("session.setVisibility", new { session.sessionId, visible = true });
+        var since = f.Rpc.Received;
+        // Quick typing right after the window shows, before any frame: no frame is overdue yet.
+        for (var i = 0; i < 6; i++) await f.Rpc.CallAsync("input.send", new { session.sessionId, kind = "mouse.down", x = 1, y = 1, button = "left" });
+        await Task.Delay(1500);
+        Assert.Equal(0, f.Rpc.Count("host.unresponsive_hint", since));
+    }
+
+    [Fact]
+    public async Task PairingAfterConnectingToAnotherHostAttestsThatHost()
+    {
+        Assert.True((await f.Rpc.CallAsync("auth.login", new { email = "ada@test", password = "pw-ada" })).GetProperty("success").GetBoolean());
+        using var hostA = await AttestingHostAsync("pair-a", "Host A");
+        Assert.True((await f.Rpc.CallAsync("unattended.attestCurrentHost")).GetProperty("success").GetBoolean());
+
+        using var hostB = await AttestingHostAsync("pair-b", "Host B");
+        var stepUp = await f.Rpc.CallAsync("unattended.startPasskeyStepup");
+        using (var browser = new HttpClient()) (await browser.PostAsync(stepUp.GetProperty("confirmUrl").GetString(), null)).EnsureSuccessStatusCode();
+        var pair = await f.Rpc.CallAsync("unattended.pairCurrentHost", new { passkeyStepupToken = stepUp.GetProperty("confirmToken").GetString() });
+        Assert.Equal("Host B", pair.GetProperty("deviceName").GetString());
+        foreach (var sessionId in new[] { "pair-a", "pair-b" }) await f.Rpc.CallAsync("session.disconnect", new { sessionId });
+    }
+
+    /// <summary>A host that answers attest requests as <paramref name="name"/>, connected to as <paramref name="sessionId"/>.</summary>
+    private async Task<LiteNetHost> AttestingHostAsync(string sessionId, string name)
+    {
+        var host = new LiteNetHost();
+        host.OnUnattendedAttestRequest += r => host.SendUnattendedAttestResponse(new UnattendedAttestResponseMessage
+        {
+            RequestId = r.RequestId, Success = true, HardwareFingerprint = "fp-" + name, PublicKeyPem = "pem-" + name,
+            KeyStorage = "software", AttestationMethod = "test", DeviceName = name,
+        });
+        Assert.True(await host.StartAsync(LiteNetLinkFixture.FreeUdpPort(out var port), enableEncryption: true, enableNatTraversal: false));
+        var since = f.Rpc.Received;
+        await f.Rpc.CallAsync("session.connectDirect", new { address = "127.0.0.1", port, sessionId });
+        await f.Rpc.WaitForAsync("session.connected", n => n.GetProperty("sessionId").GetString() == sessionId, since: since);
+        return host;
+    }
+
     private Task<JsonElement> StatusAsync(string sessionId) => f.Rpc.CallAsync("session.status", new { sessionId });
 }
