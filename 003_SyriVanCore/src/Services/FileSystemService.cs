@@ -55,18 +55,15 @@ public sealed class FileSystemService
         }
         set
         {
-            // The in-memory level changes even when writing the file fails; the next refresh in
-            // the getter can then bring back whatever the file still holds.
-            _access = value;
+            // The file is written first and a failed write reaches the caller: the in-memory level
+            // changes only once the file holds it, as the getter's next refresh would otherwise
+            // bring back whatever the file still holds.
             if (_accessStatePath is not null)
             {
-                try
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(_accessStatePath)!);
-                    File.WriteAllText(_accessStatePath, value.ToString());
-                }
-                catch { /* best-effort */ }
+                Directory.CreateDirectory(Path.GetDirectoryName(_accessStatePath)!);
+                File.WriteAllText(_accessStatePath, value.ToString());
             }
+            _access = value;
         }
     }
 
@@ -323,10 +320,11 @@ public sealed class FileSystemService
     private string ResolvePath(string raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) throw new ArgumentException("empty path");
-        // Only a leading double backslash is refused; a forward-slash form such as
-        // "//server/share" passes this check and reaches Path.GetFullPath unchanged.
+        // The resolved path is checked too: on Windows a forward-slash form such as "//server/share"
+        // passes the first check, and GetFullPath turns it into "\\server\share".
         if (raw.StartsWith(@"\\")) throw new UnauthorizedAccessException("UNC paths not supported");
         var full = Path.GetFullPath(raw);
+        if (full.StartsWith(@"\\")) throw new UnauthorizedAccessException("UNC paths not supported");
         return full;
     }
 
