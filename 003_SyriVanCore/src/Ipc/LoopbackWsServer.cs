@@ -187,7 +187,8 @@ namespace SyriVan.Core.Ipc
                 if (_sendLocks.TryRemove(connId, out var sem)) sem.Dispose();
                 try
                 {
-                    if (ws.State == WebSocketState.Open)
+                    // A client's close frame leaves the socket in CloseReceived; it is answered too.
+                    if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
                         await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
                 }
                 catch { }

@@ -48,7 +48,7 @@ public sealed class ClipboardSyncService : IDisposable
         // OriginId is new for each instance, so events from this instance are recognised as echoes
         // only by this same instance.
         OriginId = Guid.NewGuid().ToString("N");
-        _provider.OnLog += msg => _log.Invoke(msg);
+        _provider.OnLog += _log;
     }
 
     public void Start()
@@ -86,23 +86,23 @@ public sealed class ClipboardSyncService : IDisposable
 
         try
         {
-            // Content is recorded as applied only when the provider reports a successful write.
+            // Remember we apply this content before writing it, so a local poll that reads it
+            // right after the write doesn't echo it back. A failed write forgets it again.
+            lock (_appliedLock)
+            {
+                var expiry = DateTime.UtcNow.AddSeconds(DedupWindowSeconds);
+                _recentlyApplied[message.ContentHash ?? ""] = expiry;
+                PruneExpiredLocked();
+            }
             if (_provider.Write(message.Text))
             {
-                // Remember we applied this content so our next local poll
-                // doesn't echo it back.
-                lock (_appliedLock)
-                {
-                    var expiry = DateTime.UtcNow.AddSeconds(DedupWindowSeconds);
-                    _recentlyApplied[message.ContentHash ?? ""] = expiry;
-                    PruneExpiredLocked();
-                }
                 // Setting this to the remote ContentHash makes the next poll stop at the hash
                 // comparison. That only works when the sender hashes the same way ComputeHash does
                 // (SHA-256 of UTF-8, lowercase hex).
                 _lastSeenHash = message.ContentHash;
                 _log.Invoke($"[clipboard] applied remote event ({byteLen} B, hash={Trunc(message.ContentHash)})");
             }
+            else lock (_appliedLock) _recentlyApplied.Remove(message.ContentHash ?? "");
         }
         catch (Exception ex)
         {
@@ -220,6 +220,7 @@ public sealed class ClipboardSyncService : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
+        _provider.OnLog -= _log;
         try { _cts.Cancel(); } catch { }
         // Waits at most 2 s. Cancellation ends the pending delay, so the loop normally exits
         // within one poll.

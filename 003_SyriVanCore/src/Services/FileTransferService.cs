@@ -304,6 +304,7 @@ public sealed class FileTransferService : IDisposable
         catch (Exception ex)
         {
             _log($"[file-xfer] chunk write failed transfer={m.TransferId}: {ex.Message}");
+            _receivers.TryRemove(m.TransferId, out _);
             CleanupReceiver(state, success: false, error: ex.Message);
             _sendCancel(state.SessionTag, new FileTransferCancelMessage { TransferId = m.TransferId, Reason = "io-error" });
         }
@@ -401,6 +402,7 @@ public sealed class FileTransferService : IDisposable
         finally
         {
             _receivers.TryRemove(state.TransferId, out _);
+            state.Hasher.Dispose();
         }
     }
 
@@ -430,6 +432,7 @@ public sealed class FileTransferService : IDisposable
     private void CleanupReceiver(ReceiverState state, bool success, string? error)
     {
         try { state.Stream?.Dispose(); } catch { /* ignore */ }
+        state.Hasher.Dispose();
         try { if (File.Exists(state.PartPath)) File.Delete(state.PartPath); }
         catch { /* ignore */ }
         FireProgress(state.TransferId, state.FileName, state.ExpectedSize, state.WrittenBytes,
@@ -533,6 +536,7 @@ public sealed class FileTransferService : IDisposable
         foreach (var r in _receivers.Values)
         {
             try { r.Stream?.Dispose(); } catch { }
+            r.Hasher.Dispose();
             try { if (File.Exists(r.PartPath)) File.Delete(r.PartPath); } catch { }
         }
         _receivers.Clear();
