@@ -38,6 +38,8 @@ public sealed class AudioRpc : IDisposable
     private long _framesEmitted;
     private long _bytesSent;
     private System.Threading.Timer? _statsTimer;
+    private LiteNetHost? _boundHost;
+    private Action? _onClientConnected;
 
     public AudioRpc(LoopbackWsServer server, Func<LiteNetHost?> getHost, IAudioCaptureSource capture)
     {
@@ -90,8 +92,9 @@ public sealed class AudioRpc : IDisposable
     {
         // Start runs on the thread pool so capture initialization and notifications do not block
         // the network host's connect callback.
-        host.OnClientConnected += () => _ = Task.Run(StartIfPeer);
-        host.OnClientDisconnected += () => StopRunning();
+        _boundHost = host;
+        host.OnClientConnected += _onClientConnected = () => _ = Task.Run(StartIfPeer);
+        host.OnClientDisconnected += StopRunning;
     }
 
     private void StartIfPeer()
@@ -238,6 +241,13 @@ public sealed class AudioRpc : IDisposable
         // being torn down.
         try { _statsTimer?.Dispose(); } catch { /* ignore */ }
         _statsTimer = null;
+        // Detached so a later connect cannot restart the disposed capture source.
+        if (_boundHost != null)
+        {
+            _boundHost.OnClientConnected -= _onClientConnected;
+            _boundHost.OnClientDisconnected -= StopRunning;
+            _boundHost = null;
+        }
         StopRunning();
         try { _capture.Dispose(); } catch { /* ignore */ }
         try { _encoder?.Dispose(); } catch { /* ignore */ }

@@ -19,7 +19,7 @@ namespace SyriVan.Host.Daemon;
 ///   - BindToHost() binds to whatever LiteNetHost the supplied func returns (a func so
 ///     the caller can defer binding); Register() binds once and exposes "input.bind".
 ///   - When the peer count drops to zero all held input is released.
-///   - Detaches OnMouseEvent / OnKeyboardEventEx on dispose. Subscribers from other code
+///   - Detaches OnMouseEvent / OnKeyboardEventEx / OnPeerCountChanged on dispose. Subscribers from other code
 ///     paths are unaffected.
 ///
 /// Wire-up (after the host is assigned):
@@ -228,12 +228,11 @@ public sealed class InputDispatchRpc : IDisposable
 
     public void Dispose()
     {
-        // OnPeerCountChanged is not detached here, so HandlePeerCount can still run after
-        // disposal.
         if (_wired != null)
         {
             _wired.OnMouseEvent      -= HandleMouse;
             _wired.OnKeyboardEventEx -= HandleKeyboard;
+            _wired.OnPeerCountChanged -= HandlePeerCount;
             _wired = null;
         }
     }
