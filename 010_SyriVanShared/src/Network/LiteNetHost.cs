@@ -459,6 +459,8 @@ namespace SyriVan.Shared.Network
                 else
                 {
                     OnLog?.Invoke($"❌ Failed to start LiteNetHost on port {port}");
+                    // Stop does nothing while not running, so a router mapping made above is released here.
+                    _ = PortMappingService.ReleaseAsync(msg => OnLog?.Invoke(msg));
                     return false;
                 }
             }
@@ -1160,6 +1162,7 @@ namespace SyriVan.Shared.Network
             public NetPeer Peer { get; }
             public SecureChannel? SecureChannel { get; set; }
             public ECDiffieHellman? Ecdh { get; set; }
+            public bool HandshakeAccepted { get; set; }
             public DateTime ConnectedAt { get; }
 
             public PeerSession(NetPeer peer)
@@ -1232,7 +1235,7 @@ namespace SyriVan.Shared.Network
         // ===== Host inbound receive pipeline =====
         /// <summary>Common receive entry for all peers. Unwraps EncryptedMessage
         /// wrappers using the per-peer SecureChannel; for plaintext packets, dispatches
-        /// to inbound handler.
+        /// to inbound handler (before an accepted handshake only handshake and ping/pong).
         ///
         /// Downgrade defense: once a SecureChannel reports IsInitialized, the peer MUST
         /// send all non-handshake messages wrapped in EncryptedMessage. A plaintext
@@ -1285,6 +1288,17 @@ namespace SyriVan.Shared.Network
                     var innerReader = new NetDataReader();
                     innerReader.SetSource(plain, 1, plain.Length);
                     DispatchInbound(peer, inner, innerReader, channelNumber, deliveryMethod);
+                    return;
+                }
+
+                // Before an accepted handshake only handshake + ping/pong messages are taken, so a peer
+                // that never handshakes cannot inject input or requests.
+                if (session?.HandshakeAccepted != true &&
+                    messageType != SyriVanMessageType.HandshakeRequest &&
+                    messageType != SyriVanMessageType.Ping &&
+                    messageType != SyriVanMessageType.Pong)
+                {
+                    OnLog?.Invoke($"⚠️ Plaintext {messageType} received before the handshake — dropping");
                     return;
                 }
 
@@ -1449,15 +1463,24 @@ namespace SyriVan.Shared.Network
                         break;
 
                     case SyriVanMessageType.ClipboardEvent:
-                        OnClipboardEvent?.Invoke(ClipboardEventSerializer.Deserialize(reader));
+                        if (!MayInjectInputFrom(peer))
+                            OnLog?.Invoke($"🔒 ClipboardEvent from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                        else
+                            OnClipboardEvent?.Invoke(ClipboardEventSerializer.Deserialize(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferStart:
-                        OnFileTransferStart?.Invoke(FileTransferSerializers.DeserializeStart(reader));
+                        if (!MayInjectInputFrom(peer))
+                            OnLog?.Invoke($"🔒 FileTransferStart from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                        else
+                            OnFileTransferStart?.Invoke(FileTransferSerializers.DeserializeStart(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferChunk:
-                        OnFileTransferChunk?.Invoke(FileTransferSerializers.DeserializeChunk(reader));
+                        if (!MayInjectInputFrom(peer))
+                            OnLog?.Invoke($"🔒 FileTransferChunk from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                        else
+                            OnFileTransferChunk?.Invoke(FileTransferSerializers.DeserializeChunk(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferAck:
@@ -1465,15 +1488,24 @@ namespace SyriVan.Shared.Network
                         break;
 
                     case SyriVanMessageType.FileTransferComplete:
-                        OnFileTransferComplete?.Invoke(FileTransferSerializers.DeserializeComplete(reader));
+                        if (!MayInjectInputFrom(peer))
+                            OnLog?.Invoke($"🔒 FileTransferComplete from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                        else
+                            OnFileTransferComplete?.Invoke(FileTransferSerializers.DeserializeComplete(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferCancel:
-                        OnFileTransferCancel?.Invoke(FileTransferSerializers.DeserializeCancel(reader));
+                        if (!MayInjectInputFrom(peer))
+                            OnLog?.Invoke($"🔒 FileTransferCancel from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                        else
+                            OnFileTransferCancel?.Invoke(FileTransferSerializers.DeserializeCancel(reader));
                         break;
 
                     case SyriVanMessageType.RemoteRpcRequest:
-                        OnRemoteRpcRequest?.Invoke(RemoteRpcSerializer.DeserializeRequest(reader));
+                        if (!MayInjectInputFrom(peer))
+                            OnLog?.Invoke($"🔒 RemoteRpcRequest from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                        else
+                            OnRemoteRpcRequest?.Invoke(RemoteRpcSerializer.DeserializeRequest(reader));
                         break;
 
                     case SyriVanMessageType.RemoteRpcResponse:
@@ -1645,7 +1677,10 @@ namespace SyriVan.Shared.Network
             try
             {
                 // === PROTOCOL VERSION ENFORCEMENT ===
-                if (!SyriVanProtocol.IsCompatibleVersion(handshakeRequest.ProtocolVersion))
+                // With encryption on, a request without a public key is refused too: the channel
+                // would stay plaintext while the response says encryption is enabled.
+                bool keyMissing = _encryptionEnabled && handshakeRequest.PublicKey == null;
+                if (!SyriVanProtocol.IsCompatibleVersion(handshakeRequest.ProtocolVersion) || keyMissing)
                 {
                     var reject = new HandshakeResponseMessage
                     {
@@ -1654,7 +1689,9 @@ namespace SyriVan.Shared.Network
                         Capabilities = ServerCapabilities.WscCodec,
                         EncryptionEnabled = false,
                         SessionId = string.Empty,
-                        ErrorMessage = $"Incompatible protocol version: client sent '{handshakeRequest.ProtocolVersion}', host requires '1.1.0'. Please update both sides."
+                        ErrorMessage = keyMissing
+                            ? "Encryption required: the handshake request carried no public key."
+                            : $"Incompatible protocol version: client sent '{handshakeRequest.ProtocolVersion}', host requires '1.1.0'. Please update both sides."
                     };
                     var rejectWriter = new NetDataWriter();
                     rejectWriter.Put((byte)51);
@@ -1715,6 +1752,7 @@ namespace SyriVan.Shared.Network
                     }
                     // else: client without per-peer Ecdh — handshake proceeds unencrypted
                 }
+                if (session != null) session.HandshakeAccepted = true;
 
                 var writer = new NetDataWriter();
                 writer.Put((byte)51);

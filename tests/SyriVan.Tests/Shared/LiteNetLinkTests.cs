@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using LiteNetLib;
+using LiteNetLib.Utils;
 using SyriVan.Shared.Messages;
 using SyriVan.Shared.Network;
 
@@ -13,6 +15,7 @@ public sealed class LiteNetLinkFixture : IAsyncLifetime
     public LiteNetClient Client { get; } = new();
     public ConnectionEstablishedMessage? Marker { get; private set; }
     public List<string> HostLog { get; } = new();
+    public int Port { get; private set; }
 
     public async Task InitializeAsync()
     {
@@ -22,7 +25,7 @@ public sealed class LiteNetLinkFixture : IAsyncLifetime
         var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         Client.OnConnected += () => connected.TrySetResult();
         Client.OnConnectionEstablished += m => Marker = m;
-        Client.Connect("127.0.0.1", port);
+        Client.Connect("127.0.0.1", Port = port);
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
@@ -155,5 +158,90 @@ public class LiteNetLinkTests : IClassFixture<LiteNetLinkFixture>
         Assert.Equal(new List<(int, int)> { (0, 0), (21, 11) }, m.ChangedTiles);
         var r = await request.Task.WaitAsync(Wait);
         Assert.Equal((3, (21, 11)), (r.FrameNumber, Assert.Single(r.Tiles)));
+    }
+
+    [Fact]
+    public async Task InputSentBeforeAnyHandshakeIsNotInjected()
+    {
+        using var host = new LiteNetHost();
+        Assert.True(await host.StartAsync(LiteNetLinkFixture.FreeUdpPort(out var port), enableEncryption: true, enableNatTraversal: false));
+        var keys = 0;
+        host.OnKeyboardEvent += (_, _, _, _) => Interlocked.Increment(ref keys);
+        var listener = new EventBasedNetListener();
+        var connected = new TaskCompletionSource<NetPeer>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var pong = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        listener.PeerConnectedEvent += p => connected.TrySetResult(p);
+        listener.NetworkReceiveEvent += (_, r, _, _) => { if (r.GetByte() == (byte)SyriVanMessageType.Pong) pong.TrySetResult(); };
+        var peer = new NetManager(listener) { UnsyncedEvents = true, ChannelsCount = 6 };
+        peer.Start();
+        try
+        {
+            peer.Connect("127.0.0.1", port, string.Empty);
+            var toHost = await connected.Task.WaitAsync(Wait);
+            var key = new NetDataWriter();
+            KeyboardEventSerializer.Serialize(key, SyriVanMessageType.KeyDown, 65, false, false, false);
+            toHost.Send(key, 0, DeliveryMethod.ReliableOrdered);
+            var ping = new NetDataWriter();
+            PingPongSerializer.Serialize(ping, SyriVanMessageType.Ping, 1, 0);
+            toHost.Send(ping, 0, DeliveryMethod.ReliableOrdered);
+
+            // The pong comes after the host took the key press on the same ordered channel.
+            await pong.Task.WaitAsync(Wait);
+            Assert.Equal(0, keys);
+        }
+        finally { peer.Stop(); }
+    }
+
+    [Fact]
+    public async Task AHandshakeWithoutAKeyIsRefusedWhileEncryptionIsOn()
+    {
+        using var host = new LiteNetHost();
+        Assert.True(await host.StartAsync(LiteNetLinkFixture.FreeUdpPort(out var port), enableEncryption: true, enableNatTraversal: false));
+        using var plain = new LiteNetClient();
+        var outcome = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        plain.OnConnected += () => outcome.TrySetResult("connected");
+        plain.OnLog += m => { if (m.Contains("Handshake rejected")) outcome.TrySetResult("rejected"); };
+        await plain.InitializeAsync(enableEncryption: false, enableNatTraversal: false);
+
+        plain.Connect("127.0.0.1", port);
+
+        Assert.Equal("rejected", await outcome.Task.WaitAsync(Wait));
+    }
+
+    [Fact]
+    public async Task AnObserversClipboardIsNotAppliedWhileThePrimaryControls()
+    {
+        using var observer = new LiteNetClient();
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        observer.OnConnected += () => connected.TrySetResult();
+        await observer.InitializeAsync(enableEncryption: true, enableNatTraversal: false);
+        observer.Connect("127.0.0.1", _f.Port);
+        await connected.Task.WaitAsync(Wait);
+        var moved = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var after = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var clips = new List<string?>();
+        Action<SyriVanMessageType, int, int, MouseButton, int> onMouse = (_, _, _, _, _) => moved.TrySetResult();
+        Action<ClipboardEventMessage> onClip = m => { lock (clips) clips.Add(m.OriginId); };
+        Action<TileRequestMessage> onTiles = r => { if (r.FrameNumber == 44) after.TrySetResult(); };
+        _f.Host.OnMouseEvent += onMouse;
+        _f.Host.OnClipboardEvent += onClip;
+        _f.Host.OnTileRequest += onTiles;
+        try
+        {
+            _f.Client.SendMouseEvent(SyriVanMessageType.MouseMove, 10, 10);
+            await moved.Task.WaitAsync(Wait);
+            observer.SendClipboardEvent(new ClipboardEventMessage { OriginId = "observer", Text = "from observer", Timestamp = 4 });
+            // Sent after the clipboard on the same ordered channel, so it arrives after it.
+            observer.SendTileRequest(new TileRequestMessage { FrameNumber = 44, Tiles = { (1, 1) } });
+
+            await after.Task.WaitAsync(Wait);
+            lock (clips) Assert.DoesNotContain("observer", clips);
+        }
+        finally
+        {
+            _f.Host.OnMouseEvent -= onMouse;
+            _f.Host.OnClipboardEvent -= onClip;
+            _f.Host.OnTileRequest -= onTiles;
+        }
     }
 }
