@@ -55,7 +55,8 @@ namespace SyriVan.Shared.Configuration
             return new AppSettings();
         }
 
-        public void Save()
+        /// <summary>Returns false when the settings could not be written.</summary>
+        public bool Save()
         {
             try
             {
@@ -67,22 +68,23 @@ namespace SyriVan.Shared.Configuration
                 // expects.
                 var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(SettingsPath, json);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>
         /// The defaults here repeat the property initializers and must be kept in step with them;
-        /// Reset also saves to disk.
+        /// Reset also saves to disk and returns whether that worked.
         /// </summary>
-        public void Reset()
+        public bool Reset()
         {
             Theme = "Light";
             LastServerUrl = "wss://relay.service.example/ws";
             RememberServerUrl = true;
             ScreenCaptureQuality = 75;
             ScreenCaptureFps = 30;
-            Save();
+            return Save();
         }
     }
 }

@@ -71,8 +71,10 @@ namespace SyriVan.Shared.Diagnostics
                 {
                     string json = JsonSerializer.Serialize(_metrics, _jsonOptions);
                     // Overwrites the whole file each time, so the cost grows with the total number
-                    // of stored frames.
-                    File.WriteAllText(METRICS_FILE, json);
+                    // of stored frames. Written aside and moved over the file, so a crash mid-write
+                    // never leaves it truncated.
+                    File.WriteAllText(METRICS_FILE + ".tmp", json);
+                    File.Move(METRICS_FILE + ".tmp", METRICS_FILE, overwrite: true);
                 }
                 catch (Exception ex)
                 {

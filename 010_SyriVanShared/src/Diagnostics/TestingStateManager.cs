@@ -75,7 +75,9 @@ namespace SyriVan.Shared.Diagnostics
                     // The checkpoint time is updated on every save, including the periodic ones.
                     _state.LastCheckpoint = DateTime.UtcNow;
                     string json = JsonSerializer.Serialize(_state, _jsonOptions);
-                    File.WriteAllText(STATE_FILE, json);
+                    // Written aside and moved over the file, so a crash mid-write never leaves it truncated.
+                    File.WriteAllText(STATE_FILE + ".tmp", json);
+                    File.Move(STATE_FILE + ".tmp", STATE_FILE, overwrite: true);
                 }
                 catch (Exception ex)
                 {

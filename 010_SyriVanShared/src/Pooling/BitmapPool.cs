@@ -16,7 +16,7 @@ namespace SyriVan.Shared.Pooling
         private readonly int _height;
         private readonly int _maxPoolSize;
         private int _currentPoolSize;
-        private bool _disposed;
+        private volatile bool _disposed;
 
         /// <summary>
         /// Gets the total number of bitmaps in the pool
@@ -112,6 +112,9 @@ namespace SyriVan.Shared.Pooling
             if (_pool.Count < _maxPoolSize)
             {
                 _pool.Add(bitmap);
+                // A Dispose that ran after the check above has already emptied the bag.
+                if (_disposed)
+                    Clear();
             }
             else
             {

@@ -20,6 +20,8 @@ public sealed class SignalingClient : IDisposable
         if (_disposed) throw new ObjectDisposedException(nameof(SignalingClient));
         try
         {
+            // A reconnect first closes and releases the previous socket, receive loop and token.
+            await TryCloseAsync();
             // Cleared so a loop that ends after this connect reports a lost connection instead of
             // treating it as a deliberate close.
             _closing     = false;
