@@ -23,10 +23,12 @@ public sealed class LiteNetLinkFixture : IAsyncLifetime
         Assert.True(await Host.StartAsync(FreeUdpPort(out var port), enableEncryption: true, enableNatTraversal: false));
         await Client.InitializeAsync(enableEncryption: true, enableNatTraversal: false);
         var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var marked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         Client.OnConnected += () => connected.TrySetResult();
-        Client.OnConnectionEstablished += m => Marker = m;
+        Client.OnConnectionEstablished += m => { Marker = m; marked.TrySetResult(); };
         Client.Connect("127.0.0.1", Port = port);
-        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // The marker follows the handshake answer in its own message.
+        await Task.WhenAll(connected.Task, marked.Task).WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     public Task DisposeAsync()
