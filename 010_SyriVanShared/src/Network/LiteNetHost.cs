@@ -1375,6 +1375,17 @@ namespace SyriVan.Shared.Network
         {
             try
             {
+                // Clipboard, file pushes and remote RPC requests act on the host as input does, so an
+                // observer's pass the same gate.
+                if (messageType is SyriVanMessageType.ClipboardEvent or SyriVanMessageType.FileTransferStart
+                        or SyriVanMessageType.FileTransferChunk or SyriVanMessageType.FileTransferComplete
+                        or SyriVanMessageType.FileTransferCancel or SyriVanMessageType.RemoteRpcRequest
+                    && !MayInjectInputFrom(peer))
+                {
+                    OnLog?.Invoke($"🔒 {messageType} from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                    return;
+                }
+
                 switch (messageType)
                 {
                     case SyriVanMessageType.HandshakeRequest:
@@ -1463,24 +1474,15 @@ namespace SyriVan.Shared.Network
                         break;
 
                     case SyriVanMessageType.ClipboardEvent:
-                        if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 ClipboardEvent from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
-                        else
-                            OnClipboardEvent?.Invoke(ClipboardEventSerializer.Deserialize(reader));
+                        OnClipboardEvent?.Invoke(ClipboardEventSerializer.Deserialize(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferStart:
-                        if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 FileTransferStart from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
-                        else
-                            OnFileTransferStart?.Invoke(FileTransferSerializers.DeserializeStart(reader));
+                        OnFileTransferStart?.Invoke(FileTransferSerializers.DeserializeStart(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferChunk:
-                        if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 FileTransferChunk from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
-                        else
-                            OnFileTransferChunk?.Invoke(FileTransferSerializers.DeserializeChunk(reader));
+                        OnFileTransferChunk?.Invoke(FileTransferSerializers.DeserializeChunk(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferAck:
@@ -1488,24 +1490,15 @@ namespace SyriVan.Shared.Network
                         break;
 
                     case SyriVanMessageType.FileTransferComplete:
-                        if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 FileTransferComplete from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
-                        else
-                            OnFileTransferComplete?.Invoke(FileTransferSerializers.DeserializeComplete(reader));
+                        OnFileTransferComplete?.Invoke(FileTransferSerializers.DeserializeComplete(reader));
                         break;
 
                     case SyriVanMessageType.FileTransferCancel:
-                        if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 FileTransferCancel from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
-                        else
-                            OnFileTransferCancel?.Invoke(FileTransferSerializers.DeserializeCancel(reader));
+                        OnFileTransferCancel?.Invoke(FileTransferSerializers.DeserializeCancel(reader));
                         break;
 
                     case SyriVanMessageType.RemoteRpcRequest:
-                        if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 RemoteRpcRequest from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
-                        else
-                            OnRemoteRpcRequest?.Invoke(RemoteRpcSerializer.DeserializeRequest(reader));
+                        OnRemoteRpcRequest?.Invoke(RemoteRpcSerializer.DeserializeRequest(reader));
                         break;
 
                     case SyriVanMessageType.RemoteRpcResponse:
