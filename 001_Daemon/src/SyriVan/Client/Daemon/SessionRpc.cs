@@ -789,6 +789,12 @@ public sealed class SessionRpc : IDisposable
 
             var myEpoch = Interlocked.Increment(ref _connectEpoch);
             _pin = pin;
+            // A failed attempt tears the session down only while it is the newest one; a newer connect
+            // or a disconnect that superseded it owns what the session holds now.
+            void DisconnectIfCurrent()
+            {
+                if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+            }
 
             var cts = CancellationTokenSource.CreateLinkedTokenSource(outer);
             _flowCts = cts;
@@ -875,7 +881,7 @@ public sealed class SessionRpc : IDisposable
                     Console.WriteLine($"[session:{SessionId}] backend-token success={tokenResp.Success} hasJwt={!string.IsNullOrEmpty(tokenResp.JwtToken)} error={tokenResp.Error}");
                     if (!tokenResp.Success || string.IsNullOrEmpty(tokenResp.JwtToken))
                     {
-                        if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                        DisconnectIfCurrent();
                         return Fail("Backend lieferte keinen Session-Token: " + (tokenResp.Error ?? "unbekannt"));
                     }
                     sessionJwt = tokenResp.JwtToken;
@@ -1044,7 +1050,7 @@ public sealed class SessionRpc : IDisposable
                 if (!sigConnected)
                 {
                     try { sig.Dispose(); } catch { }
-                    if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                    DisconnectIfCurrent();
                     return Fail("SignalingClient.ConnectAsync gab false zurück.");
                 }
 
@@ -1095,7 +1101,7 @@ public sealed class SessionRpc : IDisposable
                 // Wait for the relay's PeerCandidates (fires when the host joins).
                 if (await Task.WhenAny(peerCandidatesTcs.Task, Task.Delay(TimeSpan.FromSeconds(6), ct)) != peerCandidatesTcs.Task)
                 {
-                    if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                    DisconnectIfCurrent();
                     return Fail("Timeout: keine Host-Candidates innerhalb 6 s. Host-PC online + eingeloggt?");
                 }
                 var peerCandidates = await peerCandidatesTcs.Task;
@@ -1124,15 +1130,14 @@ public sealed class SessionRpc : IDisposable
             }
             catch (OperationCanceledException)
             {
-                // A newer connect or a disconnect that cancelled this attempt owns what the session
-                // holds now; only this attempt's own client is released then.
-                if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                // Only this attempt's own client is released when a newer one superseded it.
+                DisconnectIfCurrent();
                 try { flowClient?.Dispose(); } catch { }
                 return Fail("Verbindungsversuch abgebrochen.");
             }
             catch (Exception ex)
             {
-                if (myEpoch == Volatile.Read(ref _connectEpoch)) Disconnect(!isAutoReconnect);
+                DisconnectIfCurrent();
                 try { flowClient?.Dispose(); } catch { }
                 return Fail(ex.Message);
             }
