@@ -9,18 +9,13 @@ namespace SyriVan.Tests.Core;
 /// <summary>The loopback JSON-RPC server as a daemon runs it, found through its endpoint file as a UI finds it.</summary>
 public class LoopbackWsServerTests
 {
-    private static readonly JsonSerializerOptions EndpointJson = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() },
-    };
-
     [Fact]
     public async Task ClientFindsServerByEndpointFileAndGetsAnswersAndNotifications()
     {
         using var server = new LoopbackWsServer(DaemonRole.Host);
         server.Start();
         var path = EndpointFile.PathFor(DaemonRole.Host);
-        var endpoint = JsonSerializer.Deserialize<EndpointDescriptor>(File.ReadAllText(path), EndpointJson)!;
+        var endpoint = JsonSerializer.Deserialize<EndpointDescriptor>(File.ReadAllText(path), DaemonProcess.EndpointJson)!;
         if (!OperatingSystem.IsWindows())
             Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(path));
 

@@ -14,7 +14,8 @@ namespace SyriVan.Tests.Daemons.Harness;
 /// </summary>
 public sealed class DaemonProcess : IAsyncDisposable
 {
-    private static readonly JsonSerializerOptions EndpointJson = new(JsonSerializerDefaults.Web)
+    /// <summary>How an endpoint file's JSON reads, as <see cref="EndpointFile"/> writes it.</summary>
+    internal static readonly JsonSerializerOptions EndpointJson = new(JsonSerializerDefaults.Web)
     {
         Converters = { new JsonStringEnumConverter() },
     };
