@@ -28,7 +28,7 @@ public class ClientDaemonFixture : IAsyncLifetime
     public virtual async Task InitializeAsync()
     {
         await Stub.InitializeAsync();
-        Daemon = await DaemonProcess.StartAsync(DaemonProcess.ProgramDll("001_Daemon", "SyriVan.Client.Daemon"),
+        Daemon = await DaemonProcess.StartAsync(DaemonProcess.ProgramDll("SyriVan.Client.Daemon"),
             DaemonRole.Client, ClientEnv());
     }
 

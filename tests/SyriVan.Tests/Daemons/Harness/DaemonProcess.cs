@@ -46,16 +46,16 @@ public sealed class DaemonProcess : IAsyncDisposable
     }
 
     /// <summary>
-    /// The built dll of a program project (e.g. "001_Daemon", "SyriVan.Client.Daemon") in the
-    /// configuration and target framework the tests were built in; the test project references
+    /// The built dll of a program project (e.g. "SyriVan.Client.Daemon", in the folder of that name) in
+    /// the configuration and target framework the tests were built in; the test project references
     /// the program project so it is built.
     /// </summary>
-    public static string ProgramDll(string projectFolder, string assemblyName)
+    public static string ProgramDll(string project)
     {
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var repo = bin;
         while (!File.Exists(Path.Combine(repo.FullName, "SyriVan.sln"))) repo = repo.Parent!;
-        return Path.Combine(repo.FullName, projectFolder, "bin", bin.Parent!.Name, bin.Name, assemblyName + ".dll");
+        return Path.Combine(repo.FullName, project, "bin", bin.Parent!.Name, bin.Name, project + ".dll");
     }
 
     /// <summary>
