@@ -30,7 +30,7 @@ public class HostDaemonFixture : ClientDaemonFixture
     /// <summary>A caller on the client daemon that keeps every notification since the fixture started.</summary>
     public RpcCaller Client { get; private set; } = null!;
 
-    public static string HostDll => DaemonProcess.ProgramDll("005_SyriVanHostDaemon");
+    public static string HostDll => DaemonProcess.ProgramDll("SyriVan.Host.Daemon");
 
     protected override Dictionary<string, string?> ClientEnv()
     {
