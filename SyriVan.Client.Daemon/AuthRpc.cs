@@ -470,35 +470,3 @@ public sealed class AuthRpc
         });
     }
 }
-
-internal static class TaskExtensions
-{
-    /// <summary>
-    /// Returns as soon as ct is cancelled while the wrapped task keeps running; it has no
-    /// cancellation of its own.
-    /// </summary>
-    public static async Task<T> WaitAsync<T>(this Task<T> task, CancellationToken ct)
-    {
-        var tcs = new TaskCompletionSource();
-        using var reg = ct.Register(() => tcs.TrySetCanceled(ct));
-        var completed = await Task.WhenAny(task, tcs.Task);
-        if (ReferenceEquals(completed, tcs.Task))
-        {
-            ct.ThrowIfCancellationRequested();
-        }
-        // Awaiting the finished task again passes on its result or its original exception.
-        return await task;
-    }
-
-    public static async Task WaitAsync(this Task task, CancellationToken ct)
-    {
-        var tcs = new TaskCompletionSource();
-        using var reg = ct.Register(() => tcs.TrySetCanceled(ct));
-        var completed = await Task.WhenAny(task, tcs.Task);
-        if (ReferenceEquals(completed, tcs.Task))
-        {
-            ct.ThrowIfCancellationRequested();
-        }
-        await task;
-    }
-}
