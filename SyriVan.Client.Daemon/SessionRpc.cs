@@ -730,10 +730,10 @@ public sealed class SessionRpc : IDisposable
                     });
                     // Re-announce the role a little later in case the UI
                     // was not yet listening for the first notification.
-                    var role_sid = SessionId;
-                    var role_isServiceMode = marker.IsServiceMode;
-                    var role_isPrimary = marker.IsPrimary;
-                    var role_peerCount = marker.PeerCount;
+                    var roleSessionId = SessionId;
+                    var roleIsServiceMode = marker.IsServiceMode;
+                    var roleIsPrimary = marker.IsPrimary;
+                    var rolePeerCount = marker.PeerCount;
                     _ = Task.Run(async () =>
                     {
                         foreach (var delay in new[] { 800, 2500 })
@@ -741,10 +741,10 @@ public sealed class SessionRpc : IDisposable
                             await Task.Delay(delay).ConfigureAwait(false);
                             try {
                                 _server.Notify("session.role_assigned", new {
-                                    sessionId = role_sid,
-                                    isPrimary = role_isPrimary,
-                                    peerCount = role_peerCount,
-                                    isServiceMode = role_isServiceMode,
+                                    sessionId = roleSessionId,
+                                    isPrimary = roleIsPrimary,
+                                    peerCount = rolePeerCount,
+                                    isServiceMode = roleIsServiceMode,
                                 });
                             } catch { /* ws channel may have closed on teardown */ }
                         }
@@ -966,10 +966,10 @@ public sealed class SessionRpc : IDisposable
                         peerCount = marker.PeerCount,
                         isServiceMode = marker.IsServiceMode,
                     });
-                    var role_sid = SessionId;
-                    var role_isServiceMode = marker.IsServiceMode;
-                    var role_isPrimary = marker.IsPrimary;
-                    var role_peerCount = marker.PeerCount;
+                    var roleSessionId = SessionId;
+                    var roleIsServiceMode = marker.IsServiceMode;
+                    var roleIsPrimary = marker.IsPrimary;
+                    var rolePeerCount = marker.PeerCount;
                     _ = Task.Run(async () =>
                     {
                         foreach (var delay in new[] { 800, 2500 })
@@ -977,10 +977,10 @@ public sealed class SessionRpc : IDisposable
                             await Task.Delay(delay).ConfigureAwait(false);
                             try {
                                 _server.Notify("session.role_assigned", new {
-                                    sessionId = role_sid,
-                                    isPrimary = role_isPrimary,
-                                    peerCount = role_peerCount,
-                                    isServiceMode = role_isServiceMode,
+                                    sessionId = roleSessionId,
+                                    isPrimary = roleIsPrimary,
+                                    peerCount = rolePeerCount,
+                                    isServiceMode = roleIsServiceMode,
                                 });
                             } catch { /* ws channel may have closed on teardown */ }
                         }
