@@ -115,7 +115,7 @@ public sealed class SessionRpc : IDisposable
                     s.UserDisconnect();
                     _sessions.TryRemove(s.SessionId, out _);
                 }
-                return Task.FromResult(JsonSerializer.SerializeToElement(new { ok = true, sessionId = (string?)"all" }));
+                return Task.FromResult(JsonSerializer.SerializeToElement(new { ok = true, sessionId = "all" }));
             }
             if (_sessions.TryRemove(sid, out var session))
                 session.UserDisconnect();
@@ -448,7 +448,7 @@ public sealed class SessionRpc : IDisposable
         // actually changing on screen; a hidden window drops to 1 fps.
         private const int ActiveFps = 30;
         private const int ThrottledFps = 1;
-        private int _contentFps = 30;             // active-content ceiling (30/15/8 by tile rate)
+        private int _contentFps = ActiveFps;      // active-content ceiling (30/15/8 by tile rate)
         private int _lowActivityStreak = 0;       // consecutive sub-threshold windows
         private int _lastSentFps = -1;            // last value transmitted to host
         private const int MinContentFps = 8;      // floor for sparse-update content
