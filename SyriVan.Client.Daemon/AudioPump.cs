@@ -26,7 +26,7 @@ public sealed class AudioPump : IDisposable
     /// Reused for every decode, so each emitted frame must be copied out before the next Decode
     /// call overwrites it.
     /// </summary>
-    private readonly short[] _pcmBuffer = new short[1920];
+    private readonly short[] _pcmBuffer = new short[SyriVanOpusDecoder.FrameSamplesInterleaved];
 
     public AudioPump(LoopbackWsServer server, string sessionId)
     {
