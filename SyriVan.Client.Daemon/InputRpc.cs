@@ -69,20 +69,20 @@ public sealed class InputRpc
                     break;
                 case "mouse.doubleclick":
                     {
-                        var dx = GetInt(@params, "x") ?? 0;
-                        var dy = GetInt(@params, "y") ?? 0;
+                        var x = GetInt(@params, "x") ?? 0;
+                        var y = GetInt(@params, "y") ?? 0;
                         var doubleButton = ParseButton(GetString(@params, "button"));
                         // Hosts without the double-press capability get two separate down/up pairs
                         // on the second click. The first click is expected to arrive through its
                         // own calls.
                         if (client.ServerCaps.HasFlag(ServerCapabilities.MouseDoublePress))
                         {
-                            client.SendMouseDoubleClick(dx, dy, doubleButton);
+                            client.SendMouseDoubleClick(x, y, doubleButton);
                         }
                         else
                         {
-                            client.SendMouseEvent(SyriVanMessageType.MouseDown, dx, dy, doubleButton, 0);
-                            client.SendMouseEvent(SyriVanMessageType.MouseUp, dx, dy, doubleButton, 0);
+                            client.SendMouseEvent(SyriVanMessageType.MouseDown, x, y, doubleButton, 0);
+                            client.SendMouseEvent(SyriVanMessageType.MouseUp, x, y, doubleButton, 0);
                         }
                         break;
                     }
