@@ -87,20 +87,20 @@ public sealed class UnattendedClientRpc
         if (!TryReadPairingId(@params, out var pairingId))
             return Fail("bad-params", "pairingId required.");
 
-        bool? forceFlag = null;
-        // A missing key, or any value that is not a JSON boolean, leaves forceFlag null, and the
+        bool? favorite = null;
+        // A missing key, or any value that is not a JSON boolean, leaves favorite null, and the
         // backend then flips the current state. An explicit true or false sets the state instead.
         if (@params is { ValueKind: JsonValueKind.Object } e
             && e.TryGetProperty("favorite", out var favEl))
         {
-            if (favEl.ValueKind == JsonValueKind.True) forceFlag = true;
-            else if (favEl.ValueKind == JsonValueKind.False) forceFlag = false;
+            if (favEl.ValueKind == JsonValueKind.True) favorite = true;
+            else if (favEl.ValueKind == JsonValueKind.False) favorite = false;
         }
 
         UnattendedFavoriteResponse resp;
         try
         {
-            resp = await _api.ToggleUnattendedFavoriteAsync(pairingId, forceFlag).ConfigureAwait(false);
+            resp = await _api.ToggleUnattendedFavoriteAsync(pairingId, favorite).ConfigureAwait(false);
         }
         catch (HttpRequestException hre)
         {
