@@ -153,7 +153,7 @@ public sealed class FrameStreamRpc
                     width = tileSide,
                     height = tileSide,
                     pixelFormat = "bgra",
-                    @base64 = tile,
+                    base64 = tile,
                 });
             }
         }

@@ -90,7 +90,7 @@ public sealed class TileDecodePump : IDisposable
                     width = bitmap.Width,
                     height = bitmap.Height,
                     pixelFormat = "bgra",
-                    @base64 = Convert.ToBase64String(bitmap.GetPixelSpan()),
+                    base64 = Convert.ToBase64String(bitmap.GetPixelSpan()),
                 });
             }
             _server.Notify("frame.complete", new { sessionId = _sessionId, sequence });
