@@ -108,8 +108,7 @@ public sealed class AuthRpc
 
     private Task<JsonElement> GetStoredAsync(JsonElement? _, CancellationToken __)
     {
-        var hasStored = _persistence.Has(ScopeAuth);
-        return Task.FromResult(JsonSerializer.SerializeToElement(new { stored = hasStored }));
+        return Task.FromResult(JsonSerializer.SerializeToElement(new { stored = _persistence.Has(ScopeAuth) }));
     }
 
     private async Task<JsonElement> LoginAsync(JsonElement? @params, CancellationToken ct)

@@ -124,10 +124,9 @@ public sealed class HostsRpc
             });
 
             // One working source is enough for ok = true. The hosts list is then partial.
-            var anySuccess = attended.Success || unattended.Success;
             return JsonSerializer.SerializeToElement(new
             {
-                ok = anySuccess,
+                ok = attended.Success || unattended.Success,
                 hosts = rows,
             });
         }
