@@ -283,17 +283,17 @@ namespace SyriVan.Core.Ipc
                 // JSON-RPC 2.0 codes: -32700 parse error, -32600 invalid request, -32601 method
                 // not found, -32603 internal error. The id is null because the request could not
                 // be read.
-                return JsonSerializer.Serialize(JsonRpcResponse.Fail(null, -32700, "invalid JSON"));
+                return JsonSerializer.Serialize(JsonRpcResponse.Fail(null, JsonRpcErrorCodes.ParseError, "invalid JSON"));
             }
             // This error, like the unknown-method one below, is returned even for a call without
             // an id.
             if (req is null || string.IsNullOrEmpty(req.Method))
-                return JsonSerializer.Serialize(JsonRpcResponse.Fail(req?.Id, -32600, "missing method"));
+                return JsonSerializer.Serialize(JsonRpcResponse.Fail(req?.Id, JsonRpcErrorCodes.InvalidRequest, "missing method"));
 
             Log($"rpc {req.Method} id={req.Id?.ToString() ?? "(notif)"}");
 
             if (!_handlers.TryGetValue(req.Method, out var handler))
-                return JsonSerializer.Serialize(JsonRpcResponse.Fail(req.Id, -32601, $"unknown method '{req.Method}'"));
+                return JsonSerializer.Serialize(JsonRpcResponse.Fail(req.Id, JsonRpcErrorCodes.MethodNotFound, $"unknown method '{req.Method}'"));
 
             try
             {
@@ -306,7 +306,7 @@ namespace SyriVan.Core.Ipc
             {
                 Log($"Handler '{req.Method}' threw: {ex.Message}");
                 // The exception message is sent to the client as the error text.
-                return JsonSerializer.Serialize(JsonRpcResponse.Fail(req.Id, -32603, ex.Message));
+                return JsonSerializer.Serialize(JsonRpcResponse.Fail(req.Id, JsonRpcErrorCodes.InternalError, ex.Message));
             }
         }
 
