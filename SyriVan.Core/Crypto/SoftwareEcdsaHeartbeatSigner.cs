@@ -92,20 +92,17 @@ namespace SyriVan.Core.Crypto
 
         private void Persist()
         {
-            var privatePem = ExportECPrivateKeyPem(_ecdsa);
-            _persistence.Save(KeyScope, privatePem, rememberMe: true);
+            _persistence.Save(KeyScope, ExportECPrivateKeyPem(_ecdsa), rememberMe: true);
         }
 
         private static string ExportECPrivateKeyPem(ECDsa key)
         {
-            var der = key.ExportECPrivateKey();
-            return PemEncode("EC PRIVATE KEY", der);
+            return PemEncode("EC PRIVATE KEY", key.ExportECPrivateKey());
         }
 
         private static string ExportSubjectPublicKeyInfoPem(ECDsa key)
         {
-            var der = key.ExportSubjectPublicKeyInfo();
-            return PemEncode("PUBLIC KEY", der);
+            return PemEncode("PUBLIC KEY", key.ExportSubjectPublicKeyInfo());
         }
 
         /// <summary>

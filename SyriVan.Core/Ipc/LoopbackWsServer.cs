@@ -202,8 +202,7 @@ namespace SyriVan.Core.Ipc
             {
                 var responseJson = await DispatchAsync(msg, ct).ConfigureAwait(false);
                 if (responseJson is null) return; // notification, no response
-                byte[] out_ = Encoding.UTF8.GetBytes(responseJson);
-                await SendSerializedAsync(connId, ws, out_, ct).ConfigureAwait(false);
+                await SendSerializedAsync(connId, ws, Encoding.UTF8.GetBytes(responseJson), ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)

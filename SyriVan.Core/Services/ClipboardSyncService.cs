@@ -90,8 +90,7 @@ public sealed class ClipboardSyncService : IDisposable
             // right after the write doesn't echo it back. A failed write forgets it again.
             lock (_appliedLock)
             {
-                var expiry = DateTime.UtcNow.AddSeconds(DedupWindowSeconds);
-                _recentlyApplied[message.ContentHash ?? ""] = expiry;
+                _recentlyApplied[message.ContentHash ?? ""] = DateTime.UtcNow.AddSeconds(DedupWindowSeconds);
                 PruneExpiredLocked();
             }
             if (_provider.Write(message.Text))

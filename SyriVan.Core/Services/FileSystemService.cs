@@ -334,8 +334,7 @@ public sealed class FileSystemService
         {
             // A root such as "C:\" or "/" has no parent, which gives null here and hides the "up"
             // link.
-            var parent = Directory.GetParent(resolved);
-            return parent?.FullName;
+            return Directory.GetParent(resolved)?.FullName;
         }
         catch { return null; }
     }
