@@ -58,9 +58,9 @@ namespace SyriVan.Core.Auth
             EnsureDirectory();
             var path = PathFor(deviceTokenKey);
             // Every key uses the same SealScope. The key only selects the file name.
-            var sealed_ = _sealer.Protect(Encoding.UTF8.GetBytes(deviceToken), SealScope);
+            var blob = _sealer.Protect(Encoding.UTF8.GetBytes(deviceToken), SealScope);
             var tmp = path + ".tmp";
-            File.WriteAllBytes(tmp, sealed_);
+            File.WriteAllBytes(tmp, blob);
             if (_applyAcl) TryRestrictAcl(tmp);
             File.Move(tmp, path, overwrite: true);
         }
@@ -72,8 +72,8 @@ namespace SyriVan.Core.Auth
             if (!File.Exists(path)) return null;
             try
             {
-                var sealed_ = File.ReadAllBytes(path);
-                return Encoding.UTF8.GetString(_sealer.Unprotect(sealed_, SealScope));
+                var blob = File.ReadAllBytes(path);
+                return Encoding.UTF8.GetString(_sealer.Unprotect(blob, SealScope));
             }
             catch (CryptographicException)
             {
