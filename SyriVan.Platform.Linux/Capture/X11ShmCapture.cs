@@ -134,7 +134,7 @@ public sealed class X11ShmCapture : ITileFrameSource, IDisposable
                 {
                     // The X open failure is reported differently for a pure Wayland session, where
                     // no X server is reachable.
-                    OnLog?.Invoke("Pure-Wayland-Session erkannt (WAYLAND_DISPLAY gesetzt, kein DISPLAY) — Screen-Capture nicht moeglich. Bitte XWayland installieren (default auf Ubuntu/Fedora/Mint) oder auf eine Distro mit X11-Session wechseln. xdg-desktop-portal-Support fuer Pure-Wayland-Capture ist Welle-B-Followup.");
+                    OnLog?.Invoke("Pure-Wayland-Session erkannt (WAYLAND_DISPLAY gesetzt, kein DISPLAY) — Screen-Capture nicht moeglich. Bitte XWayland installieren (default auf Ubuntu/Fedora/Mint) oder auf eine Distro mit X11-Session wechseln. xdg-desktop-portal-Support fuer Pure-Wayland-Capture folgt spaeter.");
                 }
                 else
                 {

@@ -5,9 +5,8 @@ using System.IO;
 namespace SyriVan.Platform.Linux.Capture.Portal;
 
 /// <summary>
-/// Hand-rolled SPA-POD serializer (per platform-linux.md §13.5 "Hand-rolled SPA-POD serializer in
-/// plain C#"). Builds an <c>EnumFormat</c> object literal for the PipeWire stream via
-/// <c>ScreenCast::SelectSources</c>'s <c>pipewire-format</c> option — encodes
+/// Hand-rolled SPA-POD serializer in plain C#. Builds an <c>EnumFormat</c> object literal for the
+/// PipeWire stream via <c>ScreenCast::SelectSources</c>'s <c>pipewire-format</c> option — encodes
 /// <c>raw video · BGRA · any size × 60Hz</c>.
 /// </summary>
 /// <remarks>
