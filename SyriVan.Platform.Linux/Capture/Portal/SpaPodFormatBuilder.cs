@@ -125,8 +125,8 @@ internal static class SpaPodFormatBuilder
         var totalSize = (int)ms.Position - bodyStart;
         var bytes = ms.ToArray();
         // The size field counts only the object body, not its own 8-byte size/type prefix, so it
-        // is patched as Position minus bodyStart; for the current properties that is 8 + 16 + 16 +
-        // 8 + 64 + 48 + 48 = 208 bytes.
+        // is patched as Position minus bodyStart; for the current properties that is 8 + 24 + 24 +
+        // 56 + 56 + 56 = 224 bytes.
         BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(headerStart, 4), (uint)totalSize);
         return bytes;
     }
