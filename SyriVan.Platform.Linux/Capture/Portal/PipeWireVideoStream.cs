@@ -158,7 +158,7 @@ internal sealed class PipeWireVideoStream : IDisposable
 
             int connectRc = LibPipeWireNative.pw_stream_connect(
                 _stream,
-                0, // input direction
+                LibPipeWireNative.PW_DIRECTION_INPUT,
                 _nodeId,
                 flags,
                 paramsArr,
@@ -369,7 +369,7 @@ internal sealed class PipeWireVideoStream : IDisposable
     {
         // id 4 (SPA_PARAM_Format) signals the negotiated format; id 3
         // (SPA_PARAM_EnumFormat) also carries a parseable POD.
-        if (id != 3u && id != 4u)
+        if (id != SpaPodFormatBuilder.SPA_PARAM_EnumFormat && id != 4u)
         {
             return;
         }
