@@ -394,10 +394,10 @@ public sealed class WlrootsScreenCopyCapture : ITileFrameSource, IDisposable
                 var tok = line.Split(' ', 2);
                 if (tok.Length < 1) continue;
                 var res = tok[0].Split('x', 2);
-                if (res.Length == 2 && int.TryParse(res[0], out var bw)
-                    && int.TryParse(res[1], out var bh))
+                if (res.Length == 2 && int.TryParse(res[0], out var width)
+                    && int.TryParse(res[1], out var height))
                 {
-                    return (bw, bh);
+                    return (width, height);
                 }
             }
             return null;

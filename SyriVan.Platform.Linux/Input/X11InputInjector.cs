@@ -76,13 +76,13 @@ public sealed class X11InputInjector : IInputInjector
                 case MouseEventType.MiddleDown: Button(ButtonMiddle, true); break;
                 case MouseEventType.MiddleUp: Button(ButtonMiddle, false); break;
                 case MouseEventType.DoubleClick:
-                    var b = message.Button switch
+                    var button = message.Button switch
                     {
                         MouseButton.Right => ButtonRight,
                         MouseButton.Middle => ButtonMiddle,
                         _ => ButtonLeft,
                     };
-                    for (int i = 0; i < 2; i++) { Button(b, true); Button(b, false); }
+                    for (int i = 0; i < 2; i++) { Button(button, true); Button(button, false); }
                     break;
                 case MouseEventType.MouseWheel:
                     // X has no wheel amount, only steps: one per started notch of 120.
