@@ -170,8 +170,7 @@ public sealed class X11ShmCapture : ITileFrameSource, IDisposable
 
             // XShmSegmentInfo lives on the heap so X can fill it in place.
             _shminfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<XShmSegmentInfo>());
-            var shminfo = default(XShmSegmentInfo);
-            Marshal.StructureToPtr(shminfo, _shminfoPtr, false);
+            Marshal.StructureToPtr(default(XShmSegmentInfo), _shminfoPtr, false);
 
             // XShmCreateImage returns the X-client XImage (.data is patched below).
             _image = XShmCreateImage(_display, visual, depth, 2 /* ZPixmap */, nint.Zero, _shminfoPtr, (uint)_width, (uint)_height);

@@ -412,9 +412,7 @@ internal sealed class PipeWireVideoStream : IDisposable
         IntPtr end = IntPtr.Add(cur, (int)podSize);
 
         // Skip the 8 bytes (id + class) at offset 8.
-        IntPtr propStart = IntPtr.Add(cur, 8);
-
-        IntPtr walker = propStart;
+        IntPtr walker = IntPtr.Add(cur, 8);
         // The walk stops at the first size property it finds; if none is found, Width and Height
         // keep their old values.
         while ((long)walker < (long)end)

@@ -92,7 +92,7 @@ public sealed class PortalScreenCastCapture : ITileFrameSource
             // Watch for the eventual completion so the abandoned task doesn't
             // surface as an UnobservedTaskException. We don't await it
             // because IsAvailable's caller is sync.
-            _ = probe.ContinueWith(t => { _ = t.Exception; return; }, TaskScheduler.Default);
+            _ = probe.ContinueWith(t => { _ = t.Exception; }, TaskScheduler.Default);
             return false;
         }
         catch
