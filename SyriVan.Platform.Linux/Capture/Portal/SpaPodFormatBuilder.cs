@@ -5,9 +5,8 @@ using System.IO;
 namespace SyriVan.Platform.Linux.Capture.Portal;
 
 /// <summary>
-/// Hand-rolled SPA-POD serializer (per platform-linux.md §13.5 "Hand-rolled SPA-POD serializer in
-/// plain C#"). Builds an <c>EnumFormat</c> object literal for the PipeWire stream via
-/// <c>ScreenCast::SelectSources</c>'s <c>pipewire-format</c> option — encodes
+/// Hand-rolled SPA-POD serializer in plain C#. Builds an <c>EnumFormat</c> object literal for the
+/// PipeWire stream via <c>ScreenCast::SelectSources</c>'s <c>pipewire-format</c> option — encodes
 /// <c>raw video · BGRA · any size × 60Hz</c>.
 /// </summary>
 /// <remarks>
@@ -126,8 +125,8 @@ internal static class SpaPodFormatBuilder
         var totalSize = (int)ms.Position - bodyStart;
         var bytes = ms.ToArray();
         // The size field counts only the object body, not its own 8-byte size/type prefix, so it
-        // is patched as Position minus bodyStart; for the current properties that is 8 + 16 + 16 +
-        // 8 + 64 + 48 + 48 = 208 bytes.
+        // is patched as Position minus bodyStart; for the current properties that is 8 + 24 + 24 +
+        // 56 + 56 + 56 = 224 bytes.
         BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(headerStart, 4), (uint)totalSize);
         return bytes;
     }
