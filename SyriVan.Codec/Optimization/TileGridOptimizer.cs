@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SkiaSharp;
 using SyriVan.Codec.Models;
-using CodecTileSize = SyriVan.Codec.Models.TileSize;
 
 namespace SyriVan.Codec.Optimization;
 
