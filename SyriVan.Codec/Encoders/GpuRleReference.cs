@@ -33,8 +33,7 @@ public static class GpuRleReference
         
         // Worst case is every byte equal to 0xFF, each escaped to two bytes, so 300 input bytes
         // need at most 600.
-        int outputSize = MaxOutputSize(rgb24.Length);
-        byte[] output = new byte[outputSize];
+        byte[] output = new byte[MaxOutputSize(rgb24.Length)];
         
         int actualSize = EncodeTileInto(rgb24, output);
         

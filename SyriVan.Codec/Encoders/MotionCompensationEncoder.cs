@@ -82,8 +82,7 @@ namespace SyriVan.Codec.Encoders
                     }
                 }
                 
-                Bitmap result = RGB24ToBitmap(shiftedRGB, shifted.Width, shifted.Height);
-                return result;
+                return RGB24ToBitmap(shiftedRGB, shifted.Width, shifted.Height);
             }
         }
 
