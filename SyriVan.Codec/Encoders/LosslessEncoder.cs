@@ -69,7 +69,7 @@ namespace SyriVan.Codec.Encoders
         }
         
         /// <summary>
-        /// Encode bytes directly (Moved for performance)
+        /// Encode bytes directly
         /// </summary>
         public byte[] EncodeDirect(byte[] rgb)
         {
