@@ -143,9 +143,9 @@ public static class PrivilegedInstaller
             log?.Invoke($"elevate: launched pid={pi.dwProcessId}, waiting for exit...");
             // Any negative waitMs maps to INFINITE; zero returns at once, so a still-running child
             // is reported as a timeout.
-            var waitr = WaitForSingleObject(pi.hProcess, waitMs < 0 ? INFINITE : (uint)waitMs);
+            var waitResult = WaitForSingleObject(pi.hProcess, waitMs < 0 ? INFINITE : (uint)waitMs);
             // On timeout the child is left running, and only its handles are closed in finally.
-            if (waitr != 0 /* WAIT_OBJECT_0 */)
+            if (waitResult != 0 /* WAIT_OBJECT_0 */)
             {
                 log?.Invoke("elevate: install did not finish in time (timeout).");
                 return new LaunchResult(true, -2, "timeout");

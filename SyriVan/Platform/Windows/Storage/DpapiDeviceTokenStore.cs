@@ -38,13 +38,13 @@ public sealed class DpapiDeviceTokenStore : IDeviceTokenStore
         var plain = Encoding.UTF8.GetBytes(deviceToken);
         // CurrentUser scope plus the fixed entropy means only the same Windows user, passing the
         // same entropy, can unprotect the blob.
-        var protected_ = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
+        var blob = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
 
         // Atomic replace
         var tmp = path + ".tmp";
         // Writing to a temp file and then moving it over the target means readers see either the
         // old or the new blob, never a half-written file.
-        File.WriteAllBytes(tmp, protected_);
+        File.WriteAllBytes(tmp, blob);
         File.Move(tmp, path, overwrite: true);
     }
 
