@@ -23,7 +23,7 @@ public sealed class DxgiMonitorEnumerator : SyriVan.Core.Abstractions.IMonitorEn
 }
 
 /// <summary>
-/// Phase 9 — GPU-Native Capture Pipeline (Staging-Texture-basiert)
+/// GPU-Native Capture Pipeline (Staging-Texture-basiert)
 ///
 /// REVOLUTION: Screen-Pixels werden NIEMALS auf die CPU kopiert!
 ///
@@ -47,14 +47,14 @@ public sealed class DxgiMonitorEnumerator : SyriVan.Core.Abstractions.IMonitorEn
 ///   5. Extract changed Tiles: CopyTextureRegion→StagingTexture → Map→Read (0-380 × 0.043MB)
 ///   6. Copy CurrentGray → PreviousGray (CopyResource)
 ///
-/// PHASE12.1 AENDERUNG:
+/// AENDERUNG:
 ///   Alte Pipeline hatte BgraSourceTexture als Staging-Texture (CpuAccess write).
 ///   CPU → GPU-Write ist ~60x langsamer wegen PCIe-Latenz.
 ///   Neue Pipeline: DXGI → DefaultTexture → Compute-Shader.
 ///   Nur der BGRA↔Gray8-Shader-Bind aendert sich, kein Shader-Code.
 ///   Gray8-Shader-Logik, TileChangeMap-Logik, Threshold-Berechnung: UNVERAENDERT.
 ///
-/// PHASE12.2 AENDERUNG — Fokus-Regression-Fix (2026-06-08):
+/// AENDERUNG — Fokus-Regression-Fix (2026-06-08):
 ///   Problem: Bei NeedsKeyframe wurde CopyResourceRegion in EINE Staging-Texture
 ///   fuer ALLE Tiles nacheinander ausgefuehrt ohne Flush/Map dazwischen.
 ///   Folge: Bei 140+ Tiles ueberschrieb jeder neue CopyResourceRegion-Call
@@ -159,12 +159,12 @@ public class GpuCapturePipeline : IDisposable
 
     // ================================================================
     // HLSL Shader Source (as embedded strings for runtime compilation)
-    // PHASE12.1: BGRA↔Gray8, TileChangeMap-Logik, Threshold-Berechnung: unveraendert
+    // BGRA↔Gray8, TileChangeMap-Logik, Threshold-Berechnung: unveraendert
     // ================================================================
 
     private const string HLSL_BGRA_TO_GRAY8 = @"
 // ============================================================
-// PHASE 9 — BGRA→Gray8 Compute Shader (cs_5_0)
+// BGRA→Gray8 Compute Shader (cs_5_0)
 // SyriVan Screen Codec — GPU-Accelerated Pipeline
 // ============================================================
 
@@ -208,7 +208,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
 
     private const string HLSL_DELTA_DETECTION = @"
 // ============================================================
-// PHASE 9 — Gray8 Delta Detection Compute Shader (cs_5_0)
+// Gray8 Delta Detection Compute Shader (cs_5_0)
 // SyriVan Screen Codec — GPU-Accelerated Pipeline
 // ============================================================
 
@@ -357,7 +357,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
     private void CreateGpuTextures()
     {
         // BGRA Source Texture (from DXGI, Copy target)
-        // PHASE12.1: Jetzt GPU-native (DefaultTexture). CPU darf NICHT lesen.
+        // Jetzt GPU-native (DefaultTexture). CPU darf NICHT lesen.
         _bgraSourceTexture = _gpuManager.CreateGpuTexture(
             _screenWidth, _screenHeight, Format.B8G8R8A8_UNorm,
             BindFlags.ShaderResource);
@@ -387,7 +387,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
         _previousGraySRV = _gpuManager.CreateSRV(_previousGrayTexture);
         _logger.Info($"Previous Gray8 Texture: {_screenWidth}x{_screenHeight} R8");
 
-        // PHASE12.2: Staging-Texture-Pool (bis zu 256 Staging-Textures für batchweise Extraction)
+        // Staging-Texture-Pool (bis zu 256 Staging-Textures für batchweise Extraction)
         _stagingPoolSize = Math.Min(_totalTiles, STAGING_POOL_SIZE);
         _stagingPool = new Texture2D[_stagingPoolSize];
         for (int i = 0; i < _stagingPoolSize; i++)
@@ -397,7 +397,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
             _stagingPool[i] = _gpuManager.CreateStagingTexture(
                 _tileWidth, _tileHeight, Format.B8G8R8A8_UNorm);
         }
-        _logger.Info($"PHASE12.2: Staging Pool: {_stagingPoolSize} × {_tileWidth}x{_tileHeight} B8G8R8A8 " +
+        _logger.Info($"Staging Pool: {_stagingPoolSize} × {_tileWidth}x{_tileHeight} B8G8R8A8 " +
             $"({_stagingPoolSize * _tileWidth * _tileHeight * 4 / 1024}KB GPU Memory)");
     }
 
@@ -454,7 +454,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
     /// Process a DXGI texture through the full GPU pipeline.
     /// Returns a dictionary of changed tile (tileX, tileY) → BGRA pixel data.
     ///
-    /// PHASE9 GPU-zentrierte Pipeline:
+    /// GPU-zentrierte Pipeline:
     /// 1. DXGI Texture → CopyResource → BgraSourceTexture (GPU, kein CPU-Memcpy)
     /// 2. ConvertBGRAtoGray8 Compute Shader (BgraSourceTexture SRV → CurrentGray UAV)
     /// 3. DetectChangedTiles Compute Shader (CurrentGray + PreviousGray SRV → TileChangeMap)
@@ -466,11 +466,11 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
     /// </summary>
     public (System.Collections.Generic.Dictionary<(int X, int Y), byte[]> Changed, System.Collections.Generic.List<(int X, int Y)> ChangedCoords) ProcessFrame(
         Texture2D dxgiTexture,
-        // PHASE10: forceFullFrame kommt von aussen (AdaptiveRefreshPolicy), nicht mehr von GPU-Adaptive-Mode
-        // PHASE12.3: healTiles ist additiv — Tiles, die im vorherigen Keyframe einen
-        //            fehlerhaften Readback hatten und deshalb noch veraltete Zustandsbytes tragen.
-        //            Sie werden im NORMALEN Delta-Pfad zusaetzlich zum GPU-Diff gesendet,
-        //            wodurch innerhalb weniger Frames garantiert ein korrekter Readback erfolgt.
+        // forceFullFrame kommt von aussen (AdaptiveRefreshPolicy), nicht mehr von GPU-Adaptive-Mode
+        // healTiles ist additiv — Tiles, die im vorherigen Keyframe einen
+        // fehlerhaften Readback hatten und deshalb noch veraltete Zustandsbytes tragen.
+        // Sie werden im NORMALEN Delta-Pfad zusaetzlich zum GPU-Diff gesendet,
+        // wodurch innerhalb weniger Frames garantiert ein korrekter Readback erfolgt.
         bool forceFullFrame = false,
         System.Collections.Generic.IReadOnlyList<(int X, int Y)>? healTiles = null)
     {
@@ -481,7 +481,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
         }
 
         // 1. Copy DXGI texture to BGRA source texture (GPU-only, no CPU memcpy)
-        //    NOTE: BGRA-Quelltextur ist jetzt DefaultTexture (PHASE12.1).
+        //    NOTE: BGRA-Quelltextur ist jetzt DefaultTexture.
         //    CPU darf NICHT Lesen oder Schreiben! Nur GPU-native Copy.
         _device.ImmediateContext.CopyResource(dxgiTexture, _bgraSourceTexture);
         // Set right after the source copy, so the retransmit paths may read this frame even if a
@@ -516,7 +516,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
             // 4. Readback tile-change-map (only 126 bytes!)
             changedCoords = ReadbackTileChangeMap();
 
-            // PHASE12.3: Heal-Exception — union mit den zu heilenden Tiles.
+            // Heal-Exception — union mit den zu heilenden Tiles.
             // Diese Tiles wurden im vorherigen Keyframe per GPU-Readback uebertragen
             // und hatten einen fehlerhaften Readback. Ihre Zustandsbytes im Encoder
             // sind noch nicht aktualisiert, obwohl sich der Pixelinhalt nicht geaendert
@@ -613,17 +613,17 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
 
     /// <summary>
     /// Extract pixel data for changed tiles from the GPU source texture.
-    /// PHASE12.1: The BGRA source texture is a DefaultTexture (GPU-only).
+    /// The BGRA source texture is a DefaultTexture (GPU-only).
     ///  Mapping it directly from the CPU therefore returns undefined driver data.
     ///  The source is copied tile by tile into staging textures,
     ///  which are the CPU-local read buffers.
-    /// PHASE12.2 FIX (2026-06-08):
+    /// FIX (2026-06-08):
     /// Root Cause des Fokus-Regressions-Effekts:
     /// Alte Version benutzte EINE Staging-Texture fuer ALLE Tiles nacheinander.
     /// Jeder CopyResourceRegion-Call ueberschrieb die Staging-Texture bevor
     /// der vorherige Map() aufgerufen wurde.
     ///
-    /// PHASE12.2 Loesung: Staging-Texture-POOL mit Batch-Pattern:
+    /// Loesung: Staging-Texture-POOL mit Batch-Pattern:
     /// - Pro Batch (max. Pool-Groesse): Copy[0..N] → Flush → Map/Read/Unmap[0..N]
     ///
     /// Jedes Tile eines Batches hat seine eigene Staging-Texture, kein Ueberschreiben.
@@ -641,7 +641,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
 
         int totalChanged = changedTiles.Count;
 
-        // PHASE12.2: Batchweiser GPU → CPU readback
+        // Batchweiser GPU → CPU readback
         // Pro Batch: alle Copies in eigene Staging-Texturen, dann Flush,
         // dann Map in Pool-Reihenfolge
         int tilesProcessed = 0;
@@ -706,7 +706,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
                 var dataBox = _gpuManager.MapStagingTexture(_stagingPool[i]);
                 try
                 {
-                    // PHASE12.2: Read pixel data row by row
+                    // Read pixel data row by row
                     // Destination: Buffer with tight packing (no RowPitch padding)
                     byte[] pixelBuffer = new byte[actualW * actualH * 4];
                     // The mapped row pitch can be larger than the tile width times 4, so rows are
@@ -772,7 +772,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
     public bool HasProcessedFrame => _hasProcessedFrame;
 
     // ================================================================
-    // PHASE12.2 — Selective Tile Retransmit
+    // Selective Tile Retransmit
     // ================================================================
 
     /// <summary>
@@ -908,7 +908,7 @@ void CSMain(uint3 dispatchThreadId : SV_DispatchThreadID)
         _currentGrayTexture?.Dispose();
         _previousGrayTexture?.Dispose();
 
-        // PHASE12.2: Dispose Staging-Texture-Pool
+        // Dispose Staging-Texture-Pool
         if (_stagingPool != null)
         {
             for (int i = 0; i < _stagingPool.Length; i++)
