@@ -40,7 +40,7 @@ namespace SyriVan.Platform.Windows.Capture
         // Throttled capture error logging: emits the latest failure reason at most once every ~2s.
         private DateTime _captureErrorNextLogTime = DateTime.MinValue;
         
-        // PHASE 1: Direct3D 11 Core
+        // Direct3D 11 Core
         private DXDevice? _device;
         private SharpDX.DXGI.OutputDuplication? _outputDuplication;
         private DXTexture2D? _screenTexture;
@@ -51,7 +51,7 @@ namespace SyriVan.Platform.Windows.Capture
         private int _screenTop;
         private bool _isInitialized;
 
-        // PHASE 9: GPU Compute Pipeline (neu!)
+        // GPU Compute Pipeline
         // Wenn aktiviert: GPU macht Grayscale + Delta-Detection + Tile-Extraction
         // CPU muss nur noch Tile-Bytes aus GPU holen und senden
         private GpuComputeManager? _gpuComputeManager;
@@ -90,7 +90,7 @@ namespace SyriVan.Platform.Windows.Capture
         /// </summary>
         public IReadOnlyList<(int x, int y)>? NextFrameHealTiles { get; set; }
         
-        // PHASE 2: High-Resolution Grayscale Edge Detection
+        // High-Resolution Grayscale Edge Detection
         private SyriVan.Shared.Utilities.LockFreeTileHashStorage? _tileHashes; // Lock-free tile hashes for parallel validation
         private SKBitmap? _referenceGrayFrame; // Gray8 reference frame for edge detection (16MB)
         private SKBitmap? _reusableFrame; // BGRA8888 frame (66MB)
@@ -271,12 +271,12 @@ namespace SyriVan.Platform.Windows.Capture
                         _useGpuPipeline = true;
                         // The new pipeline has no reference, so its first frame must be full.
                         _gpuFirstFrame = true;
-                        _logger.Info("PHASE 9: GPU Compute Pipeline bereit (Initialisierung bei erstem Frame)");
+                        _logger.Info("GPU Compute Pipeline bereit (Initialisierung bei erstem Frame)");
                         OnLog?.Invoke("🖥\uFE0F GPU Compute Pipeline bereit");
                     }
                     catch (Exception ex)
                     {
-                        _logger.Warn("PHASE 9: GPU Pipeline nicht verfügbar — CPU-Fallback aktiv: " + ex.Message);
+                        _logger.Warn("GPU Pipeline nicht verfügbar — CPU-Fallback aktiv: " + ex.Message);
                         OnLog?.Invoke("⚠\uFE0F GPU Pipeline nicht verfügbar — CPU-Fallback");
                         _useGpuPipeline = false;
                         _gpuComputeManager?.Dispose();
@@ -599,7 +599,7 @@ namespace SyriVan.Platform.Windows.Capture
                         // returns when it is null, and a successful acquire supplies it.
                         frameTexture = desktopResource!.QueryInterface<DXTexture2D>();
 
-                        // PHASE 9: GPU pipeline does grayscale, delta detection and tile extraction.
+                        // GPU pipeline does grayscale, delta detection and tile extraction.
                         if (_useGpuPipeline && _gpuPipeline != null)
                         {
                             try
@@ -607,7 +607,7 @@ namespace SyriVan.Platform.Windows.Capture
                                 if (!_gpuPipeline.IsInitialized)
                                 {
                                     _gpuPipeline.Initialize(_screenWidth, _screenHeight, tileWidth, tileHeight, GRAY_CHANGE_THRESHOLD, MIN_CHANGED_PIXELS_PER_TILE);
-                                    _logger.Info($"PHASE9-GPU: Pipeline initialisiert ({_screenWidth}x{_screenHeight}, Tiles={tileWidth}x{tileHeight})");
+                                    _logger.Info($"GPU: Pipeline initialisiert ({_screenWidth}x{_screenHeight}, Tiles={tileWidth}x{tileHeight})");
                                 }
 
                                 // The first GPU frame is always full, whatever the caller asked
@@ -631,13 +631,13 @@ namespace SyriVan.Platform.Windows.Capture
                                 var (gpuTiles, gpuPositions) = _gpuPipeline.ProcessFrame(frameTexture, gpuForceFull, healTiles);
                                 gpuStopwatch.Stop();
 
-                                _logger.Info($"PHASE9-GPU: {gpuPositions.Count} tiles in {gpuStopwatch.Elapsed.TotalMilliseconds:F2}ms (forceFullFrame={gpuForceFull})");
+                                _logger.Info($"GPU: {gpuPositions.Count} tiles in {gpuStopwatch.Elapsed.TotalMilliseconds:F2}ms (forceFullFrame={gpuForceFull})");
                                 _consecutiveCaptureErrors = 0;
                                 return (gpuTiles, gpuPositions, dirtyRects, moveInstructions);
                             }
                             catch (Exception ex)
                             {
-                                _logger.Error("PHASE9-GPU: Fehler in GPU Pipeline — CPU-Fallback aktiviert: " + ex.Message, ex);
+                                _logger.Error("GPU: Fehler in GPU Pipeline — CPU-Fallback aktiviert: " + ex.Message, ex);
                                 OnLog?.Invoke("⚠\uFE0F GPU Pipeline Fehler — CPU-Fallback");
                                 // After a GPU failure the CPU path is used from this same frame
                                 // on. Only a new Initialize turns the GPU pipeline back on.
@@ -666,7 +666,7 @@ namespace SyriVan.Platform.Windows.Capture
                         SKBitmap frame = _reusableFrame!;
                         nint framePixels = frame.GetPixels();
 
-                        // PHASE 3: Copy only dirty regions from GPU to the staging texture
+                        // Copy only dirty regions from GPU to the staging texture
                         var copyStopwatch = Stopwatch.StartNew();
                         int copiedPixels = 0;
                         if (isFirstCapture || forceFullFrame)
@@ -697,7 +697,7 @@ namespace SyriVan.Platform.Windows.Capture
                         }
                         copyStopwatch.Stop();
 
-                        _logger.Debug($"PHASE3-GPU-COPY: Copied {(isFirstCapture ? "ENTIRE screen" : $"{dirtyRects.Length} dirty rects")} ({copiedPixels:N0} pixels) from GPU to staging texture in {copyStopwatch.Elapsed.TotalMilliseconds:F1}ms");
+                        _logger.Debug($"GPU-COPY: Copied {(isFirstCapture ? "ENTIRE screen" : $"{dirtyRects.Length} dirty rects")} ({copiedPixels:N0} pixels) from GPU to staging texture in {copyStopwatch.Elapsed.TotalMilliseconds:F1}ms");
 
                         // Map is called after the copies queued above, and Read mapping waits for
                         // them. Unmap sits in finally so the texture is never left mapped.
@@ -732,7 +732,7 @@ namespace SyriVan.Platform.Windows.Capture
 
                             int totalPixels = _screenWidth * _screenHeight;
                             double copiedPercent = (double)copiedPixels / totalPixels * 100.0;
-                            _logger.Info($"PHASE3-SMART-COPY: {(isFirstCapture ? "ENTIRE screen" : $"{dirtyRects.Length} dirty rects")} ({copiedPixels:N0}/{totalPixels:N0} pixels = {copiedPercent:F2}%) | GPU→CPU={copyStopwatch.Elapsed.TotalMilliseconds:F1}ms, CPU→SKBitmap={cpuCopyStopwatch.Elapsed.TotalMilliseconds:F1}ms");
+                            _logger.Info($"SMART-COPY: {(isFirstCapture ? "ENTIRE screen" : $"{dirtyRects.Length} dirty rects")} ({copiedPixels:N0}/{totalPixels:N0} pixels = {copiedPercent:F2}%) | GPU→CPU={copyStopwatch.Elapsed.TotalMilliseconds:F1}ms, CPU→SKBitmap={cpuCopyStopwatch.Elapsed.TotalMilliseconds:F1}ms");
                         }
                         finally
                         {
