@@ -109,7 +109,7 @@ namespace SyriVan.Platform.Windows.Capture
 
         // DEBUG: Frame tracking for startup debugging
         private int _frameCounter = 0;
-        private const int STARTUP_FRAMES_SKIP_FALLBACK = 5; // First 5 frames are tagged as startup frames in tracking logs
+        private const int STARTUP_FRAME_COUNT = 5; // First 5 frames are tagged as startup frames in tracking logs
 
         private int _consecutiveCaptureErrors = 0; // reset to 0 on every successful capture
         private const int REINIT_AFTER_CONSECUTIVE_ERRORS = 3; // Re-duplicate output after N failures in a row
@@ -1317,11 +1317,11 @@ namespace SyriVan.Platform.Windows.Capture
 
             stopwatch.Stop();
             string message = $"ADAPTIVE-TRACKING: {currentDirtyRects.Length} current rects ({smallRects} small) → {oldPositions} old positions detected ({matched} matched, {minimalMovements} minimal movements) → {preConsolidation} pre-consolidation → {result.Count} final rects | Time: {stopwatch.ElapsedMilliseconds}ms";
-            // Frames up to STARTUP_FRAMES_SKIP_FALLBACK are only tagged in the log. Processing is
+            // Frames up to STARTUP_FRAME_COUNT are only tagged in the log. Processing is
             // the same.
-            if (_frameCounter <= STARTUP_FRAMES_SKIP_FALLBACK)
+            if (_frameCounter <= STARTUP_FRAME_COUNT)
             {
-                message += $" [STARTUP FRAME {_frameCounter}/{STARTUP_FRAMES_SKIP_FALLBACK}]";
+                message += $" [STARTUP FRAME {_frameCounter}/{STARTUP_FRAME_COUNT}]";
             }
             _logger.Debug(message);
             return result;
