@@ -305,7 +305,7 @@ namespace SyriVan.Platform.Windows.Capture
         /// <param name="forceFullFrame">Force full frame transmission (keyframe).</param>
         /// <param name="timeoutMs">Capture timeout in milliseconds (0 = immediate).</param>
         /// <returns>Changed tiles dictionary.</returns>
-        public Dictionary<(int x, int y), byte[]> CaptureFrame(int tileSide, bool forceFullFrame, int timeoutMs)
+        public Dictionary<(int col, int row), byte[]> CaptureFrame(int tileSide, bool forceFullFrame, int timeoutMs)
         {
             var (tiles, _, _, _) = CaptureFrameWithDirtyRects(tileSide, tileSide, timeoutMs, forceFullFrame);
             return tiles;
