@@ -6,7 +6,7 @@ using SyriVan.Shared.Services;
 namespace SyriVan.Host.Daemon;
 
 /// <summary>
-/// Spec §9 Option 1 — pulls cross-device messages from the backend API on
+/// Pulls cross-device messages from the backend API on
 /// behalf of the shell, so HTTP egress goes through this daemon.
 /// </summary>
 public sealed class MessagesRpc

@@ -4,7 +4,7 @@ using SyriVan.Core.Ipc;
 namespace SyriVan.Host.Daemon;
 
 /// <summary>
-/// Spec §2.2 Kap. 3.4 / v0.4.9 — exposes the host machine's monitors to the
+/// Exposes the host machine's monitors to the
 /// settings UI so the user can pick the one to share when capturing starts.
 /// </summary>
 public sealed class MonitorRpc

@@ -6,7 +6,7 @@ using SyriVan.Shared.Signaling;
 namespace SyriVan.Host.Daemon;
 
 /// <summary>
-/// Spec §2.2 Kap. 6.2 — exposes signaling/STUN state and lets the host shell
+/// Exposes signaling/STUN state and lets the host shell
 /// explicitly connect to the relay.
 /// </summary>
 public sealed class NetworkRpc : IDisposable
