@@ -31,7 +31,7 @@ public sealed class AudioRpc : IDisposable
     /// 1275 bytes is the largest single Opus packet, so one encoded frame always fits and the
     /// buffer can be reused for every frame.
     /// </summary>
-    private readonly byte[] _encodeBuffer = new byte[1275];
+    private readonly byte[] _encodeBuffer = new byte[SyriVanOpusEncoder.MaxEncodedBytes];
     private volatile bool _running;
     private volatile bool _enabled = true;
     private int _sequence;

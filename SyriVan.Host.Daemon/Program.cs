@@ -27,7 +27,6 @@ namespace SyriVan.Host.Daemon;
 internal static class Program
 {
     private const string PortEnvVar = "SYRIVAN_HOST_PORT";
-    private const int DefaultPort = 9050;
     /// <summary>The client daemon keeps the user's sign-in under this scope; the host reads it.</summary>
     private const string AuthScope = "auth";
 
@@ -84,7 +83,7 @@ internal static class Program
 
         using var net = new LiteNetHost();
         net.OnLog += Log;
-        var port = int.TryParse(Environment.GetEnvironmentVariable(PortEnvVar), out var p) ? p : DefaultPort;
+        var port = int.TryParse(Environment.GetEnvironmentVariable(PortEnvVar), out var p) ? p : SyriVanProtocol.DEFAULT_HOST_PORT;
         if (!await net.StartAsync(port))
         {
             Log($"[host] could not listen on UDP {port}");
