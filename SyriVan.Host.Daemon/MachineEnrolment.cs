@@ -104,12 +104,12 @@ internal static class MachineEnrolment
         }
 
         // A success response without a token is still a failure, since nothing could be persisted.
-        if (!((ApiResponse)response).Success || string.IsNullOrEmpty(response.DeviceToken))
+        if (!response.Success || string.IsNullOrEmpty(response.DeviceToken))
         {
             // Backend reason is passed through when present; message falls back Error, then
             // Message, then a fixed text.
             return new Result(false, response.Reason ?? "backend-error",
-                ((ApiResponse)response).Error ?? ((ApiResponse)response).Message ?? "Enrol rejected.");
+                response.Error ?? response.Message ?? "Enrol rejected.");
         }
 
         // ── 4. Persist the MACHINE-scope device token. ──
