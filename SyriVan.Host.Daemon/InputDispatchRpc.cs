@@ -94,7 +94,7 @@ public sealed class InputDispatchRpc : IDisposable
         int delta = @params?.TryGetProperty("delta", out var dv) == true ? dv.GetInt32() : 0;
         var button = @params?.TryGetProperty("button", out var bv) == true ? bv.GetString() : null;
         // Any button string other than right or middle, including null, maps to Left.
-        var wireButton = button switch
+        var injectorButton = button switch
         {
             "right" => SyriVan.Shared.Protocol.MouseButton.Right,
             "middle" => SyriVan.Shared.Protocol.MouseButton.Middle,
@@ -108,16 +108,16 @@ public sealed class InputDispatchRpc : IDisposable
                 break;
             case "mouse.down":
                 _injector.InjectMouseEvent(new MouseEventMessage {
-                    EventType = wireButton switch { SyriVan.Shared.Protocol.MouseButton.Right => MouseEventType.RightDown, SyriVan.Shared.Protocol.MouseButton.Middle => MouseEventType.MiddleDown, _ => MouseEventType.LeftDown },
-                    X = x, Y = y, Button = wireButton, Delta = 0 });
+                    EventType = injectorButton switch { SyriVan.Shared.Protocol.MouseButton.Right => MouseEventType.RightDown, SyriVan.Shared.Protocol.MouseButton.Middle => MouseEventType.MiddleDown, _ => MouseEventType.LeftDown },
+                    X = x, Y = y, Button = injectorButton, Delta = 0 });
                 break;
             case "mouse.up":
                 _injector.InjectMouseEvent(new MouseEventMessage {
-                    EventType = wireButton switch { SyriVan.Shared.Protocol.MouseButton.Right => MouseEventType.RightUp, SyriVan.Shared.Protocol.MouseButton.Middle => MouseEventType.MiddleUp, _ => MouseEventType.LeftUp },
-                    X = x, Y = y, Button = wireButton, Delta = 0 });
+                    EventType = injectorButton switch { SyriVan.Shared.Protocol.MouseButton.Right => MouseEventType.RightUp, SyriVan.Shared.Protocol.MouseButton.Middle => MouseEventType.MiddleUp, _ => MouseEventType.LeftUp },
+                    X = x, Y = y, Button = injectorButton, Delta = 0 });
                 break;
             case "mouse.doubleclick":
-                _injector.InjectMouseEvent(new MouseEventMessage { EventType = MouseEventType.DoubleClick, X = x, Y = y, Button = wireButton, Delta = 0 });
+                _injector.InjectMouseEvent(new MouseEventMessage { EventType = MouseEventType.DoubleClick, X = x, Y = y, Button = injectorButton, Delta = 0 });
                 break;
             case "mouse.wheel":
                 // A zero or missing delta becomes one upward notch of 120; pass a negative delta
