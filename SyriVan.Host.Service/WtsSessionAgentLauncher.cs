@@ -44,12 +44,12 @@ internal sealed class WtsSessionAgentLauncher : IAgentLauncher
         var hasUser = Interop.HasInteractiveUser(session);
         var locked = _isLocked();
         AgentDesktop desktop = SessionPolicy.DesktopFor(hasUser, locked);
-        bool userContext = desktop == AgentDesktop.Winlogon;
+        bool onWinlogon = desktop == AgentDesktop.SecureWinlogon;
         // A persistent launcher always uses the SYSTEM token; otherwise only the
         // Winlogon desktop does.
-        bool systemToken = _persistentSystem || userContext;
+        bool systemToken = _persistentSystem || onWinlogon;
 
-        var desktopName = userContext ? "winsta0\\Winlogon" : "winsta0\\default";
+        var desktopName = onWinlogon ? "winsta0\\Winlogon" : "winsta0\\default";
         var tokenName = systemToken ? "SYSTEM" : "user";
         _log?.Invoke($"agent spawn: session={session} hasUser={hasUser} locked={locked} " +
                      $"persistent={_persistentSystem} -> {desktopName} ({tokenName})");
@@ -62,7 +62,7 @@ internal sealed class WtsSessionAgentLauncher : IAgentLauncher
                 BuildCommandLine(spec),
                 spec.WorkingDirectory ?? Path.GetDirectoryName(spec.ExecutablePath),
                 systemToken,
-                userContext);
+                onWinlogon);
         }
         catch (Exception ex)
         {
