@@ -1,12 +1,3 @@
-using System.Buffers;
-using System.IO.Pipes;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Threading.Channels;
-using Microsoft.Win32.SafeHandles;
-
 namespace SyriVan.HostSupervision;
 
 /// <summary>
