@@ -32,7 +32,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     private string? _lastHostAddress;
     private int _lastHostPort;
 
-    // Multi-Candidate Connect (NAT Phase B.2c) — when the controller has both
+    // Multi-Candidate Connect — when the controller has both
     // a LAN address and a STUN srflx from the WebSocket relay, we ask LiteNet
     // to dial every known endpoint in parallel and take the first peer that
     // answers. Without this the connect would be pinned to whichever candidate
@@ -49,7 +49,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     private int _publicPort;
     private bool _encryptionEnabled;
     private string? _sessionId;
-    // 4.00.1-alpha task 1 (Phase 16M) — ServerCapabilities are read by the UI
+    // ServerCapabilities are read by the UI
     // thread (SendInputWire) and populated by the network thread (handshake
     // complete). Volatile.Read below forces an actual load on every read.
     // Exposed as a public property so callers can branch on
@@ -62,7 +62,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     public ServerCapabilities ServerCaps => (ServerCapabilities)Volatile.Read(ref _serverCapsRaw);
     private NatType _natType = NatType.Unknown; // Default until first STUN success
 
-    // Phase 16D: cached network context. The profile key is computed once at
+    // Cached network context. The profile key is computed once at
     // Initialize time (LAN + public IP are the inputs) and used to load and
     // store the per-network NAT profile.
     private string? _cachedNetworkKey;
@@ -73,7 +73,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     private int _framesReceived = 0;
     private long _tileFragmentRxCount;
 
-    // Phase B.2a — connection telemetry. Captured during STUN discovery +
+    // Connection telemetry. Captured during STUN discovery +
     // handshake so the success / failure event payload is self-contained once
     // the connection settles. _stunServerUsed is copied from the shared-helper
     // result and exposed via DiscoveryMethod. _hasEverConnected gates the
@@ -93,7 +93,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     public event Action? OnDisconnected;
 
     /// <summary>
-    /// Phase 13.11 — carries the LiteNetLib reason (ConnectionRejected vs
+    /// Carries the LiteNetLib reason (ConnectionRejected vs
     /// HostUnreachable vs NetworkUnreachable), a user-readable description and
     /// whether an automatic reconnect will be attempted after 2 s.
     /// </summary>
@@ -128,32 +128,32 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
     public event Action<FrameCompleteMessage>? OnFrameComplete;
     public event Action<TileGridInfoMessage>? OnTileGridInfo;
-    public event Action<TileManifestMessage>? OnTileManifest; // WSC - Phase 3
+    public event Action<TileManifestMessage>? OnTileManifest; // WSC
     public event Action<WscMoveRectMessage>? OnMoveRect; // WSC - MoveRect optimization
     public event Action<ConnectionEstablishedMessage>? OnConnectionEstablished;
-    // Phase 16J.1 — response to UnattendedAttestRequest. Subscribers
+    // Response to UnattendedAttestRequest. Subscribers
     // await this with a timeout to decide between flow branches.
     public event Action<UnattendedAttestResponseMessage>? OnUnattendedAttestResponse;
-    // 4.00.0-alpha.11 — bidirectional clipboard sync. Inbound side: Host
+    // Bidirectional clipboard sync. Inbound side: Host
     // pushes its clipboard when the user copies on the host. Outbound side
     // wired through SendClipboardEvent.
     public event Action<ClipboardEventMessage>? OnClipboardEvent;
-    // Phase 17.0a — CaptureStatusMessage. Surfaces "host is using a fallback
+    // CaptureStatusMessage. Surfaces "host is using a fallback
     // display" so the UI can render an info banner.
     public event Action<CaptureStatusMessage>? OnCaptureStatus;
-    // v4.00.4-alpha Milestone 6.5 — file transfer. Both directions of the
+    // File transfer. Both directions of the
     // wire pass these events to the shared sender/receiver state machine.
     public event Action<FileTransferStartMessage>? OnFileTransferStart;
     public event Action<FileTransferChunkMessage>? OnFileTransferChunk;
     public event Action<FileTransferAckMessage>? OnFileTransferAck;
     public event Action<FileTransferCompleteMessage>? OnFileTransferComplete;
     public event Action<FileTransferCancelMessage>? OnFileTransferCancel;
-    // v4.00.4-alpha Milestone 7 — generic JSON-RPC tunnel.
+    // Generic JSON-RPC tunnel.
     public event Action<RemoteRpcRequestMessage>? OnRemoteRpcRequest;
     public event Action<RemoteRpcResponseMessage>? OnRemoteRpcResponse;
-    // v4.00.6-alpha Phase 18H — multi-monitor monitor-list response.
+    // Multi-monitor monitor-list response.
     public event Action<MonitorListResponseMessage>? OnMonitorListResponse;
-    // Phase B.2i — host-to-controller audio frames.
+    // Host-to-controller audio frames.
     public event Action<AudioFrameMessage>? OnAudioFrame;
 
     // Properties
@@ -164,7 +164,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     public int PublicPort => _publicPort;
 
     /// <summary>
-    /// Phase B.2a — STUN server hostname that actually answered during the
+    /// STUN server hostname that actually answered during the
     /// last discovery attempt. Empty when STUN failed or has not yet been
     /// performed. Forwarded into the connection telemetry payload.
     /// </summary>
@@ -232,7 +232,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                 MaxConnectAttempts = 100_000
             };
 
-            // v4.00.17-alpha.10 — reserve the LiteNet port BEFORE STUN detection
+            // Reserve the LiteNet port BEFORE STUN detection
             // so the NAT mapping we learn back from the STUN server actually
             // refers to the port LiteNetLib owns.
             int reservedPort = 0;
@@ -274,7 +274,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                     {
                         OnLog?.Invoke($"⚠️ STUN discovery failed after {_stunServersTried} servers - NAT traversal may not work");
 
-                        // v4.00.0-alpha.24: there is no in-band UI signal for
+                        // There is no in-band UI signal for
                         // "STUN failed" — the user just sees a "waiting for host"
                         // hang. Send the failure telemetry NOW, before we attempt
                         // any signaling, so the dashboard shows a clean
@@ -295,7 +295,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                             stunServersTried: _stunServersTried);
                     }
 
-                    // Phase 16D: profile cache. For repeat connects at the same
+                    // Profile cache. For repeat connects at the same
                     // location we reuse the previously-detected NAT type and
                     // port-allocation delta instead of probing again.
                     _cachedNetworkKey = NetworkProfileCache.ComputeNetworkKey();
@@ -315,11 +315,11 @@ public class LiteNetClient : INetEventListener, IDisposable
                     }
                     else
                     {
-                        // Detect NAT type (Phase B.2)
+                        // Detect NAT type
                         _natType = await StunClient.DetectNatTypeAsync();
                         OnLog?.Invoke($"🔍 NAT type detected: {_natType}");
 
-                        // Phase 16A — on Symmetric NAT, measure the delta between
+                        // On Symmetric NAT, measure the delta between
                         // consecutive port allocations.
                         try
                         {
@@ -354,7 +354,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                 }
             }
 
-            // v4.00.17-alpha.10 — Start on the port we reserved for STUN.
+            // Start on the port we reserved for STUN.
             // If the OS can't rebind the port fall back to 0 so LiteNet still
             // comes up.
             bool started = _netManager.Start(reservedPort);
@@ -403,7 +403,7 @@ public class LiteNetClient : INetEventListener, IDisposable
 
         try
         {
-            // Phase 13.11: remember target so OnPeerDisconnected can schedule
+            // Remember target so OnPeerDisconnected can schedule
             // an automatic reconnect if the session drops unexpectedly.
             _lastHostAddress = hostAddress;
             _lastHostPort = port;
@@ -526,7 +526,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
 
     /// <summary>
-    /// Phase 17.0b — fires an unconnected-message punch burst at every
+    /// Fires an unconnected-message punch burst at every
     /// candidate. Must be called after the client has been initialized.
     /// The burst opens our NAT pinhole in cone-NAT setups so the host's
     /// response reaches us. Exceptions are swallowed inside the coordinator —
@@ -714,7 +714,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
 
     /// <summary>
-    /// 4.00.0-alpha.11 — outbound clipboard push. Called whenever the
+    /// Outbound clipboard push. Called whenever the
     /// controller's own clipboard changes. Reliable on channel 0 so a Ctrl+V
     /// on the host sees the freshest data.
     /// </summary>
@@ -735,7 +735,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         }
     }
 
-    // v4.00.4-alpha Milestone 6.5 — file-transfer senders.
+    // File-transfer senders.
     // ReliableOrdered on channel 3 so blocks land in order and acks aren't
     // dropped.
 
@@ -772,7 +772,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         }
     }
 
-    // v4.00.4-alpha Milestone 7 — Remote-RPC tunnel senders.
+    // Remote-RPC tunnel senders.
 
     public void SendRemoteRpcRequest(RemoteRpcRequestMessage m)
     {
@@ -832,7 +832,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
 
     /// <summary>
-    /// Phase 17.0b — ask the host to fire CTRL+ALT+DEL (secure attention
+    /// Ask the host to fire CTRL+ALT+DEL (secure attention
     /// sequence). Fire-and-forget.
     /// </summary>
     public void RequestSas()
@@ -852,7 +852,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
 
     /// <summary>
-    /// Task 9.2 — viewer asks the host agent to convert itself into a
+    /// Viewer asks the host agent to convert itself into a
     /// service. The agent re-checks its preconditions locally.
     /// </summary>
     public void RequestServiceInstall()
@@ -872,7 +872,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
 
     /// <summary>
-    /// Phase 16J.1 — send an UnattendedAttestRequest and await the matching
+    /// Send an UnattendedAttestRequest and await the matching
     /// UnattendedAttestResponse. Matches on RequestId; returns null on timeout
     /// or if the peer is disconnected.
     /// </summary>
@@ -925,7 +925,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
 
     /// <summary>
-    /// Phase 16I fire-and-forget: report that the unattended-pair handshake
+    /// Fire-and-forget: report that the unattended-pair handshake
     /// completed.
     /// </summary>
     public void SendUnattendedPairCompleted(UnattendedPairCompletedMessage message)
@@ -944,7 +944,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         }
     }
 
-    /// <summary>Multi-monitor (v4.00.6-alpha Phase 18H) — viewer asks host
+    /// <summary>Multi-monitor — viewer asks host
     /// for the full monitor enumeration.</summary>
     public void SendMonitorListRequest(MonitorListRequestMessage request)
     {
@@ -964,7 +964,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         }
     }
 
-    /// <summary>Multi-monitor (v4.00.6-alpha Phase 18H) — viewer requests a
+    /// <summary>Multi-monitor — viewer requests a
     /// per-session switch to the selected monitor.</summary>
     public void SendMonitorSelect(MonitorSelectMessage select)
     {
@@ -984,7 +984,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     }
 
     /// <summary>
-    /// Send WSC tile request to host (Phase 13.6)
+    /// Send WSC tile request to host
     /// </summary>
     public void SendTileRequest(TileRequestMessage request)
     {
@@ -1082,7 +1082,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         _connectionState = LiteNetConnectionState.Connected;
         _reconnectAttempts = 0;
 
-        // Phase B.2a — success telemetry.
+        // Success telemetry.
         _hasEverConnected = true;
         OnLog?.Invoke($"✅ Connected to host: {peer.Address}:{peer.Port}");
 
@@ -1119,7 +1119,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
 
     /// <summary>
-    /// Phase 13.12: turn LiteNetLib's terse DisconnectReason enum into something
+    /// Turn LiteNetLib's terse DisconnectReason enum into something
     /// a user can actually act on.
     /// </summary>
     private static string HumanReadableDisconnectReason(DisconnectReason reason, bool willRetry)
@@ -1235,7 +1235,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                 HumanReadableDisconnectReason(disconnectInfo.Reason, willRetry),
                 willRetry);
 
-            // Phase B.2a — failure telemetry. Only reports a session that
+            // Failure telemetry. Only reports a session that
             // never reached Connected.
             if (!_hasEverConnected && !_connectionReported)
             {
@@ -1270,7 +1270,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                 }
             }
 
-            // Phase 13.11: auto-reconnect on drops. Max 5 attempts 2 s apart
+            // Auto-reconnect on drops. Max 5 attempts 2 s apart
             // against the last known host address.
             if (_reconnectAttempts < 5 && !string.IsNullOrEmpty(_lastHostAddress))
             {
@@ -1504,7 +1504,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                     // Log once and drop.
                     if (Interlocked.Exchange(ref _warnedLegacyBatch, 1) == 0)
                     {
-                        OnLog?.Invoke("⚠️ Received legacy WscTileBatch message — ignoring (Phase 12.5 Hosts use TileFragment). Further occurrences suppressed.");
+                        OnLog?.Invoke("⚠️ Received legacy WscTileBatch message — ignoring (hosts use TileFragment). Further occurrences suppressed.");
                     }
                     break;
 
@@ -1524,7 +1524,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                     break;
 
                 case SyriVanMessageType.UnattendedAttestResponse:
-                    // Phase 16J.1 — host answered an UnattendedAttestRequest.
+                    // Host answered an UnattendedAttestRequest.
                     // Fire the event so an awaiting TaskCompletionSource can
                     // resolve on a matching RequestId.
                     var attestResponse = UnattendedAttestSerializer.DeserializeResponse(reader);
@@ -1537,18 +1537,18 @@ public class LiteNetClient : INetEventListener, IDisposable
                     break;
 
                 case SyriVanMessageType.ClipboardEvent:
-                    // 4.00.0-alpha.11 — host pushed its clipboard.
+                    // Host pushed its clipboard.
                     var clipMsg = ClipboardEventSerializer.Deserialize(reader);
                     OnClipboardEvent?.Invoke(clipMsg);
                     break;
 
                 case SyriVanMessageType.CaptureStatus:
-                    // Phase 17.0a — host reported its capture status.
+                    // Host reported its capture status.
                     var captureStatus = CaptureStatusSerializer.Deserialize(reader);
                     OnCaptureStatus?.Invoke(captureStatus);
                     break;
 
-                // v4.00.4-alpha Milestone 6.5 — file-transfer inbound.
+                // File-transfer inbound.
                 case SyriVanMessageType.FileTransferStart:
                     OnFileTransferStart?.Invoke(FileTransferSerializers.DeserializeStart(reader));
                     break;
@@ -1565,7 +1565,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                     OnFileTransferCancel?.Invoke(FileTransferSerializers.DeserializeCancel(reader));
                     break;
 
-                // v4.00.4-alpha Milestone 7 — Remote-RPC tunnel inbound.
+                // Remote-RPC tunnel inbound.
                 case SyriVanMessageType.RemoteRpcRequest:
                     OnRemoteRpcRequest?.Invoke(RemoteRpcSerializer.DeserializeRequest(reader));
                     break;
@@ -1610,7 +1610,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                     break;
 
                 case SyriVanMessageType.MonitorListResponse:
-                    // v4.00.6-alpha Phase 18H — host pushed its monitor list.
+                    // Host pushed its monitor list.
                     var monitorListResp = MonitorSelectorSerializer.DeserializeResponse(reader);
                     OnLog?.Invoke($"📺 MonitorListResponse: {monitorListResp.Monitors.Count} monitor(s), current={monitorListResp.CurrentIndex}");
                     OnMonitorListResponse?.Invoke(monitorListResp);

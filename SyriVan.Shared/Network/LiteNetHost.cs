@@ -26,7 +26,7 @@ namespace SyriVan.Shared.Network
     public class LiteNetHost : INetEventListener, IDisposable, IHostTransport
     {
         private NetManager? _netManager;
-        private NetPeer? _connectedClient;  // phase intent: primary = remote_control owner (input + frame send)
+        private NetPeer? _connectedClient;  // primary = remote_control owner (input + frame send)
         private bool _isRunning;
         private bool _isDisposed;
         // Input-from-peer adoption: while the primary is idle (no input yet, or none for
@@ -69,7 +69,7 @@ namespace SyriVan.Shared.Network
         private long _totalBytesReceived;
         private int _framesSent;
 
-        // Phase 14: E2E latency feedback from any peer (primary + observers),
+        // E2E latency feedback from any peer (primary + observers),
         // handled in DispatchInbound.
         public event Action<E2ELatencyFeedbackMessage>? OnE2ELatencyFeedback;
 
@@ -80,7 +80,7 @@ namespace SyriVan.Shared.Network
         public event Action<int>? OnPeerCountChanged;  // Fired whenever _peerSessions.Count changes
         public event Action? OnPrimaryPromoted;         // Fired ONLY when host promotes a new primary
 
-        // Multi-peer host (Option A): non-primary peers are observers that receive the same
+        // Multi-peer host: non-primary peers are observers that receive the same
         // broadcast stream; their input is accepted only through MayInjectInputFrom.
         public int ConnectedPeerCount => _peerSessions.Count;
 
@@ -100,17 +100,17 @@ namespace SyriVan.Shared.Network
         /// Carried to the client in the connection marker so status/UI can show "Service-Modus" without polling.</summary>
         public bool IsServiceMode { get; set; }
 
-        public event Action<TileRequestMessage>? OnTileRequest;  // Phase 8: Tile request from client
-        public event Action<UnattendedAttestRequestMessage>? OnUnattendedAttestRequest; // Phase07: attest from a controlling peer
-        public event Action<UnattendedPairCompletedMessage>? OnUnattendedPairCompleted; // Phase08: token from controller
-        public event Action<ClipboardEventMessage>? OnClipboardEvent; // Step E: clipboard push/pull
+        public event Action<TileRequestMessage>? OnTileRequest;  // Tile request from client
+        public event Action<UnattendedAttestRequestMessage>? OnUnattendedAttestRequest; // attest from a controlling peer
+        public event Action<UnattendedPairCompletedMessage>? OnUnattendedPairCompleted; // token from controller
+        public event Action<ClipboardEventMessage>? OnClipboardEvent; // clipboard push/pull
         public event Action<FileTransferStartMessage>? OnFileTransferStart;
         public event Action<FileTransferChunkMessage>? OnFileTransferChunk;
         public event Action<FileTransferAckMessage>? OnFileTransferAck;
         public event Action<FileTransferCompleteMessage>? OnFileTransferComplete;
         public event Action<FileTransferCancelMessage>? OnFileTransferCancel;
 
-        // Remote-JS execution bridge (Replay/verification Milestone 1.2)
+        // Remote-JS execution bridge
         public event Action<RemoteRpcRequestMessage>? OnRemoteRpcRequest;
         public event Action<RemoteRpcResponseMessage>? OnRemoteRpcResponse;
 
@@ -166,7 +166,7 @@ namespace SyriVan.Shared.Network
         }
         private bool IsPeerSameMachine(NetPeer peer)
         {
-            // PERFORMANCE FIX: Compare by reference, but ONLY invalidate cache when peer ACTUALLY changes
+            // Compare by reference, but ONLY invalidate cache when peer ACTUALLY changes
             if (_cachedPeerIsSameMachine.HasValue && _cachedPeerForSameMachineCheck == peer)
                 return _cachedPeerIsSameMachine.Value;
 
@@ -310,15 +310,15 @@ namespace SyriVan.Shared.Network
                     // 3 file transfer, 4 audio.
                     ChannelsCount = 6,
                     EnableStatistics = true,
-                    AllowPeerAddressChange = true,        // Step C: client can re-PUNCH to host after NAT remap
+                    AllowPeerAddressChange = true,        // client can re-PUNCH to host after NAT remap
                     UpdateTime = 10,
                     UnsyncedEvents = true,
                     UnsyncedReceiveEvent = true,
-                    ReconnectDelay = 100,                  // Step 2: match Client.cs's aggressive 100ms (was LiteNetLib default 500ms)
+                    ReconnectDelay = 100,                  // match LiteNetClient's aggressive 100ms (was LiteNetLib default 500ms)
                     MaxConnectAttempts = 100000            // Essentially infinite retries, avoid peer eviction
                 };
 
-                // v5.2: Configure socket buffers AFTER the socket is bound (Start())
+                // Configure socket buffers AFTER the socket is bound (Start())
 
                 // Router mapping FIRST — for symmetric NAT a router mapping makes public port ==
                 // internal port regardless of the NAT's port-randomisation behaviour.
@@ -383,7 +383,7 @@ namespace SyriVan.Shared.Network
                         }
                     }
 
-                    // Symmetric-NAT probe (Step C): if the NAT allocates consecutive public ports,
+                    // Symmetric-NAT probe: if the NAT allocates consecutive public ports,
                     // the peer should punch to publicPort+delta.
                     try
                     {
@@ -506,12 +506,12 @@ namespace SyriVan.Shared.Network
         {
             _netManager?.PollEvents();
 
-            // v5.2: Check for high packet loss (indicates network problems).
+            // Check for high packet loss (indicates network problems).
             CheckPacketLoss();
         }
 
         /// <summary>
-        /// v5.2: Monitor packet loss and warn if excessive (indicates network congestion)
+        /// Monitor packet loss and warn if excessive (indicates network congestion)
         /// </summary>
         private void CheckPacketLoss()
         {
@@ -542,7 +542,7 @@ namespace SyriVan.Shared.Network
         }
 
         /// <summary>
-        /// v5.2: Get detailed network statistics for debugging
+        /// Get detailed network statistics for debugging
         /// </summary>
         public string GetNetworkStatistics()
         {
@@ -562,7 +562,7 @@ namespace SyriVan.Shared.Network
                    $"Resent={stats.PacketLossPercent:F2}%";
         }
 
-        /// <summary>Send tile batch via WSC codec. HEADLESS-LOGGING: WscTileBatchMessage is the canonical frame-diff path.</summary>
+        /// <summary>Send tile batch via WSC codec. WscTileBatchMessage is the canonical frame-diff path.</summary>
         public bool SendWscTileBatch(WscTileBatchMessage batch)
         {
             if (_connectedClient == null || !IsClientConnected) { OnLog?.Invoke("⚠️ No client connected - cannot send tiles"); return false; }
@@ -613,7 +613,7 @@ namespace SyriVan.Shared.Network
                     _maxFragmentPayload = Math.Min(_maxFragmentPayload, 900);
                 }
 
-                // Phase 14: stamp host send-time if not already stamped (caller can pre-stamp for tighter measurement)
+                // Stamp host send-time if not already stamped (caller can pre-stamp for tighter measurement)
                 if (batch.HostSendTimestamp == 0)
                     batch.HostSendTimestamp = DateTime.UtcNow.Ticks;
 
@@ -718,7 +718,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Phase 14 PhiReplay — reliable TileManifest. Send AFTER all fragments
+        /// <summary>Reliable TileManifest. Send AFTER all fragments
         /// of THIS frame are queued; client uses it to splice replayTiles atomically.</summary>
         public void SendTileManifest(TileManifestMessage manifest)
         {
@@ -736,7 +736,7 @@ namespace SyriVan.Shared.Network
                 var sendEnd = DateTime.UtcNow;
                 var queueLag = (sendEnd - sendStart).TotalMilliseconds;
                 if (SyriVanProtocol.VERBOSE_NET_LOGS && queueLag > 1.0)
-                    Console.WriteLine($"[PHASE14-PRIORITY] TileManifest Frame #{manifest.FrameNumber}: Send+Flush={queueLag:F1}ms, Tiles={manifest.TileCount}");
+                    Console.WriteLine($"[PRIORITY] TileManifest Frame #{manifest.FrameNumber}: Send+Flush={queueLag:F1}ms, Tiles={manifest.TileCount}");
             }
             catch (Exception ex)
             {
@@ -744,7 +744,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Send the host's verdict for a UnattendedAttestRequest to the primary peer (Plan 07-02).</summary>
+        /// <summary>Send the host's verdict for a UnattendedAttestRequest to the primary peer.</summary>
         public void SendUnattendedAttestResponse(UnattendedAttestResponseMessage response)
         {
             if (_connectedClient == null || !IsClientConnected) return;
@@ -783,7 +783,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Step E: send a clipboard event to the client.</summary>
+        /// <summary>Send a clipboard event to the client.</summary>
         public void SendClipboardEvent(ClipboardEventMessage message)
         {
             if (_connectedClient == null || !IsClientConnected) return;
@@ -801,7 +801,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Phase 8.01: host→client capture-blackout signal (desktop lock →
+        /// <summary>Host→client capture-blackout signal (desktop lock →
         /// client overlay card).</summary>
         public void SendCaptureStatus(CaptureStatusMessage message)
         {
@@ -846,7 +846,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// 5.0 Remote-JS execution bridge send methods (Milestone 1.2)
+        /// Remote-JS execution bridge send methods
         public void SendRemoteRpcRequest(RemoteRpcRequestMessage m)
         {
             if (_connectedClient == null || !IsClientConnected) return;
@@ -881,8 +881,8 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Send move rect message for scroll detection (Phase 07 OnlyOffice optimization).
-        /// HEADLESS-LOGGING: WscMoveRectMessage is the canonical frame-diff path (logs UI-only).</summary>
+        /// <summary>Send move rect message for scroll detection (OnlyOffice optimization).
+        /// WscMoveRectMessage is the canonical frame-diff path (logs UI-only).</summary>
         public void SendMoveRect(WscMoveRectMessage moveRectMessage)
         {
             if (_connectedClient == null || !IsClientConnected) return;
@@ -906,13 +906,13 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>HEADLESS-LOGGING: per-frame WSC completion. capture-loop path — UI-only logging by design.</summary>
+        /// <summary>Per-frame WSC completion. capture-loop path — UI-only logging by design.</summary>
         public void SendFrameComplete(FrameCompleteMessage frameComplete)
         {
             if (_connectedClient == null || !IsClientConnected) return;
             try
             {
-                // Phase 14 PhiReplay: flush any queued Unreliable fragments BEFORE sending
+                // Flush any queued Unreliable fragments BEFORE sending
                 // the reliable completion marker.
                 _netManager?.TriggerUpdate();
 
@@ -926,7 +926,7 @@ namespace SyriVan.Shared.Network
                 var sendEnd = DateTime.UtcNow;
                 var queueLag = (sendEnd - sendStart).TotalMilliseconds;
                 if (SyriVanProtocol.VERBOSE_NET_LOGS && queueLag > 1.0)
-                    Console.WriteLine($"[PHASE14-PRIORITY] FrameComplete #{frameComplete.FrameNumber}: Send+Flush={queueLag:F1}ms");
+                    Console.WriteLine($"[PRIORITY] FrameComplete #{frameComplete.FrameNumber}: Send+Flush={queueLag:F1}ms");
                 _framesSent++;
             }
             catch (Exception ex)
@@ -954,7 +954,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Send tile grid info (Phase 8: must be sent on connection)</summary>
+        /// <summary>Send tile grid info (must be sent on connection)</summary>
         public void SendTileGridInfo(TileGridInfoMessage gridInfo)
         {
             if (_connectedClient == null || !IsClientConnected) return;
@@ -983,7 +983,7 @@ namespace SyriVan.Shared.Network
             return (_totalBytesSent, _totalBytesReceived, _framesSent, Ping);
         }
 
-        // ===== Multi-peer host (Option A) =====
+        // ===== Multi-peer host =====
         // First client becomes primary (_connectedClient); subsequent clients become observers
         // added to _peerSessions but never overwrite primary. Observers receive the same broadcast frames.
         // ConnectRequest rejected when _peerSessions.Count >= MaxConnectedPeers (4 hard cap).
@@ -1591,7 +1591,7 @@ namespace SyriVan.Shared.Network
                         int oldSend = socketv4.SendBufferSize;
                         int oldRecv = socketv4.ReceiveBufferSize;
 
-                        // v5.2: Fallback-safe socket buffer configuration
+                        // Fallback-safe socket buffer configuration
                         var (newSend, newRecv) = SyriVanProtocol.ApplySocketBuffersWithFallback(socketv4);
 
                         OnLog?.Invoke($"✅ IPv4 Socket buffers configured:");
@@ -1610,7 +1610,7 @@ namespace SyriVan.Shared.Network
                         int oldSend = socketv6.SendBufferSize;
                         int oldRecv = socketv6.ReceiveBufferSize;
 
-                        // v5.2: Fallback-safe socket buffer configuration
+                        // Fallback-safe socket buffer configuration
                         var (newSend, newRecv) = SyriVanProtocol.ApplySocketBuffersWithFallback(socketv6);
 
                         OnLog?.Invoke($"✅ IPv6 Socket buffers configured:");
@@ -1657,14 +1657,14 @@ namespace SyriVan.Shared.Network
                 return;
             }
 
-            // MULTI-PEER HOST (Option A): accept all connection requests below the cap.
+            // MULTI-PEER HOST: accept all connection requests below the cap.
             // Each connected peer beyond the primary becomes an observer with its own SecureChannel,
             // receiving the same broadcast fragments + reliable manifests as the primary.
             OnLog?.Invoke($"📥 Connection request from {request.RemoteEndPoint} ({_peerSessions.Count} existing peers, cap={cap})");
             request.Accept();
         }
 
-        /// <summary>Send handshake response to client (Phase 1)</summary>
+        /// <summary>Send handshake response to client</summary>
         private void SendHandshakeResponse(NetPeer peer, HandshakeRequestMessage handshakeRequest)
         {
             try

@@ -13,7 +13,7 @@ namespace SyriVan.Shared.Services
         public event Action<QualityMetrics> OnMetricsUpdated;
         public event Action<string> OnLog;
 
-        // ✅ BARU: Callback untuk kirim ping
+        // Callback untuk kirim ping
         public Func<PingMessage, Task> SendPingCallback;
 
         private readonly System.Timers.Timer _pingTimer;
