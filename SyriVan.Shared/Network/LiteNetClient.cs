@@ -1151,7 +1151,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         {
             var request = new HandshakeRequestMessage
             {
-                ProtocolVersion = "1.1.0",
+                ProtocolVersion = SyriVanProtocol.PROTOCOL_VERSION,
                 Capabilities = ClientCapabilities.WscCodec | ClientCapabilities.RemoteControl | ClientCapabilities.Encryption | ClientCapabilities.NatTraversal,
                 EncryptionEnabled = _encryptionEnabled
             };

@@ -264,7 +264,7 @@ namespace SyriVan.Shared.Network
             };
 
             var writer = new NetDataWriter();
-            writer.Put((byte)25);
+            writer.Put((byte)SyriVanMessageType.ConnectionEstablished);
             ConnectionEstablishedSerializer.Serialize(writer, establishedMsg);
             SendWire(peer, writer, 2, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke($"[ CONNECTION-MARKER] Sent connection marker to {((IPEndPoint)peer).Address}: Frame #{establishedMsg.CurrentFrameNumber}, role={(establishedMsg.IsPrimary ? "primary" : "observer")}, peers={establishedMsg.PeerCount}, serviceMode={establishedMsg.IsServiceMode}");
@@ -693,7 +693,7 @@ namespace SyriVan.Shared.Network
                     for (int ti = 0; ti < batch.Tiles.Count; ti++)
                     {
                         byte[] tileBytes = TileFragmenter.SerializeTile(batch.Tiles[ti]);
-                        TileFragmenter.WriteFragments(_fragmentWriter, 12,
+                        TileFragmenter.WriteFragments(_fragmentWriter, (byte)SyriVanMessageType.TileFragment,
                             batch.FrameNumber, (ushort)ti, tileBytes, _maxFragmentPayload, sendFragment);
                     }
 
@@ -726,7 +726,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)23);
+                writer.Put((byte)SyriVanMessageType.TileManifest);
                 TileManifestSerializer.Serialize(writer, manifest);
                 // CRITICAL: Capture time BEFORE and AFTER Send to measure how long the queue is being serviced
                 var sendStart = DateTime.UtcNow;
@@ -751,7 +751,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)63);
+                writer.Put((byte)SyriVanMessageType.UnattendedAttestResponse);
                 UnattendedAttestSerializer.SerializeResponse(writer, response);
                 SendWire(_connectedClient, writer, 2, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
@@ -771,7 +771,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new NetDataWriter();
-                writer.Put((byte)78);
+                writer.Put((byte)SyriVanMessageType.AudioFrame);
                 AudioFrameSerializer.Serialize(writer, frame);
                 BroadcastWire(writer, 4, DeliveryMethod.Sequenced);
                 return true;
@@ -790,7 +790,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)65);
+                writer.Put((byte)SyriVanMessageType.ClipboardEvent);
                 ClipboardEventSerializer.Serialize(writer, message);
                 BroadcastWire(writer, 0, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
@@ -809,7 +809,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)82);
+                writer.Put((byte)SyriVanMessageType.CaptureStatus);
                 CaptureStatusSerializer.Serialize(writer, message);
                 BroadcastWire(writer, 0, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
@@ -853,7 +853,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var w = new NetDataWriter();
-                w.Put((byte)80);
+                w.Put((byte)SyriVanMessageType.RemoteRpcRequest);
                 RemoteRpcSerializer.SerializeRequest(w, m);
                 SendWire(_connectedClient, w, 0, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
@@ -870,7 +870,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var w = new NetDataWriter();
-                w.Put((byte)81);
+                w.Put((byte)SyriVanMessageType.RemoteRpcResponse);
                 RemoteRpcSerializer.SerializeResponse(w, m);
                 SendWire(_connectedClient, w, 0, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
@@ -890,7 +890,7 @@ namespace SyriVan.Shared.Network
             {
                 // Declaration order: FrameNumber, MoveInstructions
                 var writer = new NetDataWriter();
-                writer.Put((byte)11);
+                writer.Put((byte)SyriVanMessageType.MoveRectBatch);
                 MoveRectSerializer.Serialize(writer, moveRectMessage);
 
                 // Send as ReliableOrdered - must NOT race with tile batch delivery
@@ -917,7 +917,7 @@ namespace SyriVan.Shared.Network
                 _netManager?.TriggerUpdate();
 
                 var writer = new NetDataWriter();
-                writer.Put((byte)21);
+                writer.Put((byte)SyriVanMessageType.FrameComplete);
                 FrameCompleteSerializer.Serialize(writer, frameComplete);
 
                 var sendStart = DateTime.UtcNow;
@@ -942,7 +942,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new NetDataWriter();
-                writer.Put((byte)67);
+                writer.Put((byte)SyriVanMessageType.MonitorListResponse);
                 MonitorSelectorSerializer.SerializeResponse(writer, response);
                 SendWire(_connectedClient, writer, 2, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
@@ -961,7 +961,7 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new NetDataWriter();
-                writer.Put((byte)20);
+                writer.Put((byte)SyriVanMessageType.TileGridInfo);
                 TileGridInfoSerializer.Serialize(writer, gridInfo);
                 // TileGridInfo defines the grid size that every subsequent tile batch depends on,
                 // so it is sent ReliableOrdered for guaranteed first paint.
@@ -1203,7 +1203,7 @@ namespace SyriVan.Shared.Network
                 Buffer.BlockCopy(inner.Data, 0, plain, 0, inner.Length);
                 var cipher = session.SecureChannel!.Encrypt(plain);
                 var wrapped = new NetDataWriter();
-                wrapped.Put((byte)54);
+                wrapped.Put((byte)SyriVanMessageType.EncryptedMessage);
                 wrapped.Put(cipher.Length);
                 wrapped.Put(cipher);
                 wireLen = wrapped.Length;
@@ -1678,16 +1678,16 @@ namespace SyriVan.Shared.Network
                     var reject = new HandshakeResponseMessage
                     {
                         Accepted = false,
-                        ProtocolVersion = "1.1.0",
+                        ProtocolVersion = SyriVanProtocol.PROTOCOL_VERSION,
                         Capabilities = ServerCapabilities.WscCodec,
                         EncryptionEnabled = false,
                         SessionId = string.Empty,
                         ErrorMessage = keyMissing
                             ? "Encryption required: the handshake request carried no public key."
-                            : $"Incompatible protocol version: client sent '{handshakeRequest.ProtocolVersion}', host requires '1.1.0'. Please update both sides."
+                            : $"Incompatible protocol version: client sent '{handshakeRequest.ProtocolVersion}', host requires '{SyriVanProtocol.PROTOCOL_VERSION}'. Please update both sides."
                     };
                     var rejectWriter = new NetDataWriter();
-                    rejectWriter.Put((byte)51);
+                    rejectWriter.Put((byte)SyriVanMessageType.HandshakeResponse);
                     HandshakeSerializer.Serialize(rejectWriter, reject);
                     peer.Send(rejectWriter, 0, DeliveryMethod.ReliableOrdered);
                     OnLog?.Invoke($"⛔ Handshake REJECTED: {reject.ErrorMessage}");
@@ -1706,7 +1706,7 @@ namespace SyriVan.Shared.Network
                 var response = new HandshakeResponseMessage
                 {
                     Accepted = true,
-                    ProtocolVersion = "1.1.0",
+                    ProtocolVersion = SyriVanProtocol.PROTOCOL_VERSION,
                     Capabilities = ServerCapabilities.WscCodec
                         | ServerCapabilities.RemoteControl
                         | ServerCapabilities.Encryption
@@ -1748,7 +1748,7 @@ namespace SyriVan.Shared.Network
                 if (session != null) session.HandshakeAccepted = true;
 
                 var writer = new NetDataWriter();
-                writer.Put((byte)51);
+                writer.Put((byte)SyriVanMessageType.HandshakeResponse);
                 HandshakeSerializer.Serialize(writer, response);
                 peer.Send(writer, 0, DeliveryMethod.ReliableOrdered);
 

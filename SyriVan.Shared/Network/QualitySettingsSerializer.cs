@@ -17,9 +17,7 @@ public static class QualitySettingsSerializer
         int initialRttMs = 0,
         string localIpv4 = "")
     {
-        // The literal 5 is written instead of an enum value and must match the receiver's
-        // dispatch.
-        writer.Put((byte)5); // MessageType.QualitySettings
+        writer.Put((byte)SyriVanMessageType.QualitySettings);
         writer.Put(targetFps);
         writer.Put(tileSize);
         writer.Put(useAdaptiveTiles);

@@ -1,9 +1,8 @@
 namespace SyriVan.Shared.Network;
 
 /// <summary>
-/// First byte of every wire message. The numbers are the protocol: some are written as literals by the
-/// senders, so none may change. Where the sender and the receiver name one message differently, both names
-/// stand here with one value.
+/// First byte of every wire message. The numbers are the protocol, so none may change. Where the sender
+/// and the receiver name one message differently, both names stand here with one value.
 /// </summary>
 public enum SyriVanMessageType : byte
 {
