@@ -222,7 +222,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                 PingInterval = 1000,
                 UnconnectedMessagesEnabled = false,
                 NatPunchEnabled = true,
-                ChannelsCount = 6,
+                ChannelsCount = SyriVanProtocol.CHANNEL_COUNT,
                 EnableStatistics = true,
                 AllowPeerAddressChange = true,
                 UpdateTime = 10,
@@ -569,11 +569,11 @@ public class LiteNetClient : INetEventListener, IDisposable
         {
             // ReliableUnordered lets input avoid being held up behind other channel traffic, but
             // two input events can then arrive in either order.
-            SendWire(_serverPeer!, writer, (byte)5, DeliveryMethod.ReliableUnordered);
+            SendWire(_serverPeer!, writer, SyriVanProtocol.INPUT_CHANNEL, DeliveryMethod.ReliableUnordered);
             return;
         }
 
-        SendWire(_serverPeer!, writer, (byte)0, DeliveryMethod.ReliableOrdered);
+        SendWire(_serverPeer!, writer, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
     }
 
     /// <summary>
@@ -661,7 +661,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             QualitySettingsSerializer.Serialize(
                 writer, targetFps, tileSize, useAdaptiveTiles,
                 natLabel, rtt, localIp);
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
 
             OnLog?.Invoke($"📊 Sent quality settings: FPS={targetFps}, TileSize={tileSize}, Adaptive={useAdaptiveTiles} | NetProfile: NAT={natLabel}, RTT={rtt}ms, LocalIP={localIp}");
         }
@@ -704,7 +704,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.E2ELatencyFeedback);
             E2ELatencyFeedbackSerializer.Serialize(writer, feedback);
-            SendWire(_serverPeer!, writer, channel: 2, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
             _totalBytesSent += writer.Length;
         }
         catch (Exception ex)
@@ -726,7 +726,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.ClipboardEvent);
             ClipboardEventSerializer.Serialize(writer, message);
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
             _totalBytesSent += writer.Length;
         }
         catch (Exception ex)
@@ -763,7 +763,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)type);
             serialize(writer);
-            SendWire(_serverPeer!, writer, channel: 3, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.FILE_CHANNEL, DeliveryMethod.ReliableOrdered);
             _totalBytesSent += writer.Length;
         }
         catch (Exception ex)
@@ -782,7 +782,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.RemoteRpcRequest);
             RemoteRpcSerializer.SerializeRequest(writer, m);
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
             _totalBytesSent += writer.Length;
         }
         catch (Exception ex)
@@ -799,7 +799,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.RemoteRpcResponse);
             RemoteRpcSerializer.SerializeResponse(writer, m);
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
             _totalBytesSent += writer.Length;
         }
         catch (Exception ex)
@@ -822,7 +822,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.KeyframeRequest);
 
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke("🔄 Keyframe requested");
         }
         catch (Exception ex)
@@ -842,7 +842,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         {
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.SasRequest);
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke("⌨ CTRL+ALT+DEL (SAS) requested");
         }
         catch (Exception ex)
@@ -862,7 +862,7 @@ public class LiteNetClient : INetEventListener, IDisposable
         {
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.ServiceInstallRequest);
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke("🛠 Service-install (convert-to-service) requested");
         }
         catch (Exception ex)
@@ -903,7 +903,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.UnattendedAttestRequest);
             UnattendedAttestSerializer.SerializeRequest(writer, request);
-            SendWire(_serverPeer!, writer, channel: 2, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
 
             // The linked source cancels on either the caller's token or the timeout. Both end up
             // in the catch below and return null, so a caller cannot tell them apart.
@@ -936,7 +936,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.UnattendedPairCompleted);
             UnattendedAttestSerializer.SerializePairCompleted(writer, message);
-            SendWire(_serverPeer!, writer, channel: 2, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
         }
         catch (Exception ex)
         {
@@ -954,8 +954,8 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.MonitorListRequest);
             MonitorSelectorSerializer.SerializeRequest(writer, request);
-            // Channel 2 = Control channel, ReliableOrdered (config-class traffic).
-            SendWire(_serverPeer!, writer, channel: 2, DeliveryMethod.ReliableOrdered);
+            // Channel 2, ReliableOrdered (config-class traffic).
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke($"📺 MonitorListRequest sent (req#{request.RequestId})");
         }
         catch (Exception ex)
@@ -974,7 +974,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.MonitorSelect);
             MonitorSelectorSerializer.SerializeSelect(writer, select);
-            SendWire(_serverPeer!, writer, channel: 2, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke($"📺 MonitorSelect sent (index={select.MonitorIndex})");
         }
         catch (Exception ex)
@@ -997,7 +997,7 @@ public class LiteNetClient : INetEventListener, IDisposable
             writer.Put((byte)SyriVanMessageType.TileRequest);
             TileRequestSerializer.Serialize(writer, request);
 
-            SendWire(_serverPeer!, writer, channel: 0, DeliveryMethod.ReliableOrdered);
+            SendWire(_serverPeer!, writer, channel: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
         }
         catch (Exception ex)
         {
@@ -1171,7 +1171,7 @@ public class LiteNetClient : INetEventListener, IDisposable
 
             // The handshake request goes through peer.Send directly, not SendWire. It has to stay
             // plaintext because it carries the public key the encryption depends on.
-            peer.Send(writer, channelNumber: 0, DeliveryMethod.ReliableOrdered);
+            peer.Send(writer, channelNumber: SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke("🤝 Handshake request sent");
         }
         catch (Exception ex)

@@ -266,7 +266,7 @@ namespace SyriVan.Shared.Network
             var writer = new NetDataWriter();
             writer.Put((byte)SyriVanMessageType.ConnectionEstablished);
             ConnectionEstablishedSerializer.Serialize(writer, establishedMsg);
-            SendWire(peer, writer, 2, DeliveryMethod.ReliableOrdered);
+            SendWire(peer, writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
             OnLog?.Invoke($"[ CONNECTION-MARKER] Sent connection marker to {((IPEndPoint)peer).Address}: Frame #{establishedMsg.CurrentFrameNumber}, role={(establishedMsg.IsPrimary ? "primary" : "observer")}, peers={establishedMsg.PeerCount}, serviceMode={establishedMsg.IsServiceMode}");
         }
 
@@ -308,7 +308,7 @@ namespace SyriVan.Shared.Network
                     NatPunchEnabled = true,               // LiteNetLib built-in NAT punch
                     // Channels: 0 control, 1 unreliable tiles, 2 reliable frame control,
                     // 3 file transfer, 4 audio.
-                    ChannelsCount = 6,
+                    ChannelsCount = SyriVanProtocol.CHANNEL_COUNT,
                     EnableStatistics = true,
                     AllowPeerAddressChange = true,        // client can re-PUNCH to host after NAT remap
                     UpdateTime = 10,
@@ -669,7 +669,7 @@ namespace SyriVan.Shared.Network
                     // broadcast unreliable on channel 1.
                     Action<NetDataWriter> sendFragment = w =>
                     {
-                        BroadcastWire(w, 1, DeliveryMethod.Unreliable);
+                        BroadcastWire(w, SyriVanProtocol.VIDEO_CHANNEL, DeliveryMethod.Unreliable);
                         totalBytesSent += w.Length;
                         totalFragmentsSent++;
                         fragmentsSinceFlush++;
@@ -730,7 +730,7 @@ namespace SyriVan.Shared.Network
                 TileManifestSerializer.Serialize(writer, manifest);
                 // CRITICAL: Capture time BEFORE and AFTER Send to measure how long the queue is being serviced
                 var sendStart = DateTime.UtcNow;
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 // Force immediate flush so manifest doesn't wait behind reliable-queue work.
                 _netManager?.TriggerUpdate();
                 var sendEnd = DateTime.UtcNow;
@@ -753,7 +753,7 @@ namespace SyriVan.Shared.Network
                 var writer = new LiteNetLib.Utils.NetDataWriter();
                 writer.Put((byte)SyriVanMessageType.UnattendedAttestResponse);
                 UnattendedAttestSerializer.SerializeResponse(writer, response);
-                SendWire(_connectedClient, writer, 2, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -773,7 +773,7 @@ namespace SyriVan.Shared.Network
                 var writer = new NetDataWriter();
                 writer.Put((byte)SyriVanMessageType.AudioFrame);
                 AudioFrameSerializer.Serialize(writer, frame);
-                BroadcastWire(writer, 4, DeliveryMethod.Sequenced);
+                BroadcastWire(writer, SyriVanProtocol.AUDIO_CHANNEL, DeliveryMethod.Sequenced);
                 return true;
             }
             catch (Exception ex)
@@ -792,7 +792,7 @@ namespace SyriVan.Shared.Network
                 var writer = new LiteNetLib.Utils.NetDataWriter();
                 writer.Put((byte)SyriVanMessageType.ClipboardEvent);
                 ClipboardEventSerializer.Serialize(writer, message);
-                BroadcastWire(writer, 0, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -811,7 +811,7 @@ namespace SyriVan.Shared.Network
                 var writer = new LiteNetLib.Utils.NetDataWriter();
                 writer.Put((byte)SyriVanMessageType.CaptureStatus);
                 CaptureStatusSerializer.Serialize(writer, message);
-                BroadcastWire(writer, 0, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -837,7 +837,7 @@ namespace SyriVan.Shared.Network
                 writer.Put((byte)type);
                 serialize(writer);
                 var connected = _connectedClient;
-                if (connected != null) SendWire(connected, writer, 3, DeliveryMethod.ReliableOrdered);
+                if (connected != null) SendWire(connected, writer, SyriVanProtocol.FILE_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -855,7 +855,7 @@ namespace SyriVan.Shared.Network
                 var w = new NetDataWriter();
                 w.Put((byte)SyriVanMessageType.RemoteRpcRequest);
                 RemoteRpcSerializer.SerializeRequest(w, m);
-                SendWire(_connectedClient, w, 0, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, w, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -872,7 +872,7 @@ namespace SyriVan.Shared.Network
                 var w = new NetDataWriter();
                 w.Put((byte)SyriVanMessageType.RemoteRpcResponse);
                 RemoteRpcSerializer.SerializeResponse(w, m);
-                SendWire(_connectedClient, w, 0, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, w, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -894,7 +894,7 @@ namespace SyriVan.Shared.Network
                 MoveRectSerializer.Serialize(writer, moveRectMessage);
 
                 // Send as ReliableOrdered - must NOT race with tile batch delivery
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
 
                 // Per-call log stays at debug-only verbosity.
@@ -921,7 +921,7 @@ namespace SyriVan.Shared.Network
                 FrameCompleteSerializer.Serialize(writer, frameComplete);
 
                 var sendStart = DateTime.UtcNow;
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
                 var sendEnd = DateTime.UtcNow;
                 var queueLag = (sendEnd - sendStart).TotalMilliseconds;
@@ -944,7 +944,7 @@ namespace SyriVan.Shared.Network
                 var writer = new NetDataWriter();
                 writer.Put((byte)SyriVanMessageType.MonitorListResponse);
                 MonitorSelectorSerializer.SerializeResponse(writer, response);
-                SendWire(_connectedClient, writer, 2, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
                 OnLog?.Invoke($"📺 Sent MonitorListResponse: {response.Monitors.Count} monitor(s), current={response.CurrentIndex}");
             }
@@ -965,10 +965,10 @@ namespace SyriVan.Shared.Network
                 TileGridInfoSerializer.Serialize(writer, gridInfo);
                 // TileGridInfo defines the grid size that every subsequent tile batch depends on,
                 // so it is sent ReliableOrdered for guaranteed first paint.
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 // Two extra unreliable copies for fast first paint.
-                BroadcastWire(writer, 1, DeliveryMethod.Unreliable);
-                BroadcastWire(writer, 1, DeliveryMethod.Unreliable);
+                BroadcastWire(writer, SyriVanProtocol.VIDEO_CHANNEL, DeliveryMethod.Unreliable);
+                BroadcastWire(writer, SyriVanProtocol.VIDEO_CHANNEL, DeliveryMethod.Unreliable);
                 OnLog?.Invoke($"📐 Sent TileGridInfo: {gridInfo.TilesX}x{gridInfo.TilesY}, TileSize={gridInfo.TileSize} (reliable + 2x unreliable for fast first paint)");
             }
             catch (Exception ex)
@@ -1554,7 +1554,7 @@ namespace SyriVan.Shared.Network
                         var (sequence, timestamp) = PingPongSerializer.Deserialize(reader);
                         var pongWriter = new NetDataWriter();
                         PingPongSerializer.Serialize(pongWriter, SyriVanMessageType.Pong, sequence, timestamp);
-                        SendWire(peer, pongWriter, 0, DeliveryMethod.ReliableOrdered);
+                        SendWire(peer, pongWriter, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                         break;
                     }
 
@@ -1689,7 +1689,7 @@ namespace SyriVan.Shared.Network
                     var rejectWriter = new NetDataWriter();
                     rejectWriter.Put((byte)SyriVanMessageType.HandshakeResponse);
                     HandshakeSerializer.Serialize(rejectWriter, reject);
-                    peer.Send(rejectWriter, 0, DeliveryMethod.ReliableOrdered);
+                    peer.Send(rejectWriter, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                     OnLog?.Invoke($"⛔ Handshake REJECTED: {reject.ErrorMessage}");
                     _netManager?.TriggerUpdate();
                     _ = Task.Run(async () =>
@@ -1750,7 +1750,7 @@ namespace SyriVan.Shared.Network
                 var writer = new NetDataWriter();
                 writer.Put((byte)SyriVanMessageType.HandshakeResponse);
                 HandshakeSerializer.Serialize(writer, response);
-                peer.Send(writer, 0, DeliveryMethod.ReliableOrdered);
+                peer.Send(writer, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
 
                 OnLog?.Invoke($"🤝 Handshake response sent (Session: {_sessionId})");
             }
