@@ -218,8 +218,8 @@ public class LiteNetClient : INetEventListener, IDisposable
             {
                 AutoRecycle = true,
                 IPv6Enabled = false,
-                DisconnectTimeout = 10000,
-                PingInterval = 1000,
+                DisconnectTimeout = SyriVanProtocol.CONNECTION_TIMEOUT,
+                PingInterval = SyriVanProtocol.PING_INTERVAL,
                 UnconnectedMessagesEnabled = false,
                 NatPunchEnabled = true,
                 ChannelsCount = SyriVanProtocol.CHANNEL_COUNT,
@@ -387,7 +387,7 @@ public class LiteNetClient : INetEventListener, IDisposable
     /// </summary>
     /// <param name="hostAddress">Host IP address</param>
     /// <param name="port">Host port (default: 9050)</param>
-    public void Connect(string hostAddress, int port = 9050)
+    public void Connect(string hostAddress, int port = SyriVanProtocol.DEFAULT_HOST_PORT)
     {
         if (!_isRunning)
         {
@@ -1228,7 +1228,7 @@ public class LiteNetClient : INetEventListener, IDisposable
 
             // Will the auto-retry below fire? Decided BEFORE raising the events
             // so the UI can show it.
-            bool willRetry = _reconnectAttempts < 5 && !string.IsNullOrEmpty(_lastHostAddress);
+            bool willRetry = _reconnectAttempts < SyriVanProtocol.MAX_RECONNECT_ATTEMPTS && !string.IsNullOrEmpty(_lastHostAddress);
 
             OnDisconnected?.Invoke();
             OnDisconnectedDetailed?.Invoke(disconnectInfo.Reason,
@@ -1272,7 +1272,7 @@ public class LiteNetClient : INetEventListener, IDisposable
 
             // Auto-reconnect on drops. Max 5 attempts 2 s apart
             // against the last known host address.
-            if (_reconnectAttempts < 5 && !string.IsNullOrEmpty(_lastHostAddress))
+            if (_reconnectAttempts < SyriVanProtocol.MAX_RECONNECT_ATTEMPTS && !string.IsNullOrEmpty(_lastHostAddress))
             {
                 _reconnectAttempts++;
                 _connectionState = LiteNetConnectionState.Reconnecting;
@@ -1286,7 +1286,7 @@ public class LiteNetClient : INetEventListener, IDisposable
                     // raced connect that is the highest-priority candidate, not necessarily the
                     // one that won.
                     Connect(_lastHostAddress, _lastHostPort);
-                }, null, 2000, Timeout.Infinite);
+                }, null, SyriVanProtocol.RECONNECT_DELAY, Timeout.Infinite);
             }
             else
             {

@@ -273,7 +273,7 @@ namespace SyriVan.Shared.Network
         /// <summary>
         /// Start the host on specified port with optional encryption and NAT traversal.
         /// </summary>
-        public async Task<bool> StartAsync(int port = 9050, bool enableEncryption = true, bool enableNatTraversal = true)
+        public async Task<bool> StartAsync(int port = SyriVanProtocol.DEFAULT_HOST_PORT, bool enableEncryption = true, bool enableNatTraversal = true)
         {
             if (_isDisposed) throw new ObjectDisposedException(nameof(LiteNetHost));
             if (_isRunning)
@@ -302,8 +302,8 @@ namespace SyriVan.Shared.Network
                 {
                     AutoRecycle = true,
                     IPv6Enabled = false,
-                    DisconnectTimeout = 10000,
-                    PingInterval = 1000,
+                    DisconnectTimeout = SyriVanProtocol.CONNECTION_TIMEOUT,
+                    PingInterval = SyriVanProtocol.PING_INTERVAL,
                     UnconnectedMessagesEnabled = false,
                     NatPunchEnabled = true,               // LiteNetLib built-in NAT punch
                     // Channels: 0 control, 1 unreliable tiles, 2 reliable frame control,
@@ -585,7 +585,7 @@ namespace SyriVan.Shared.Network
 
                 // Periodic stats logging (every 2 seconds)
                 timeSpan = now - _lastStatsLogTime;
-                if (timeSpan.TotalMilliseconds >= 2000)
+                if (timeSpan.TotalMilliseconds >= SyriVanProtocol.LITENET_STATS_INTERVAL_MS)
                 {
                     double throughputMbps = (_currentThroughputBytesPerSec * 8) / (1024 * 1024); // Mbps
                     Console.WriteLine($"[LITENET-STATS] Throughput={throughputMbps:F2} Mbps, " +
@@ -603,7 +603,7 @@ namespace SyriVan.Shared.Network
                     }
                     catch
                     {
-                        _maxFragmentPayload = TileFragmenter.CalculateMaxPayload(1000);
+                        _maxFragmentPayload = TileFragmenter.CalculateMaxPayload(SyriVanProtocol.MAX_PACKET_SIZE);
                     }
                     
                     if (_maxFragmentPayload <= 0)
