@@ -139,7 +139,7 @@ namespace SyriVan.Shared.Network
         {
             get
             {
-                var ip = ((IPEndPoint?)_connectedClient)?.Address;
+                var ip = _connectedClient?.Address;
                 if (ip == null) return string.Empty;
                 if (ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return string.Empty;
                 return ip.ToString();
@@ -174,7 +174,7 @@ namespace SyriVan.Shared.Network
 
             try
             {
-                var peerIp = ((IPEndPoint)peer).Address;
+                var peerIp = peer.Address;
                 if (peerIp == null)
                 {
                     _cachedPeerIsSameMachine = false;
@@ -267,7 +267,7 @@ namespace SyriVan.Shared.Network
             writer.Put((byte)SyriVanMessageType.ConnectionEstablished);
             ConnectionEstablishedSerializer.Serialize(writer, establishedMsg);
             SendWire(peer, writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
-            OnLog?.Invoke($"[ CONNECTION-MARKER] Sent connection marker to {((IPEndPoint)peer).Address}: Frame #{establishedMsg.CurrentFrameNumber}, role={(establishedMsg.IsPrimary ? "primary" : "observer")}, peers={establishedMsg.PeerCount}, serviceMode={establishedMsg.IsServiceMode}");
+            OnLog?.Invoke($"[ CONNECTION-MARKER] Sent connection marker to {peer.Address}: Frame #{establishedMsg.CurrentFrameNumber}, role={(establishedMsg.IsPrimary ? "primary" : "observer")}, peers={establishedMsg.PeerCount}, serviceMode={establishedMsg.IsServiceMode}");
         }
 
         /// <summary>
@@ -1047,7 +1047,7 @@ namespace SyriVan.Shared.Network
                 _lastPrimaryInputTick = 0;
                 _hasEverConnected = true;
                 ClearSameMachineCache();
-                OnLog?.Invoke($"✅ Primary client connected: {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port}");
+                OnLog?.Invoke($"✅ Primary client connected: {peer.Address}:{peer.Port}");
                 // Connection telemetry: report SUCCESS with the working path.
                 {
                     var elapsedMs = _connectStartedAt == DateTime.MinValue
@@ -1072,7 +1072,7 @@ namespace SyriVan.Shared.Network
             }
             else
             {
-                OnLog?.Invoke($"✅ Observer client connected: {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port} ({_peerSessions.Count} peers total)");
+                OnLog?.Invoke($"✅ Observer client connected: {peer.Address}:{peer.Port} ({_peerSessions.Count} peers total)");
                 // Send connection-established marker DIRECTLY to the new peer.
                 SendConnectionEstablishedTo(peer);
             }
@@ -1137,7 +1137,7 @@ namespace SyriVan.Shared.Network
                 {
                     _connectedClient = oldestObserver.Peer;
                     _lastPrimaryInputTick = 0;
-                    OnLog?.Invoke($"🎖️ Observer {((IPEndPoint)oldestObserver.Peer).Address}:{((IPEndPoint)oldestObserver.Peer).Port} promoted to primary ({_peerSessions.Count} peers total)");
+                    OnLog?.Invoke($"🎖️ Observer {oldestObserver.Peer.Address}:{oldestObserver.Peer.Port} promoted to primary ({_peerSessions.Count} peers total)");
                     SendConnectionEstablished();
                     OnPrimaryPromoted?.Invoke();
                 }
@@ -1331,7 +1331,7 @@ namespace SyriVan.Shared.Network
             if (seen <= 5 || seen % 200 == 0)
             {
                 var primary = _connectedClient;
-                OnLog?.Invoke($"🖱️ input #{seen} from {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port} | primary={(primary == null ? "none" : $"{((IPEndPoint)primary).Address}:{((IPEndPoint)primary).Port}")} | isPrimary={peer == primary} | peers={_peerSessions.Count}");
+                OnLog?.Invoke($"🖱️ input #{seen} from {peer.Address}:{peer.Port} | primary={(primary == null ? "none" : $"{primary.Address}:{primary.Port}")} | isPrimary={peer == primary} | peers={_peerSessions.Count}");
             }
 
             if (peer == _connectedClient)
@@ -1364,7 +1364,7 @@ namespace SyriVan.Shared.Network
                 _lastPrimaryInputTick = Environment.TickCount64;
             }
 
-            OnLog?.Invoke($"🎮 Control adopted by input-sending peer {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port} (previous primary silent during connect-race)");
+            OnLog?.Invoke($"🎮 Control adopted by input-sending peer {peer.Address}:{peer.Port} (previous primary silent during connect-race)");
             SendConnectionEstablished();
             OnPrimaryPromoted?.Invoke();
             return true;
@@ -1382,7 +1382,7 @@ namespace SyriVan.Shared.Network
                         or SyriVanMessageType.FileTransferCancel or SyriVanMessageType.RemoteRpcRequest
                     && !MayInjectInputFrom(peer))
                 {
-                    OnLog?.Invoke($"🔒 {messageType} from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                    OnLog?.Invoke($"🔒 {messageType} from non-controlling peer {peer.Address} dropped (input-lock)");
                     return;
                 }
 
@@ -1404,7 +1404,7 @@ namespace SyriVan.Shared.Network
                     {
                         var (x, y, button, data) = MouseEventSerializer.Deserialize(reader);
                         if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 Mouse input from non-primary peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                            OnLog?.Invoke($"🔒 Mouse input from non-primary peer {peer.Address} dropped (input-lock)");
                         else
                             OnMouseEvent?.Invoke(messageType, x, y, button, data);
                         break;
@@ -1416,7 +1416,7 @@ namespace SyriVan.Shared.Network
                         var (keyCode, shift, ctrl, alt) = KeyboardEventSerializer.Deserialize(reader);
                         if (!MayInjectInputFrom(peer))
                         {
-                            OnLog?.Invoke($"🔒 Keyboard input from non-primary peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                            OnLog?.Invoke($"🔒 Keyboard input from non-primary peer {peer.Address} dropped (input-lock)");
                         }
                         else
                         {
@@ -1740,7 +1740,7 @@ namespace SyriVan.Shared.Network
                             session.SecureChannel.InitializeFromSharedSecret(sharedSecret, WireKdfLabel);
                             System.Array.Clear(sharedSecret, 0, sharedSecret.Length);
 
-                            OnLog?.Invoke($"🔐 ECDH key exchange completed for {((IPEndPoint)peer).Address} — encryption active (AES-256-GCM, HKDF-SHA256)");
+                            OnLog?.Invoke($"🔐 ECDH key exchange completed for {peer.Address} — encryption active (AES-256-GCM, HKDF-SHA256)");
                         }
                     }
                     // else: client without per-peer Ecdh — handshake proceeds unencrypted
