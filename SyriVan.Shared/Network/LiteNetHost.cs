@@ -619,7 +619,7 @@ namespace SyriVan.Shared.Network
 
                 // Pacing is DISABLED by default except on macOS and same-machine Windows links.
                 // Can be forced on/off via ENV.
-                int FLUSH_INTERVAL = 50;
+                int flushInterval = 50;
                 bool pacingEnabled;
                 int pacingSleepMs = 1;
 
@@ -643,7 +643,7 @@ namespace SyriVan.Shared.Network
 
                 if (isSameMachine)
                 {
-                    FLUSH_INTERVAL = 10;
+                    flushInterval = 10;
                     pacingSleepMs = 2;
                 }
                 
@@ -656,7 +656,7 @@ namespace SyriVan.Shared.Network
                 var flushEnv = System.Environment.GetEnvironmentVariable("SYRIVAN_FLUSH_INTERVAL");
                 if (!string.IsNullOrEmpty(flushEnv) && int.TryParse(flushEnv, out int fi) && fi >= 1 && fi <= 1000)
                 {
-                    FLUSH_INTERVAL = fi;
+                    flushInterval = fi;
                 }
 
                 int totalFragmentsSent = 0;
@@ -673,7 +673,7 @@ namespace SyriVan.Shared.Network
                         totalBytesSent += w.Length;
                         totalFragmentsSent++;
                         fragmentsSinceFlush++;
-                        if (fragmentsSinceFlush >= FLUSH_INTERVAL)
+                        if (fragmentsSinceFlush >= flushInterval)
                         {
                             _netManager?.TriggerUpdate();
                             fragmentsSinceFlush = 0;
