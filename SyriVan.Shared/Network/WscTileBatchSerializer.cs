@@ -97,13 +97,13 @@ public static class WscTileBatchSerializer
                     return null;
                 
                 byte[] decompressedPayload = new byte[decompressedSize];
-                int decomprSize = LZ4Codec.Decode(
+                int decodedLength = LZ4Codec.Decode(
                     compressedPayload, 0, compressedPayload.Length,
                     decompressedPayload, 0, decompressedSize);
                 
                 // The decoded length must match exactly; LZ4Codec.Decode returns a negative value
                 // on failure.
-                if (decomprSize != decompressedSize)
+                if (decodedLength != decompressedSize)
                     return null;
                 
                 double ratio = (100.0 * compressedPayload.Length / decompressedSize);
