@@ -26,7 +26,7 @@ namespace SyriVan.Shared.Network
     public class LiteNetHost : INetEventListener, IDisposable, IHostTransport
     {
         private NetManager? _netManager;
-        private NetPeer? _connectedClient;  // phase intent: primary = remote_control owner (input + frame send)
+        private NetPeer? _connectedClient;  // primary = remote_control owner (input + frame send)
         private bool _isRunning;
         private bool _isDisposed;
         // Input-from-peer adoption: while the primary is idle (no input yet, or none for
@@ -69,7 +69,7 @@ namespace SyriVan.Shared.Network
         private long _totalBytesReceived;
         private int _framesSent;
 
-        // Phase 14: E2E latency feedback from any peer (primary + observers),
+        // E2E latency feedback from any peer (primary + observers),
         // handled in DispatchInbound.
         public event Action<E2ELatencyFeedbackMessage>? OnE2ELatencyFeedback;
 
@@ -80,7 +80,7 @@ namespace SyriVan.Shared.Network
         public event Action<int>? OnPeerCountChanged;  // Fired whenever _peerSessions.Count changes
         public event Action? OnPrimaryPromoted;         // Fired ONLY when host promotes a new primary
 
-        // Multi-peer host (Option A): non-primary peers are observers that receive the same
+        // Multi-peer host: non-primary peers are observers that receive the same
         // broadcast stream; their input is accepted only through MayInjectInputFrom.
         public int ConnectedPeerCount => _peerSessions.Count;
 
@@ -100,17 +100,17 @@ namespace SyriVan.Shared.Network
         /// Carried to the client in the connection marker so status/UI can show "Service-Modus" without polling.</summary>
         public bool IsServiceMode { get; set; }
 
-        public event Action<TileRequestMessage>? OnTileRequest;  // Phase 8: Tile request from client
-        public event Action<UnattendedAttestRequestMessage>? OnUnattendedAttestRequest; // Phase07: attest from a controlling peer
-        public event Action<UnattendedPairCompletedMessage>? OnUnattendedPairCompleted; // Phase08: token from controller
-        public event Action<ClipboardEventMessage>? OnClipboardEvent; // Step E: clipboard push/pull
+        public event Action<TileRequestMessage>? OnTileRequest;  // Tile request from client
+        public event Action<UnattendedAttestRequestMessage>? OnUnattendedAttestRequest; // attest from a controlling peer
+        public event Action<UnattendedPairCompletedMessage>? OnUnattendedPairCompleted; // token from controller
+        public event Action<ClipboardEventMessage>? OnClipboardEvent; // clipboard push/pull
         public event Action<FileTransferStartMessage>? OnFileTransferStart;
         public event Action<FileTransferChunkMessage>? OnFileTransferChunk;
         public event Action<FileTransferAckMessage>? OnFileTransferAck;
         public event Action<FileTransferCompleteMessage>? OnFileTransferComplete;
         public event Action<FileTransferCancelMessage>? OnFileTransferCancel;
 
-        // Remote-JS execution bridge (Replay/verification Milestone 1.2)
+        // Remote-JS execution bridge
         public event Action<RemoteRpcRequestMessage>? OnRemoteRpcRequest;
         public event Action<RemoteRpcResponseMessage>? OnRemoteRpcResponse;
 
@@ -139,7 +139,7 @@ namespace SyriVan.Shared.Network
         {
             get
             {
-                var ip = ((IPEndPoint?)_connectedClient)?.Address;
+                var ip = _connectedClient?.Address;
                 if (ip == null) return string.Empty;
                 if (ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return string.Empty;
                 return ip.ToString();
@@ -166,7 +166,7 @@ namespace SyriVan.Shared.Network
         }
         private bool IsPeerSameMachine(NetPeer peer)
         {
-            // PERFORMANCE FIX: Compare by reference, but ONLY invalidate cache when peer ACTUALLY changes
+            // Compare by reference, but ONLY invalidate cache when peer ACTUALLY changes
             if (_cachedPeerIsSameMachine.HasValue && _cachedPeerForSameMachineCheck == peer)
                 return _cachedPeerIsSameMachine.Value;
 
@@ -174,7 +174,7 @@ namespace SyriVan.Shared.Network
 
             try
             {
-                var peerIp = ((IPEndPoint)peer).Address;
+                var peerIp = peer.Address;
                 if (peerIp == null)
                 {
                     _cachedPeerIsSameMachine = false;
@@ -264,16 +264,16 @@ namespace SyriVan.Shared.Network
             };
 
             var writer = new NetDataWriter();
-            writer.Put((byte)25);
+            writer.Put((byte)SyriVanMessageType.ConnectionEstablished);
             ConnectionEstablishedSerializer.Serialize(writer, establishedMsg);
-            SendWire(peer, writer, 2, DeliveryMethod.ReliableOrdered);
-            OnLog?.Invoke($"[ CONNECTION-MARKER] Sent connection marker to {((IPEndPoint)peer).Address}: Frame #{establishedMsg.CurrentFrameNumber}, role={(establishedMsg.IsPrimary ? "primary" : "observer")}, peers={establishedMsg.PeerCount}, serviceMode={establishedMsg.IsServiceMode}");
+            SendWire(peer, writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
+            OnLog?.Invoke($"[ CONNECTION-MARKER] Sent connection marker to {peer.Address}: Frame #{establishedMsg.CurrentFrameNumber}, role={(establishedMsg.IsPrimary ? "primary" : "observer")}, peers={establishedMsg.PeerCount}, serviceMode={establishedMsg.IsServiceMode}");
         }
 
         /// <summary>
         /// Start the host on specified port with optional encryption and NAT traversal.
         /// </summary>
-        public async Task<bool> StartAsync(int port = 9050, bool enableEncryption = true, bool enableNatTraversal = true)
+        public async Task<bool> StartAsync(int port = SyriVanProtocol.DEFAULT_HOST_PORT, bool enableEncryption = true, bool enableNatTraversal = true)
         {
             if (_isDisposed) throw new ObjectDisposedException(nameof(LiteNetHost));
             if (_isRunning)
@@ -302,23 +302,23 @@ namespace SyriVan.Shared.Network
                 {
                     AutoRecycle = true,
                     IPv6Enabled = false,
-                    DisconnectTimeout = 10000,
-                    PingInterval = 1000,
+                    DisconnectTimeout = SyriVanProtocol.CONNECTION_TIMEOUT,
+                    PingInterval = SyriVanProtocol.PING_INTERVAL,
                     UnconnectedMessagesEnabled = false,
                     NatPunchEnabled = true,               // LiteNetLib built-in NAT punch
                     // Channels: 0 control, 1 unreliable tiles, 2 reliable frame control,
                     // 3 file transfer, 4 audio.
-                    ChannelsCount = 6,
+                    ChannelsCount = SyriVanProtocol.CHANNEL_COUNT,
                     EnableStatistics = true,
-                    AllowPeerAddressChange = true,        // Step C: client can re-PUNCH to host after NAT remap
+                    AllowPeerAddressChange = true,        // client can re-PUNCH to host after NAT remap
                     UpdateTime = 10,
                     UnsyncedEvents = true,
                     UnsyncedReceiveEvent = true,
-                    ReconnectDelay = 100,                  // Step 2: match Client.cs's aggressive 100ms (was LiteNetLib default 500ms)
+                    ReconnectDelay = 100,                  // match LiteNetClient's aggressive 100ms (was LiteNetLib default 500ms)
                     MaxConnectAttempts = 100000            // Essentially infinite retries, avoid peer eviction
                 };
 
-                // v5.2: Configure socket buffers AFTER the socket is bound (Start())
+                // Configure socket buffers AFTER the socket is bound (Start())
 
                 // Router mapping FIRST — for symmetric NAT a router mapping makes public port ==
                 // internal port regardless of the NAT's port-randomisation behaviour.
@@ -383,7 +383,7 @@ namespace SyriVan.Shared.Network
                         }
                     }
 
-                    // Symmetric-NAT probe (Step C): if the NAT allocates consecutive public ports,
+                    // Symmetric-NAT probe: if the NAT allocates consecutive public ports,
                     // the peer should punch to publicPort+delta.
                     try
                     {
@@ -506,12 +506,12 @@ namespace SyriVan.Shared.Network
         {
             _netManager?.PollEvents();
 
-            // v5.2: Check for high packet loss (indicates network problems).
+            // Check for high packet loss (indicates network problems).
             CheckPacketLoss();
         }
 
         /// <summary>
-        /// v5.2: Monitor packet loss and warn if excessive (indicates network congestion)
+        /// Monitor packet loss and warn if excessive (indicates network congestion)
         /// </summary>
         private void CheckPacketLoss()
         {
@@ -542,7 +542,7 @@ namespace SyriVan.Shared.Network
         }
 
         /// <summary>
-        /// v5.2: Get detailed network statistics for debugging
+        /// Get detailed network statistics for debugging
         /// </summary>
         public string GetNetworkStatistics()
         {
@@ -562,7 +562,7 @@ namespace SyriVan.Shared.Network
                    $"Resent={stats.PacketLossPercent:F2}%";
         }
 
-        /// <summary>Send tile batch via WSC codec. HEADLESS-LOGGING: WscTileBatchMessage is the canonical frame-diff path.</summary>
+        /// <summary>Send tile batch via WSC codec. WscTileBatchMessage is the canonical frame-diff path.</summary>
         public bool SendWscTileBatch(WscTileBatchMessage batch)
         {
             if (_connectedClient == null || !IsClientConnected) { OnLog?.Invoke("⚠️ No client connected - cannot send tiles"); return false; }
@@ -585,7 +585,7 @@ namespace SyriVan.Shared.Network
 
                 // Periodic stats logging (every 2 seconds)
                 timeSpan = now - _lastStatsLogTime;
-                if (timeSpan.TotalMilliseconds >= 2000)
+                if (timeSpan.TotalMilliseconds >= SyriVanProtocol.LITENET_STATS_INTERVAL_MS)
                 {
                     double throughputMbps = (_currentThroughputBytesPerSec * 8) / (1024 * 1024); // Mbps
                     Console.WriteLine($"[LITENET-STATS] Throughput={throughputMbps:F2} Mbps, " +
@@ -603,7 +603,7 @@ namespace SyriVan.Shared.Network
                     }
                     catch
                     {
-                        _maxFragmentPayload = TileFragmenter.CalculateMaxPayload(1000);
+                        _maxFragmentPayload = TileFragmenter.CalculateMaxPayload(SyriVanProtocol.MAX_PACKET_SIZE);
                     }
                     
                     if (_maxFragmentPayload <= 0)
@@ -613,13 +613,13 @@ namespace SyriVan.Shared.Network
                     _maxFragmentPayload = Math.Min(_maxFragmentPayload, 900);
                 }
 
-                // Phase 14: stamp host send-time if not already stamped (caller can pre-stamp for tighter measurement)
+                // Stamp host send-time if not already stamped (caller can pre-stamp for tighter measurement)
                 if (batch.HostSendTimestamp == 0)
                     batch.HostSendTimestamp = DateTime.UtcNow.Ticks;
 
                 // Pacing is DISABLED by default except on macOS and same-machine Windows links.
                 // Can be forced on/off via ENV.
-                int FLUSH_INTERVAL = 50;
+                int flushInterval = 50;
                 bool pacingEnabled;
                 int pacingSleepMs = 1;
 
@@ -643,7 +643,7 @@ namespace SyriVan.Shared.Network
 
                 if (isSameMachine)
                 {
-                    FLUSH_INTERVAL = 10;
+                    flushInterval = 10;
                     pacingSleepMs = 2;
                 }
                 
@@ -656,7 +656,7 @@ namespace SyriVan.Shared.Network
                 var flushEnv = System.Environment.GetEnvironmentVariable("SYRIVAN_FLUSH_INTERVAL");
                 if (!string.IsNullOrEmpty(flushEnv) && int.TryParse(flushEnv, out int fi) && fi >= 1 && fi <= 1000)
                 {
-                    FLUSH_INTERVAL = fi;
+                    flushInterval = fi;
                 }
 
                 int totalFragmentsSent = 0;
@@ -669,11 +669,11 @@ namespace SyriVan.Shared.Network
                     // broadcast unreliable on channel 1.
                     Action<NetDataWriter> sendFragment = w =>
                     {
-                        BroadcastWire(w, 1, DeliveryMethod.Unreliable);
+                        BroadcastWire(w, SyriVanProtocol.VIDEO_CHANNEL, DeliveryMethod.Unreliable);
                         totalBytesSent += w.Length;
                         totalFragmentsSent++;
                         fragmentsSinceFlush++;
-                        if (fragmentsSinceFlush >= FLUSH_INTERVAL)
+                        if (fragmentsSinceFlush >= flushInterval)
                         {
                             _netManager?.TriggerUpdate();
                             fragmentsSinceFlush = 0;
@@ -693,7 +693,7 @@ namespace SyriVan.Shared.Network
                     for (int ti = 0; ti < batch.Tiles.Count; ti++)
                     {
                         byte[] tileBytes = TileFragmenter.SerializeTile(batch.Tiles[ti]);
-                        TileFragmenter.WriteFragments(_fragmentWriter, 12,
+                        TileFragmenter.WriteFragments(_fragmentWriter, (byte)SyriVanMessageType.TileFragment,
                             batch.FrameNumber, (ushort)ti, tileBytes, _maxFragmentPayload, sendFragment);
                     }
 
@@ -718,7 +718,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Phase 14 PhiReplay — reliable TileManifest. Send AFTER all fragments
+        /// <summary>Reliable TileManifest. Send AFTER all fragments
         /// of THIS frame are queued; client uses it to splice replayTiles atomically.</summary>
         public void SendTileManifest(TileManifestMessage manifest)
         {
@@ -726,17 +726,17 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)23);
+                writer.Put((byte)SyriVanMessageType.TileManifest);
                 TileManifestSerializer.Serialize(writer, manifest);
                 // CRITICAL: Capture time BEFORE and AFTER Send to measure how long the queue is being serviced
                 var sendStart = DateTime.UtcNow;
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 // Force immediate flush so manifest doesn't wait behind reliable-queue work.
                 _netManager?.TriggerUpdate();
                 var sendEnd = DateTime.UtcNow;
                 var queueLag = (sendEnd - sendStart).TotalMilliseconds;
                 if (SyriVanProtocol.VERBOSE_NET_LOGS && queueLag > 1.0)
-                    Console.WriteLine($"[PHASE14-PRIORITY] TileManifest Frame #{manifest.FrameNumber}: Send+Flush={queueLag:F1}ms, Tiles={manifest.TileCount}");
+                    Console.WriteLine($"[PRIORITY] TileManifest Frame #{manifest.FrameNumber}: Send+Flush={queueLag:F1}ms, Tiles={manifest.TileCount}");
             }
             catch (Exception ex)
             {
@@ -744,16 +744,16 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Send the host's verdict for a UnattendedAttestRequest to the primary peer (Plan 07-02).</summary>
+        /// <summary>Send the host's verdict for a UnattendedAttestRequest to the primary peer.</summary>
         public void SendUnattendedAttestResponse(UnattendedAttestResponseMessage response)
         {
             if (_connectedClient == null || !IsClientConnected) return;
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)63);
+                writer.Put((byte)SyriVanMessageType.UnattendedAttestResponse);
                 UnattendedAttestSerializer.SerializeResponse(writer, response);
-                SendWire(_connectedClient, writer, 2, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -771,9 +771,9 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new NetDataWriter();
-                writer.Put((byte)78);
+                writer.Put((byte)SyriVanMessageType.AudioFrame);
                 AudioFrameSerializer.Serialize(writer, frame);
-                BroadcastWire(writer, 4, DeliveryMethod.Sequenced);
+                BroadcastWire(writer, SyriVanProtocol.AUDIO_CHANNEL, DeliveryMethod.Sequenced);
                 return true;
             }
             catch (Exception ex)
@@ -783,16 +783,16 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Step E: send a clipboard event to the client.</summary>
+        /// <summary>Send a clipboard event to the client.</summary>
         public void SendClipboardEvent(ClipboardEventMessage message)
         {
             if (_connectedClient == null || !IsClientConnected) return;
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)65);
+                writer.Put((byte)SyriVanMessageType.ClipboardEvent);
                 ClipboardEventSerializer.Serialize(writer, message);
-                BroadcastWire(writer, 0, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -801,7 +801,7 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Phase 8.01: host→client capture-blackout signal (desktop lock →
+        /// <summary>Host→client capture-blackout signal (desktop lock →
         /// client overlay card).</summary>
         public void SendCaptureStatus(CaptureStatusMessage message)
         {
@@ -809,9 +809,9 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new LiteNetLib.Utils.NetDataWriter();
-                writer.Put((byte)82);
+                writer.Put((byte)SyriVanMessageType.CaptureStatus);
                 CaptureStatusSerializer.Serialize(writer, message);
-                BroadcastWire(writer, 0, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -837,7 +837,7 @@ namespace SyriVan.Shared.Network
                 writer.Put((byte)type);
                 serialize(writer);
                 var connected = _connectedClient;
-                if (connected != null) SendWire(connected, writer, 3, DeliveryMethod.ReliableOrdered);
+                if (connected != null) SendWire(connected, writer, SyriVanProtocol.FILE_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -846,16 +846,16 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// 5.0 Remote-JS execution bridge send methods (Milestone 1.2)
+        /// Remote-JS execution bridge send methods
         public void SendRemoteRpcRequest(RemoteRpcRequestMessage m)
         {
             if (_connectedClient == null || !IsClientConnected) return;
             try
             {
                 var w = new NetDataWriter();
-                w.Put((byte)80);
+                w.Put((byte)SyriVanMessageType.RemoteRpcRequest);
                 RemoteRpcSerializer.SerializeRequest(w, m);
-                SendWire(_connectedClient, w, 0, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, w, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -870,9 +870,9 @@ namespace SyriVan.Shared.Network
             try
             {
                 var w = new NetDataWriter();
-                w.Put((byte)81);
+                w.Put((byte)SyriVanMessageType.RemoteRpcResponse);
                 RemoteRpcSerializer.SerializeResponse(w, m);
-                SendWire(_connectedClient, w, 0, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, w, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
             }
             catch (Exception ex)
@@ -881,8 +881,8 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Send move rect message for scroll detection (Phase 07 OnlyOffice optimization).
-        /// HEADLESS-LOGGING: WscMoveRectMessage is the canonical frame-diff path (logs UI-only).</summary>
+        /// <summary>Send move rect message for scroll detection (OnlyOffice optimization).
+        /// WscMoveRectMessage is the canonical frame-diff path (logs UI-only).</summary>
         public void SendMoveRect(WscMoveRectMessage moveRectMessage)
         {
             if (_connectedClient == null || !IsClientConnected) return;
@@ -890,11 +890,11 @@ namespace SyriVan.Shared.Network
             {
                 // Declaration order: FrameNumber, MoveInstructions
                 var writer = new NetDataWriter();
-                writer.Put((byte)11);
+                writer.Put((byte)SyriVanMessageType.MoveRectBatch);
                 MoveRectSerializer.Serialize(writer, moveRectMessage);
 
                 // Send as ReliableOrdered - must NOT race with tile batch delivery
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
 
                 // Per-call log stays at debug-only verbosity.
@@ -906,27 +906,27 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>HEADLESS-LOGGING: per-frame WSC completion. capture-loop path — UI-only logging by design.</summary>
+        /// <summary>Per-frame WSC completion. capture-loop path — UI-only logging by design.</summary>
         public void SendFrameComplete(FrameCompleteMessage frameComplete)
         {
             if (_connectedClient == null || !IsClientConnected) return;
             try
             {
-                // Phase 14 PhiReplay: flush any queued Unreliable fragments BEFORE sending
+                // Flush any queued Unreliable fragments BEFORE sending
                 // the reliable completion marker.
                 _netManager?.TriggerUpdate();
 
                 var writer = new NetDataWriter();
-                writer.Put((byte)21);
+                writer.Put((byte)SyriVanMessageType.FrameComplete);
                 FrameCompleteSerializer.Serialize(writer, frameComplete);
 
                 var sendStart = DateTime.UtcNow;
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
                 var sendEnd = DateTime.UtcNow;
                 var queueLag = (sendEnd - sendStart).TotalMilliseconds;
                 if (SyriVanProtocol.VERBOSE_NET_LOGS && queueLag > 1.0)
-                    Console.WriteLine($"[PHASE14-PRIORITY] FrameComplete #{frameComplete.FrameNumber}: Send+Flush={queueLag:F1}ms");
+                    Console.WriteLine($"[PRIORITY] FrameComplete #{frameComplete.FrameNumber}: Send+Flush={queueLag:F1}ms");
                 _framesSent++;
             }
             catch (Exception ex)
@@ -942,9 +942,9 @@ namespace SyriVan.Shared.Network
             try
             {
                 var writer = new NetDataWriter();
-                writer.Put((byte)67);
+                writer.Put((byte)SyriVanMessageType.MonitorListResponse);
                 MonitorSelectorSerializer.SerializeResponse(writer, response);
-                SendWire(_connectedClient, writer, 2, DeliveryMethod.ReliableOrdered);
+                SendWire(_connectedClient, writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 _netManager?.TriggerUpdate();
                 OnLog?.Invoke($"📺 Sent MonitorListResponse: {response.Monitors.Count} monitor(s), current={response.CurrentIndex}");
             }
@@ -954,21 +954,21 @@ namespace SyriVan.Shared.Network
             }
         }
 
-        /// <summary>Send tile grid info (Phase 8: must be sent on connection)</summary>
+        /// <summary>Send tile grid info (must be sent on connection)</summary>
         public void SendTileGridInfo(TileGridInfoMessage gridInfo)
         {
             if (_connectedClient == null || !IsClientConnected) return;
             try
             {
                 var writer = new NetDataWriter();
-                writer.Put((byte)20);
+                writer.Put((byte)SyriVanMessageType.TileGridInfo);
                 TileGridInfoSerializer.Serialize(writer, gridInfo);
                 // TileGridInfo defines the grid size that every subsequent tile batch depends on,
                 // so it is sent ReliableOrdered for guaranteed first paint.
-                BroadcastWire(writer, 2, DeliveryMethod.ReliableOrdered);
+                BroadcastWire(writer, SyriVanProtocol.FRAME_CHANNEL, DeliveryMethod.ReliableOrdered);
                 // Two extra unreliable copies for fast first paint.
-                BroadcastWire(writer, 1, DeliveryMethod.Unreliable);
-                BroadcastWire(writer, 1, DeliveryMethod.Unreliable);
+                BroadcastWire(writer, SyriVanProtocol.VIDEO_CHANNEL, DeliveryMethod.Unreliable);
+                BroadcastWire(writer, SyriVanProtocol.VIDEO_CHANNEL, DeliveryMethod.Unreliable);
                 OnLog?.Invoke($"📐 Sent TileGridInfo: {gridInfo.TilesX}x{gridInfo.TilesY}, TileSize={gridInfo.TileSize} (reliable + 2x unreliable for fast first paint)");
             }
             catch (Exception ex)
@@ -983,7 +983,7 @@ namespace SyriVan.Shared.Network
             return (_totalBytesSent, _totalBytesReceived, _framesSent, Ping);
         }
 
-        // ===== Multi-peer host (Option A) =====
+        // ===== Multi-peer host =====
         // First client becomes primary (_connectedClient); subsequent clients become observers
         // added to _peerSessions but never overwrite primary. Observers receive the same broadcast frames.
         // ConnectRequest rejected when _peerSessions.Count >= MaxConnectedPeers (4 hard cap).
@@ -1047,7 +1047,7 @@ namespace SyriVan.Shared.Network
                 _lastPrimaryInputTick = 0;
                 _hasEverConnected = true;
                 ClearSameMachineCache();
-                OnLog?.Invoke($"✅ Primary client connected: {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port}");
+                OnLog?.Invoke($"✅ Primary client connected: {peer.Address}:{peer.Port}");
                 // Connection telemetry: report SUCCESS with the working path.
                 {
                     var elapsedMs = _connectStartedAt == DateTime.MinValue
@@ -1072,7 +1072,7 @@ namespace SyriVan.Shared.Network
             }
             else
             {
-                OnLog?.Invoke($"✅ Observer client connected: {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port} ({_peerSessions.Count} peers total)");
+                OnLog?.Invoke($"✅ Observer client connected: {peer.Address}:{peer.Port} ({_peerSessions.Count} peers total)");
                 // Send connection-established marker DIRECTLY to the new peer.
                 SendConnectionEstablishedTo(peer);
             }
@@ -1137,7 +1137,7 @@ namespace SyriVan.Shared.Network
                 {
                     _connectedClient = oldestObserver.Peer;
                     _lastPrimaryInputTick = 0;
-                    OnLog?.Invoke($"🎖️ Observer {((IPEndPoint)oldestObserver.Peer).Address}:{((IPEndPoint)oldestObserver.Peer).Port} promoted to primary ({_peerSessions.Count} peers total)");
+                    OnLog?.Invoke($"🎖️ Observer {oldestObserver.Peer.Address}:{oldestObserver.Peer.Port} promoted to primary ({_peerSessions.Count} peers total)");
                     SendConnectionEstablished();
                     OnPrimaryPromoted?.Invoke();
                 }
@@ -1203,7 +1203,7 @@ namespace SyriVan.Shared.Network
                 Buffer.BlockCopy(inner.Data, 0, plain, 0, inner.Length);
                 var cipher = session.SecureChannel!.Encrypt(plain);
                 var wrapped = new NetDataWriter();
-                wrapped.Put((byte)54);
+                wrapped.Put((byte)SyriVanMessageType.EncryptedMessage);
                 wrapped.Put(cipher.Length);
                 wrapped.Put(cipher);
                 wireLen = wrapped.Length;
@@ -1331,7 +1331,7 @@ namespace SyriVan.Shared.Network
             if (seen <= 5 || seen % 200 == 0)
             {
                 var primary = _connectedClient;
-                OnLog?.Invoke($"🖱️ input #{seen} from {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port} | primary={(primary == null ? "none" : $"{((IPEndPoint)primary).Address}:{((IPEndPoint)primary).Port}")} | isPrimary={peer == primary} | peers={_peerSessions.Count}");
+                OnLog?.Invoke($"🖱️ input #{seen} from {peer.Address}:{peer.Port} | primary={(primary == null ? "none" : $"{primary.Address}:{primary.Port}")} | isPrimary={peer == primary} | peers={_peerSessions.Count}");
             }
 
             if (peer == _connectedClient)
@@ -1364,7 +1364,7 @@ namespace SyriVan.Shared.Network
                 _lastPrimaryInputTick = Environment.TickCount64;
             }
 
-            OnLog?.Invoke($"🎮 Control adopted by input-sending peer {((IPEndPoint)peer).Address}:{((IPEndPoint)peer).Port} (previous primary silent during connect-race)");
+            OnLog?.Invoke($"🎮 Control adopted by input-sending peer {peer.Address}:{peer.Port} (previous primary silent during connect-race)");
             SendConnectionEstablished();
             OnPrimaryPromoted?.Invoke();
             return true;
@@ -1382,7 +1382,7 @@ namespace SyriVan.Shared.Network
                         or SyriVanMessageType.FileTransferCancel or SyriVanMessageType.RemoteRpcRequest
                     && !MayInjectInputFrom(peer))
                 {
-                    OnLog?.Invoke($"🔒 {messageType} from non-controlling peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                    OnLog?.Invoke($"🔒 {messageType} from non-controlling peer {peer.Address} dropped (input-lock)");
                     return;
                 }
 
@@ -1404,7 +1404,7 @@ namespace SyriVan.Shared.Network
                     {
                         var (x, y, button, data) = MouseEventSerializer.Deserialize(reader);
                         if (!MayInjectInputFrom(peer))
-                            OnLog?.Invoke($"🔒 Mouse input from non-primary peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                            OnLog?.Invoke($"🔒 Mouse input from non-primary peer {peer.Address} dropped (input-lock)");
                         else
                             OnMouseEvent?.Invoke(messageType, x, y, button, data);
                         break;
@@ -1416,7 +1416,7 @@ namespace SyriVan.Shared.Network
                         var (keyCode, shift, ctrl, alt) = KeyboardEventSerializer.Deserialize(reader);
                         if (!MayInjectInputFrom(peer))
                         {
-                            OnLog?.Invoke($"🔒 Keyboard input from non-primary peer {((IPEndPoint)peer).Address} dropped (input-lock)");
+                            OnLog?.Invoke($"🔒 Keyboard input from non-primary peer {peer.Address} dropped (input-lock)");
                         }
                         else
                         {
@@ -1554,7 +1554,7 @@ namespace SyriVan.Shared.Network
                         var (sequence, timestamp) = PingPongSerializer.Deserialize(reader);
                         var pongWriter = new NetDataWriter();
                         PingPongSerializer.Serialize(pongWriter, SyriVanMessageType.Pong, sequence, timestamp);
-                        SendWire(peer, pongWriter, 0, DeliveryMethod.ReliableOrdered);
+                        SendWire(peer, pongWriter, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                         break;
                     }
 
@@ -1591,7 +1591,7 @@ namespace SyriVan.Shared.Network
                         int oldSend = socketv4.SendBufferSize;
                         int oldRecv = socketv4.ReceiveBufferSize;
 
-                        // v5.2: Fallback-safe socket buffer configuration
+                        // Fallback-safe socket buffer configuration
                         var (newSend, newRecv) = SyriVanProtocol.ApplySocketBuffersWithFallback(socketv4);
 
                         OnLog?.Invoke($"✅ IPv4 Socket buffers configured:");
@@ -1610,7 +1610,7 @@ namespace SyriVan.Shared.Network
                         int oldSend = socketv6.SendBufferSize;
                         int oldRecv = socketv6.ReceiveBufferSize;
 
-                        // v5.2: Fallback-safe socket buffer configuration
+                        // Fallback-safe socket buffer configuration
                         var (newSend, newRecv) = SyriVanProtocol.ApplySocketBuffersWithFallback(socketv6);
 
                         OnLog?.Invoke($"✅ IPv6 Socket buffers configured:");
@@ -1657,14 +1657,14 @@ namespace SyriVan.Shared.Network
                 return;
             }
 
-            // MULTI-PEER HOST (Option A): accept all connection requests below the cap.
+            // MULTI-PEER HOST: accept all connection requests below the cap.
             // Each connected peer beyond the primary becomes an observer with its own SecureChannel,
             // receiving the same broadcast fragments + reliable manifests as the primary.
             OnLog?.Invoke($"📥 Connection request from {request.RemoteEndPoint} ({_peerSessions.Count} existing peers, cap={cap})");
             request.Accept();
         }
 
-        /// <summary>Send handshake response to client (Phase 1)</summary>
+        /// <summary>Send handshake response to client</summary>
         private void SendHandshakeResponse(NetPeer peer, HandshakeRequestMessage handshakeRequest)
         {
             try
@@ -1678,18 +1678,18 @@ namespace SyriVan.Shared.Network
                     var reject = new HandshakeResponseMessage
                     {
                         Accepted = false,
-                        ProtocolVersion = "1.1.0",
+                        ProtocolVersion = SyriVanProtocol.PROTOCOL_VERSION,
                         Capabilities = ServerCapabilities.WscCodec,
                         EncryptionEnabled = false,
                         SessionId = string.Empty,
                         ErrorMessage = keyMissing
                             ? "Encryption required: the handshake request carried no public key."
-                            : $"Incompatible protocol version: client sent '{handshakeRequest.ProtocolVersion}', host requires '1.1.0'. Please update both sides."
+                            : $"Incompatible protocol version: client sent '{handshakeRequest.ProtocolVersion}', host requires '{SyriVanProtocol.PROTOCOL_VERSION}'. Please update both sides."
                     };
                     var rejectWriter = new NetDataWriter();
-                    rejectWriter.Put((byte)51);
+                    rejectWriter.Put((byte)SyriVanMessageType.HandshakeResponse);
                     HandshakeSerializer.Serialize(rejectWriter, reject);
-                    peer.Send(rejectWriter, 0, DeliveryMethod.ReliableOrdered);
+                    peer.Send(rejectWriter, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
                     OnLog?.Invoke($"⛔ Handshake REJECTED: {reject.ErrorMessage}");
                     _netManager?.TriggerUpdate();
                     _ = Task.Run(async () =>
@@ -1706,7 +1706,7 @@ namespace SyriVan.Shared.Network
                 var response = new HandshakeResponseMessage
                 {
                     Accepted = true,
-                    ProtocolVersion = "1.1.0",
+                    ProtocolVersion = SyriVanProtocol.PROTOCOL_VERSION,
                     Capabilities = ServerCapabilities.WscCodec
                         | ServerCapabilities.RemoteControl
                         | ServerCapabilities.Encryption
@@ -1740,7 +1740,7 @@ namespace SyriVan.Shared.Network
                             session.SecureChannel.InitializeFromSharedSecret(sharedSecret, WireKdfLabel);
                             System.Array.Clear(sharedSecret, 0, sharedSecret.Length);
 
-                            OnLog?.Invoke($"🔐 ECDH key exchange completed for {((IPEndPoint)peer).Address} — encryption active (AES-256-GCM, HKDF-SHA256)");
+                            OnLog?.Invoke($"🔐 ECDH key exchange completed for {peer.Address} — encryption active (AES-256-GCM, HKDF-SHA256)");
                         }
                     }
                     // else: client without per-peer Ecdh — handshake proceeds unencrypted
@@ -1748,9 +1748,9 @@ namespace SyriVan.Shared.Network
                 if (session != null) session.HandshakeAccepted = true;
 
                 var writer = new NetDataWriter();
-                writer.Put((byte)51);
+                writer.Put((byte)SyriVanMessageType.HandshakeResponse);
                 HandshakeSerializer.Serialize(writer, response);
-                peer.Send(writer, 0, DeliveryMethod.ReliableOrdered);
+                peer.Send(writer, SyriVanProtocol.CONTROL_CHANNEL, DeliveryMethod.ReliableOrdered);
 
                 OnLog?.Invoke($"🤝 Handshake response sent (Session: {_sessionId})");
             }
